@@ -1,0 +1,726 @@
+using C_Centauri;
+using Privoza.Helpers;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace Foldersweb
+{
+	public partial class form1 : Form
+	{
+		/// <summary>
+		/// Writes index.html for this folder, then walks its subfolders, in parallel tasks when
+		/// _maxThreads &gt; 1. When this is the root call, it also writes the XML and HTML
+		/// sitemaps. descendantOfCustomFolder is true when some ancestor was a listed custom
+		/// folder. The tuple holds inFolders, inFiles and pdfPageFiles as gathered by this call.
+		/// </summary>
+		private Tuple<IList<string>, IList<string>, IList<string>> GenerateIndex(string parent, bool descendantOfCustomFolder)
+		{
+			CheckStop(null, true);
+			FolderswebTaskStatus taskStatus1 = _taskMap.GetValueOrDefault(parent) ?? (_taskMap[parent] = new FolderswebTaskStatus(parent));
+			taskStatus1.currentActivity = "Starting";
+			List<string> inFolders = new List<string>();
+			List<string> inFiles = new List<string>();
+			List<string> pdfPageFiles = new List<string>();
+			string parentCanonicalUrl = CanonicalURL(parent).ToLower();
+			bool isCustomFolder = _customFolders.Any(key => key == parent);
+			string relativeWebPath = ToRelativeWebPath(parent);
+			bool isFPath = "f".Equals(relativeWebPath) || relativeWebPath.StartsWith("/f");
+			// With custom folders enabled, a folder is indexed only if it is listed itself, or if
+			// it descends from a listed one and subfolder processing is on. A relative path of
+			// "f", or any path starting with "/f", is always ignored.
+			bool ignoreFolder = (_customFoldersEnabled && !isCustomFolder && (!descendantOfCustomFolder || !_customFoldersProcessSubfoldersEnabled)) || isFPath;
+			DirectoryInfo parentInfo = new DirectoryInfo(parent);
+			// Subfolders are listed even when this folder is ignored, so they are still walked
+			// below. Only the "f" paths return no subfolders, which cuts off their whole subtree.
+			string[] folders = isFPath ? new string[0] : this.GetFolders(parentInfo);
+			if (ignoreFolder)
+			{
+				Log("Ignoring folder: " + parent, taskStatus1);
+				taskStatus1.indexingTaskDone = true;
+			}
+			else
+			{
+				try
+				{
+					taskStatus1.currentActivity = "Indexing";
+					Interlocked.Increment(ref _folderProcessCount);
+					Interlocked.Increment(ref _progressProcessCount);
+					// The watchdog wakes every 5 s. It logs "Still busy" whenever 60 s or more
+					// have passed since lastUpdateTime. It ends only when indexingTaskDone is set,
+					// and the finally below always sets it.
+					taskStatus1.watchdog = new Thread((ThreadStart)(() =>
+					{
+						while (!taskStatus1.indexingTaskDone)
+						{
+							Thread.Sleep(5000);
+							if (Date.UnixTimestamp - taskStatus1.lastUpdateTime >= 60)
+								Log("Still busy with \"" + taskStatus1.name + "\": " + taskStatus1.currentActivity, null);
+						}
+					}));
+					taskStatus1.watchdog.Start();
+					string webPath = Regex.Replace(ToRelativeWebPath(parentInfo.FullName), "(^/+)|(/+$)", string.Empty);
+					string[] webPathSegments = webPath.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+					string lastWebPathSegment = webPathSegments.Length != 0 ? webPathSegments.Last<string>() : string.Empty;
+					string str1 = string.Empty;
+					bool reindex = true;
+					List<string> filesIndexed = new List<string>();
+					while (reindex)
+					{
+						CheckStop(taskStatus1, true);
+						reindex = false;
+						++taskStatus1.reindexCount;
+						List<string[]> source = new List<string[]>();
+						Array.Sort<string>(folders);
+						Log("\n", null);
+						Log("Indexing folder: " + parent, taskStatus1);
+						CheckStop(taskStatus1, true);
+						string[] compressedFiles = this.GetCompressedFiles(parentInfo);
+						string[] array = this.GetRegularFiles(parentInfo, false);
+						foreach (string textFile in this.GetTextFiles(parentInfo))
+						{
+							if (!inFiles.Contains(textFile))
+								inFiles.SafeAdd<string>(textFile);
+						}
+						Array.Sort<string>(compressedFiles);
+						Array.Sort<string>(array);
+						Log("Compressed listable files found: " + (compressedFiles.Length != 0 ? "\"" + string.Join("\" \"", compressedFiles) + "\"" : "<None>"), taskStatus1);
+						Log("Regular listable files found: " + (array.Length != 0 ? "\"" + string.Join("\" \"", array) + "\"" : "<None>"), taskStatus1);
+						Log("Subfolders found in \"" + parent + "\": " + (folders.Length != 0 ? "\"" + string.Join("\" \"", folders) + "\"" : "<None>"), taskStatus1);
+						// The trailing backslash is trimmed so file names join without "\\\\".
+						// Later uses of parent, including the root comparison and the _taskMap
+						// removal, see the trimmed form.
+						parent = parent.TrimEnd('\\');
+						string replace1 = File.Exists(parent + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(parent + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->";
+						string replace2 = File.Exists(parent + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(parent + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->";
+						string replace3 = File.Exists(parent + "\\_content.html") ? "<!-- Content: begin -->" + File.ReadAllText(parent + "\\_content.html") + "<!-- Content: end -->" : "<!-- Content: blank -->";
+						bool fileExists = File.Exists(parent + "\\_navigation.html");
+						// Without _navigation.html, a nested breadcrumb is built from the web
+						// path. Each step wraps the list so far inside the next segment's <li>.
+						// For ["a","b"], the outer <li> links "a/b/" and holds the <li> for "a/".
+						// At the root there are no segments, so the result is empty and the "list
+						// empty" marker is used.
+						string replace4 = fileExists ? File.ReadAllText(parent + "\\_navigation.html") : webPathSegments.Aggregate(new string[2]
+						{
+	  string.Empty,
+	  string.Empty
+						}, (Func<string[], string, string[]>)((current, segment) =>
+						{
+							current[0] += segment + "/";
+							current[1] += "<li class=\"folder\">\r\n<a href=\"" + HtmlEncode(current[0]) + "\">" + HtmlEncode(segment) + "</a>\r\n" + current[1] + "</li>\r\n";
+							return current;
+						}))[1];
+						bool isNullOrWhiteSpace1 = string.IsNullOrWhiteSpace(replace4);
+						StreamWriter debug = null;
+						// A leftover index.log is removed when not in debug mode. In debug mode it
+						// is appended to across runs.
+						if (!_debugMode && File.Exists(parent + "\\index.log"))
+							TryDelete(parent + "\\index.log", taskStatus1);
+						// The log file is opened lazily on the first debug message and appended
+						// to. The finally closes it even if listing throws.
+						Action<string> DebugLog = message =>
+						{
+							if (!_debugMode)
+								return;
+							if (debug == null)
+								debug = new StreamWriter(parent + "\\index.log", true);
+							debug.WriteLine(message);
+						};
+						bool linksFileExists = File.Exists(parent + "\\_links.html");
+						StringBuilder stringBuilder = new StringBuilder();
+						try
+						{
+							// _links.html replaces the generated listing entirely. Subfolders and
+							// files are then not listed.
+							if (linksFileExists)
+								stringBuilder.Append(File.ReadAllText(parent + "\\_links.html"));
+							else
+							{
+								if (_debugMode)
+									DebugLog("Subfolders:" + Environment.NewLine + string.Join(Environment.NewLine, folders) + Environment.NewLine);
+								// Each entry has its own try/catch, so one bad folder or file is
+								// logged and skipped while the rest are still listed.
+								folders.Aggregate(stringBuilder, delegate (StringBuilder current, string item)
+								{
+									try
+									{
+										DirectoryInfo directoryInfo = new DirectoryInfo(parentInfo.FullName + "\\" + item);
+										string folderName = directoryInfo.Name;
+										if (_debugMode)
+											DebugLog(item + Environment.NewLine + directoryInfo.FullName + Environment.NewLine + parentCanonicalUrl + Environment.NewLine + "checkThisFolderName  : " + folderName + Environment.NewLine + Environment.NewLine);
+										current.Append("<li class=\"folder\">\r\n<a href=\"" + CanonicalURL(directoryInfo.FullName) + "\">" + HtmlEncode(folderName) + "</a>\r\n</li>\r\n");
+									}
+									catch (Exception ex)
+									{
+										Log((ex.GetType().Name + "." + CallStack.Name() + "(" + string.Join(",", CallStack.Params())) + ") - " + CallStack.StackTrace() + " - " + ExpandInnerException(ex), taskStatus1);
+									}
+									return current;
+								});
+								if (_debugMode)
+									DebugLog("Regular files:" + Environment.NewLine + string.Join(Environment.NewLine, array) + Environment.NewLine);
+								array.Aggregate(stringBuilder, (Func<StringBuilder, string, StringBuilder>)((current, item) =>
+								{
+									try
+									{
+										FileInfo fileInfo = new FileInfo(parent + "\\" + item);
+										current.Append(string.Concat("<li class=\"file is-file is-", GetExtension(fileInfo.FullName), "\"><a href=\"" + CanonicalURL(fileInfo.DirectoryName) + UriEncode(fileInfo.Name) + "\">" + CanonicalURL(fileInfo.DirectoryName) + HtmlEncode(fileInfo.Name) + "</a></li>", "\r\n"));
+										filesIndexed.Add(item);
+									}
+									catch (Exception ex)
+									{
+										Log((ex.GetType().Name + "." + CallStack.Name() + "(" + string.Join(",", CallStack.Params()) + ") - " + CallStack.StackTrace() + " - " + ExpandInnerException(ex)), taskStatus1);
+									}
+									return current;
+								}));
+							}
+						}
+						finally
+						{
+							DebugLog("File indexing complete");
+							debug?.Close();
+							debug = null;
+						}
+						string str = stringBuilder.ToString();
+						bool isNullOrWhiteSpace2 = string.IsNullOrWhiteSpace(str);
+						// Four markers tell apart a filled file, a blank file, a generated list
+						// and an empty list. Whitespace-only text counts as blank.
+						replace4 = fileExists ? (!isNullOrWhiteSpace1 ? "<!-- Navigation: file begin -->" + replace4 + "<!-- Navigation: file end -->" : "<!-- Navigation: file blank -->") : (!isNullOrWhiteSpace1 ? "<!-- Navigation: list begin -->" + replace4 + "<!-- Navigation: list end -->" : "<!-- Navigation: list empty -->");
+						string replace5 = linksFileExists ? (!isNullOrWhiteSpace2 ? "<!-- Links: file begin -->" + str + "<!-- Links: file end -->" : "<!-- Links: file blank -->") : (!isNullOrWhiteSpace2 ? "<!-- Links: list begin -->" + str + "<!-- Links: list end -->" : "<!-- Links: list empty -->");
+						// Placeholders are replaced in this order: CONTENT, FOOTER, HEADER, LINKS,
+						// NAVIGATION. Text pulled in from an earlier file is scanned by the later
+						// replacements. So a "[LINKS]" inside _content.html or _header.html is
+						// also substituted. Navigation goes in last, so its own text is left
+						// untouched.
+						str1 = this._template.Replace("[CONTENT]", replace3).Replace("[FOOTER]", replace2).Replace("[HEADER]", replace1).Replace("[LINKS]", replace5).Replace("[NAVIGATION]", replace4);
+					}
+					string[] strArray = parentInfo.FullName.Split('\\');
+					if (!str1.Contains("<title>") || Regex.Match(str1, "<title>[\\s\\S]*?</title>").Captures.Count > 0)
+					{
+						// The title comes from the web path with hyphens turned into spaces.
+						// "music/jazz-club/live" gives "live / jazz club", then "music" is added
+						// while the text is under 80 characters. This gives "live / jazz club /
+						// music". Adding stops once 80 is reached, so the last segment added can
+						// push the title past 80. A single segment gives "music / HOST", where
+						// HOST is _baseUrl without its scheme, uppercased. The root gives an empty
+						// title.
+						string[] target = ToRelativeWebPath(parent).Replace("-", " ").Split('/').Where<string>((Func<string, bool>)(s => !string.IsNullOrWhiteSpace(s))).ToArray<string>();
+						string str2 = string.Empty;
+						if (((IEnumerable<string>)target).Count<string>() == 1)
+						{
+							string host = Regex.Replace(_baseUrl, "https?://", string.Empty).Trim('/').ToUpper();
+							str2 = target[0] + " / " + host;
+						}
+						else if (target.Length > 1)
+						{
+							str2 = target[target.Length - 1] + " / " + target[target.Length - 2];
+							int leCollection = target.Length - 3;
+							while (str2.Length < 80 && leCollection >= 0)
+							{
+								str2 = str2 + " / " + target[leCollection];
+								--leCollection;
+							}
+						}
+						str1 = Regex.Replace(str1, "<title>[\\s\\S]*</title>", string.Empty);
+						// Inserts go at the later of the first "<meta " and "</head>". For
+						// example, with a meta at 120 and </head> at 400, the title lands just
+						// before </head>. If neither is found, the index is -1, so the text goes
+						// at position 0 inside its own <head>…</head>.
+						int index = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
+						str1 = str1.Insert(Math.Max(0, index), (index < 0 ? "<head>\r\n" : string.Empty) + "<title>" + HtmlEncode(str2) + "</title>\r\n" + (index < 0 ? "</head>\r\n" : string.Empty));
+					}
+					string str3 = "<link rel=\"canonical\" href=\"" + CanonicalURL(parent) + "\" />\r\n" + ("<meta name=\"generator\" content=\"Folder's Web " + Version + " (https://product-site.example)\" />\r\n");
+					int index1 = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
+					str1 = str1.Insert(Math.Max(0, index1), (index1 < 0 ? "<head>\r\n" : string.Empty) + str3 + (index1 < 0 ? "</head>\r\n" : string.Empty));
+					// A download meta is added for a .zip lying beside this folder in its parent
+					// directory, named after the last path segment. For example, the folder
+					// …\music\jazz looks for …\music\jazz.zip. The .rar check below works the same
+					// way, so a page can get two download metas.
+					if (File.Exists(string.Join("\\", ((IEnumerable<string>)strArray).Take<string>(strArray.Length - 1)) + "\\" + lastWebPathSegment + ".zip"))
+					{
+						string str4 = "<meta name=\"download\" content=\"" + FullUrlEncode(Regex.Replace(_baseUrl, "(^/+)|(/+$)", string.Empty) + "/" + webPath + ".zip") + "\" />\r\n";
+						int index2 = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
+						str1 = str1.Insert(Math.Max(0, index2), (index2 < 0 ? "<head>\r\n" : string.Empty) + str4 + (index2 < 0 ? "</head>\r\n" : string.Empty));
+					}
+					if (File.Exists(string.Join("\\", ((IEnumerable<string>)strArray).Take<string>(strArray.Length - 1)) + "\\" + lastWebPathSegment + ".rar"))
+					{
+						string str5 = "<meta name=\"download\" content=\"" + FullUrlEncode(Regex.Replace(_baseUrl, "(^/+)|(/+$)", string.Empty) + "/" + webPath + ".rar") + "\" />\r\n";
+						int index3 = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
+						str1 = str1.Insert(Math.Max(0, index3), (index3 < 0 ? "<head>\r\n" : string.Empty) + str5 + (index3 < 0 ? "</head>\r\n" : string.Empty));
+					}
+					try
+					{
+						// The page is written to a .tmp file first so the compressor can work on
+						// it in place. The finally always deletes the .tmp, whether compression or
+						// the write failed.
+						TrySaveTextFile(parent + "\\index.html.tmp", str1, taskStatus1);
+						taskStatus1.lastUpdateTime = Date.UnixTimestamp;
+						taskStatus1.lastFileWrite = parent + "\\index.html.tmp";
+						if (_settingValid.CanCompressHtml)
+						{
+							Log("Running HtmlCompressor and waiting for it to compress HTML in \"" + parent + "\\index.html.tmp\"", null);
+							string str2 = $"\"{_javaPath}\" -jar {_htmlCompressorCommandLine} --type html -o \"{parent}\\index.html.tmp\" \"{parent}\\index.html.tmp\"";
+							Log("Command line: " + str2, null);
+							// The wait is polled in 500 ms steps so a stop is checked while the
+							// compressor runs. Errors from WaitForExit are ignored, and the loop
+							// ends on HasExited.
+							using (Process process = StartProcess(taskStatus1, _javaPath, $"-jar {_htmlCompressorCommandLine} --type html -o \"{parent}\\index.html.tmp\" \"{parent}\\index.html.tmp\""))
+							{
+								while (!process.HasExited)
+								{
+									CheckStop(taskStatus1, true);
+									try
+									{
+										process.WaitForExit(500);
+									}
+									catch (Exception)
+									{
+									}
+								}
+								taskStatus1.childProcesses.Remove(process);
+								// On a nonzero exit code, str1 keeps the uncompressed text, and
+								// that is what gets written.
+								if (process.ExitCode != 0)
+									Log("Failed to compress HTML for \"index.html.tmp\"", null);
+								else
+									str1 = File.ReadAllText(parent + "\\index.html.tmp");
+							}
+						}
+						// index.html is rewritten only when the text differs. An unchanged page
+						// keeps its old write time, and the sitemap <lastmod> reads that time.
+						if (!File.Exists(parent + "\\index.html") || str1 != File.ReadAllText(parent + "\\index.html"))
+						{
+							TrySaveTextFile(parent + "\\index.html", str1, taskStatus1);
+							LogFile(parent + "\\index.html", taskStatus1);
+						}
+						else
+							Log(parent + "\\index.html already updated", null);
+					}
+					catch (Exception ex)
+					{
+						Log(string.Format("{0} - Error writing index.html: {1} - {2}", ex.GetType().Name, ex.StackTrace, ExpandInnerException(ex)), null);
+					}
+					finally
+					{
+						TryDelete(parent + "\\index.html.tmp", taskStatus1);
+					}
+					// The lock keeps parallel tasks from mixing their output. Each folder's
+					// entries go out in a single Write followed by a Flush. Only files actually
+					// added to the listing are logged. With _links.html in use, filesIndexed stays
+					// empty and nothing is written for this folder.
+					lock (_folderswebLogWriter)
+					{
+						_folderswebLogWriter.Write(filesIndexed.Aggregate(new StringBuilder(), (current, item) =>
+						{
+							try
+							{
+								FileInfo fileInfo = new FileInfo(parentInfo.FullName + "\\" + item);
+								current.Append(string.Concat((fileInfo.Name + "=" + fileInfo.DirectoryName).Replace('\\', '/').IfMatch(_forbiddenRegex, "[REDACTED]").JSEscape("'", string.Empty, string.Empty, string.Empty, string.Empty).Replace("'", "\\'").Replace(Environment.NewLine, "'+$$.CHAR10+'").Replace("\n", "'+$$.CHAR10+'"), IsEmpty(fileInfo.FullName) ? "'/'/" : "=>'/'/", CanonicalURL(fileInfo.DirectoryName) + "/" + UriEncode(fileInfo.Name), "',")).Append(Environment.NewLine);
+							}
+							catch (Exception ex)
+							{
+								Log((ex.GetType().Name + "." + CallStack.Name() + "(" + string.Join(",", CallStack.Params()) + ") - " + CallStack.StackTrace() + " - " + ExpandInnerException(ex)), taskStatus1);
+							}
+							return current;
+						}));
+						_folderswebLogWriter.Flush();
+					}
+				}
+				finally
+				{
+					// This is set even when indexing throws, so the watchdog loop above always
+					// ends.
+					taskStatus1.indexingTaskDone = true;
+				}
+			}
+			if (folders.Length != 0)
+			{
+				taskStatus1.currentActivity = "Indexing subfolders";
+				Log("\n", null);
+				Log("Indexing folders for: " + parent, taskStatus1);
+				Func<List<FolderswebTaskStatus>, int> removeAll = (Func<List<FolderswebTaskStatus>, int>)(list => list.RemoveAll((Predicate<FolderswebTaskStatus>)(taskStatus => taskStatus.task.IsCompleted)));
+				foreach (string folder in folders)
+				{
+					CheckStop(taskStatus1, true);
+					string str = parent + "\\" + folder;
+					// Folders for which IsEmpty is true are neither indexed nor walked.
+					if (!IsEmpty(str))
+					{
+						// A failing subtree is logged here, so its siblings still get indexed. The
+						// custom-folder ancestry is passed down to the child.
+						Action action = (Action)(() =>
+						{
+							try
+							{
+								this.GenerateIndex(str, isCustomFolder || descendantOfCustomFolder);
+							}
+							catch (Exception ex)
+							{
+								Log((ex.GetType().Name + "." + CallStack.Name() + "(" + string.Join(",", CallStack.Params()) + ") - " + CallStack.StackTrace() + " - " + ExpandInnerException(ex)), null);
+							}
+						});
+						// _tasks is shared by every level of the walk. Finished tasks are pruned
+						// first, and a new one starts only while fewer than _maxThreads are
+						// listed. Otherwise this retries every 500 ms, checking for a stop each
+						// time.
+						if (_maxThreads > 1)
+						{
+							bool started = false;
+							while (!started)
+							{
+								CheckStop(taskStatus1, true);
+								lock (_tasks)
+								{
+									removeAll(_tasks);
+									if (_tasks.Count < _maxThreads)
+									{
+										// The status is put in _taskMap before the task starts, so
+										// the child's own lookup finds it instead of creating
+										// another. The sequential branch registers its status the
+										// same way.
+										FolderswebTaskStatus taskStatus2 = new FolderswebTaskStatus(str);
+										lock (_taskMap)
+											_taskMap[str] = taskStatus2;
+										_tasks.Add(taskStatus2);
+										taskStatus2.task = Task.Run(action);
+										lock (taskStatus1.childTasks)
+											taskStatus1.childTasks.Add(taskStatus2);
+										started = true;
+									}
+								}
+								if (!started)
+								{
+									Thread.Sleep(500);
+									CheckStop(taskStatus1, true);
+								}
+							}
+						}
+						else
+						{
+							CheckStop(taskStatus1, true);
+							lock (_taskMap)
+								_taskMap[str] = new FolderswebTaskStatus(str);
+							action();
+						}
+					}
+				}
+				// The parent does not return until all of its child tasks finish. It polls once a
+				// second and checks for a stop between polls.
+				if (_maxThreads > 1)
+				{
+					while (true)
+					{
+						CheckStop(taskStatus1, true);
+						IEnumerable<Task> taskArray;
+						lock (taskStatus1.childTasks)
+						{
+							removeAll(taskStatus1.childTasks);
+							taskArray = taskStatus1.childTasks.Select<FolderswebTaskStatus, Task>((Func<FolderswebTaskStatus, Task>)(taskStatus => taskStatus.task));
+						}
+						if (Task.WaitAll(taskArray.ToArray<Task>(), 1000))
+							break;
+					}
+				}
+			}
+			// Sitemaps are built only on the root call, after every subfolder has finished.
+			if (parent == _root)
+			{
+				taskStatus1.currentActivity = "Generating sitemap";
+				inFolders = inFolders.UniqueSort<string>();
+				inFiles = inFiles.UniqueSort<string>();
+				pdfPageFiles = pdfPageFiles.UniqueSort<string>();
+				_sitemapDocs = _sitemapDocs.UniqueSort<string>();
+				_sitemapPdfPages = _sitemapPdfPages.UniqueSort<string>();
+				_sitemapPics = _sitemapPics.UniqueSort<string>();
+				_sitemapVids = _sitemapVids.UniqueSort<string>();
+				Log("\n", null);
+				long totalSitemapUrls = _maxUrlsPerSitemap;
+				// The size limit is in megabytes. For example, 50 gives 52,428,800.
+				long MAX_SITEMAP_SIZE = _maxSitemapSizeMb * 1024L * 1024L;
+				long MAX_SITEMAP_INDEXES_PER_SITE = 30000;
+				long MAX_SITEMAPS_PER_SITE = _maxSitemapsPerSite;
+				long MAX_URLS_PER_SITE = totalSitemapUrls * MAX_SITEMAPS_PER_SITE;
+				int totalSitemapUrlCountSoFar = 0;
+				int totalSitemapIterations = 0;
+				// These predicates mean "done": each turns true once its running index has reached
+				// the list's count.
+				Func<bool> runCondition = (Func<bool>)(() => totalSitemapUrlCountSoFar >= inFolders.Count);
+				int totalSitemapDocsUrlCountSoFar = 0;
+				int totalSitemapDocsIterations = 0;
+				Func<bool> runConditionDocs = (Func<bool>)(() => totalSitemapDocsUrlCountSoFar >= _sitemapDocs.Count);
+				int totalSitemapPdfPageUrlCountSoFar = 0;
+				int totalSitemapPdfPageIterations = 0;
+				Func<bool> runConditionPdfPage = (Func<bool>)(() => totalSitemapPdfPageUrlCountSoFar >= _sitemapPdfPages.Count);
+				int totalSitemapPicsUrlCountSoFar = 0;
+				int totalSitemapPicsIterations = 0;
+				Func<bool> runConditionPics = (Func<bool>)(() => totalSitemapPicsUrlCountSoFar >= _sitemapPics.Count);
+				int totalSitemapVidsUrlCountSoFar = 0;
+				int totalSitemapVidsIterations = 0;
+				Func<bool> runConditionVids = (Func<bool>)(() => totalSitemapVidsUrlCountSoFar >= _sitemapVids.Count);
+				int totalSitemapIndexIterations = 0;
+				int totalUrlHtmlCountSoFar = 0;
+				int totalSitemapHtmlIterations = 0;
+				Func<bool> runConditionText = (Func<bool>)(() => totalUrlHtmlCountSoFar >= inFolders.Count);
+				int totalTextUrlHtmlCountSoFar = 0;
+				int totalSitemapTextHtmlIterations = 0;
+				Func<bool> runConditionTextHtml = (Func<bool>)(() => totalTextUrlHtmlCountSoFar >= inFiles.Count);
+				int totalSitemapIndexHtmlIterations = 0;
+				int totalSitemapTextIndexHtmlIterations = 0;
+				Log("Generating sitemap.xml files", taskStatus1);
+				// do/while writes at least one file, so an empty list still gives an empty
+				// <urlset>. Each file stops at totalSitemapUrls entries or at the size limit, and
+				// the next file resumes at the running index. For example, 120,000 folders at
+				// 50,000 per file gives sitemap.xml, sitemap-1.xml and sitemap-2.xml.
+				do
+				{
+					CheckStop(taskStatus1, true);
+					int num = totalSitemapIterations = totalSitemapIterations + 1;
+					int num1 = 0;
+					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
+					while (num1 < totalSitemapUrls && !runCondition())
+					{
+						CheckStop(taskStatus1, true);
+						string inFolder = inFolders[totalSitemapUrlCountSoFar];
+						// <lastmod> is the UTC write time of that folder's index.html.
+						string str = $"<url>\r\n<loc>{CanonicalURL(inFolder)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(inFolder + "/index.html"):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+						if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+							break;
+						stringBuilder.Append(str);
+						++num1;
+						num = totalSitemapUrlCountSoFar + 1;
+						totalSitemapUrlCountSoFar = num;
+					}
+					string data = stringBuilder.Append("</urlset>").ToString();
+					string str1 = _root + "\\sitemap" + (totalSitemapIterations == 1 ? string.Empty : "-" + (totalSitemapIterations - 1).ToString()) + ".xml";
+					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
+					SaveSitemap(data, exist, str1, true, taskStatus1);
+				}
+				while (!runCondition());
+				DeleteOldSitemapFiles("sitemap*.xml*", "sitemap-(\\d*)\\.xml", totalSitemapIterations);
+				Log("Generating sitemap-docs.xml files", taskStatus1);
+				do
+				{
+					CheckStop(taskStatus1, true);
+					int num = totalSitemapDocsIterations = totalSitemapDocsIterations + 1;
+					int num1 = 0;
+					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
+					while (num1 < totalSitemapUrls && !runConditionDocs())
+					{
+						CheckStop(taskStatus1, true);
+						string sitemapDoc = _sitemapDocs[totalSitemapDocsUrlCountSoFar];
+						// A file that has vanished is logged and skipped, but it still advances
+						// the index and counts toward this file's entry limit.
+						if (!File.Exists(sitemapDoc))
+						{
+							Log("\"" + sitemapDoc + "\" does not exist anymore", taskStatus1);
+						}
+						else
+						{
+							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapDoc)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapDoc):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+								break;
+							stringBuilder.Append(str);
+						}
+						++num1;
+						num = totalSitemapDocsUrlCountSoFar + 1;
+						totalSitemapDocsUrlCountSoFar = num;
+					}
+					string data = stringBuilder.Append("</urlset>").ToString();
+					string str1 = _root + "\\sitemap-docs" + (totalSitemapDocsIterations == 1 ? string.Empty : "-" + (totalSitemapDocsIterations - 1).ToString()) + ".xml";
+					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
+					SaveSitemap(data, exist, str1, true, taskStatus1);
+				}
+				while (!runConditionDocs());
+				DeleteOldSitemapFiles("sitemap-docs*.xml*", "sitemap-docs-(\\d*)\\.xml", totalSitemapDocsIterations);
+				Log("Generating sitemap-page.xml files", taskStatus1);
+				do
+				{
+					CheckStop(taskStatus1, true);
+					int num = totalSitemapPdfPageIterations = totalSitemapPdfPageIterations + 1;
+					int num1 = 0;
+					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
+					while (num1 < totalSitemapUrls && !runConditionPdfPage())
+					{
+						CheckStop(taskStatus1, true);
+						string sitemapPdfPage = _sitemapPdfPages[totalSitemapPdfPageUrlCountSoFar];
+						if (!File.Exists(sitemapPdfPage))
+						{
+							Log("\"" + sitemapPdfPage + "\" does not exist anymore", taskStatus1);
+						}
+						else
+						{
+							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapPdfPage)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapPdfPage):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+								break;
+							stringBuilder.Append(str);
+						}
+						++num1;
+						num = totalSitemapPdfPageUrlCountSoFar + 1;
+						totalSitemapPdfPageUrlCountSoFar = num;
+					}
+					string data = stringBuilder.Append("</urlset>").ToString();
+					string str1 = _root + "\\sitemap-page" + (totalSitemapPdfPageIterations == 1 ? string.Empty : "-" + (totalSitemapPdfPageIterations - 1).ToString()) + ".xml";
+					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
+					SaveSitemap(data, exist, str1, true, taskStatus1);
+				}
+				while (!runConditionPdfPage());
+				DeleteOldSitemapFiles("sitemap-page*.xml*", "sitemap-page-(\\d*)\\.xml", totalSitemapPdfPageIterations);
+				Log("Generating sitemap-pics.xml files", taskStatus1);
+				do
+				{
+					CheckStop(taskStatus1, true);
+					int num = totalSitemapPicsIterations = totalSitemapPicsIterations + 1;
+					int num1 = 0;
+					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
+					while (num1 < totalSitemapUrls && !runConditionPics())
+					{
+						CheckStop(taskStatus1, true);
+						string sitemapPic = _sitemapPics[totalSitemapPicsUrlCountSoFar];
+						if (!File.Exists(sitemapPic))
+						{
+							Log("\"" + sitemapPic + "\" does not exist anymore", taskStatus1);
+						}
+						else
+						{
+							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapPic)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapPic):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+								break;
+							stringBuilder.Append(str);
+						}
+						++num1;
+						num = totalSitemapPicsUrlCountSoFar + 1;
+						totalSitemapPicsUrlCountSoFar = num;
+					}
+					string data = stringBuilder.Append("</urlset>").ToString();
+					string str1 = _root + "\\sitemap-pics" + (totalSitemapPicsIterations == 1 ? string.Empty : "-" + (totalSitemapPicsIterations - 1).ToString()) + ".xml";
+					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
+					SaveSitemap(data, exist, str1, true, taskStatus1);
+				}
+				while (!runConditionPics());
+				DeleteOldSitemapFiles("sitemap-pics*.xml*", "sitemap-pics-(\\d*)\\.xml", totalSitemapPicsIterations);
+				Log("Generating sitemap-vids.xml files", taskStatus1);
+				do
+				{
+					CheckStop(taskStatus1, true);
+					int num = totalSitemapVidsIterations = totalSitemapVidsIterations + 1;
+					int num1 = 0;
+					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
+					while (num1 < totalSitemapUrls && !runConditionVids())
+					{
+						CheckStop(taskStatus1, true);
+						string sitemapVid = _sitemapVids[totalSitemapVidsUrlCountSoFar];
+						if (!File.Exists(sitemapVid))
+						{
+							Log("\"" + sitemapVid + "\" does not exist anymore", taskStatus1);
+						}
+						else
+						{
+							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapVid)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapVid):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+								break;
+							stringBuilder.Append(str);
+						}
+						++num1;
+						num = totalSitemapVidsUrlCountSoFar + 1;
+						totalSitemapVidsUrlCountSoFar = num;
+					}
+					string data = stringBuilder.Append("</urlset>").ToString();
+					string str1 = _root + "\\sitemap-vids" + (totalSitemapVidsIterations == 1 ? string.Empty : "-" + (totalSitemapVidsIterations - 1).ToString()) + ".xml";
+					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
+					SaveSitemap(data, exist, str1, true, taskStatus1);
+				}
+				while (!runConditionVids());
+				DeleteOldSitemapFiles("sitemap-vids*.xml*", "sitemap-vids-(\\d*)\\.xml", totalSitemapVidsIterations);
+				DeleteOldSitemapFiles("sitemap-index*.xml*", "sitemap-index-(\\d*)\\.xml", totalSitemapIndexIterations);
+				Log("Generating sitemap.html files", taskStatus1);
+				do
+				{
+					CheckStop(taskStatus1, true);
+					int num = totalSitemapHtmlIterations = totalSitemapHtmlIterations + 1;
+					int num1 = 0;
+					// The page is built from the template with empty content and the root's
+					// header, footer and navigation files.
+					StringBuilder stringBuilder = new StringBuilder(this._template).Replace("[CONTENT]", string.Empty).Replace("[FOOTER]", File.Exists(_root + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(_root + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->").Replace("[HEADER]", File.Exists(_root + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(_root + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->").Replace("[NAVIGATION]", File.Exists(_root + "\\_navigation.html") ? "<!-- Navigation: begin -->" + File.ReadAllText(_root + "\\_navigation.html") + "<!-- Navigation: end -->" : "<!-- Navigation: blank -->");
+					StringBuilder stringBuilder2 = new StringBuilder();
+					// There is no per-page limit here, so this inner loop consumes every folder
+					// into a single page.
+					while (!runConditionText())
+					{
+						CheckStop(taskStatus1, true);
+						string folder = inFolders[totalUrlHtmlCountSoFar];
+						string Str = "<li class=\"folder is-folder" + (IsEmpty(inFolders[totalUrlHtmlCountSoFar]) ? "empty" : string.Empty) + "\"><a href=\"" + CanonicalURL(folder) + "\">" + CanonicalURL(folder) + "</a></li>" + "\r\n";
+						stringBuilder2.Append(Str);
+						++num1;
+						num = totalUrlHtmlCountSoFar + 1;
+						totalUrlHtmlCountSoFar = num;
+					}
+					// Every <title> in the page is replaced with the sitemap title.
+					string str1 = Regex.Replace(stringBuilder.Replace("[LINKS]", "<!-- Links: begin -->" + stringBuilder2.ToString() + "<!-- Links: end -->").ToString(), "<title>[\\s\\S]*?</title>", "<title>Index Page Sitemap of " + HtmlEncode(_siteName) + "</title>");
+					string str2 = totalSitemapHtmlIterations == 1 ? string.Empty : (totalSitemapHtmlIterations - 1).ToString();
+					// HTML sitemap pages are numbered without a hyphen: sitemap.html, then
+					// sitemap1.html, sitemap2.html and so on.
+					string str3 = _root + "\\sitemap" + str2 + ".html";
+					string str4 = File.Exists(str3) ? File.ReadAllText(str3) : string.Empty;
+					SaveSitemap(str1, str4, str3, false, taskStatus1);
+				}
+				while (!runConditionText());
+				DeleteOldSitemapFiles("sitemap*.html*", "sitemap(\\d*)\\.html", totalSitemapHtmlIterations);
+				DeleteOldSitemapFiles("sitemap-index*.html*", "sitemap-index(\\d*)\\.html", totalSitemapIndexHtmlIterations);
+				Log("Generating sitemap-text.html files", taskStatus1);
+				List<string> source1 = new List<string>();
+				do
+				{
+					CheckStop(taskStatus1, true);
+					int num = totalSitemapTextHtmlIterations = totalSitemapTextHtmlIterations + 1;
+					int num1 = 0;
+					StringBuilder stringBuilder = new StringBuilder(this._template).Replace("[CONTENT]", string.Empty).Replace("[FOOTER]", File.Exists(_root + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(_root + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->").Replace("[HEADER]", File.Exists(_root + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(_root + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->").Replace("[NAVIGATION]", File.Exists(_root + "\\_navigation.html") ? "<!-- Navigation: begin -->" + File.ReadAllText(_root + "\\_navigation.html") + "<!-- Navigation: end -->" : "<!-- Navigation: blank -->");
+					StringBuilder stringBuilder2 = new StringBuilder();
+					while (!runConditionTextHtml())
+					{
+						CheckStop(taskStatus1, true);
+						string inFile = inFiles[totalTextUrlHtmlCountSoFar];
+						if (!File.Exists(inFile))
+						{
+							Log("\"" + inFile + "\" does not exist anymore", taskStatus1);
+						}
+						else
+						{
+							// Files are deduplicated by the MD5 of their content. Of two identical
+							// files, only the first in sorted order is listed. source1 lives
+							// outside the page loop, so the dedupe holds across pages.
+							string str1 = Md5File(inFile);
+							if (!source1.Contains(str1))
+							{
+								source1.Add(str1);
+								string extension = GetExtension(inFile);
+								string Str2 = "<li class=\"file is-file is-" + extension + " is-file-" + extension + "\"><a href=\"" + CanonicalURL(Path.GetDirectoryName(inFile)) + UriEncode(Path.GetFileName(inFile)) + "\">" + CanonicalURL(Path.GetDirectoryName(inFile)) + HtmlEncode(Path.GetFileName(inFile)) + "</a></li>" + "\r\n";
+								stringBuilder2.Append(Str2);
+							}
+						}
+						++num1;
+						num = totalTextUrlHtmlCountSoFar + 1;
+						totalTextUrlHtmlCountSoFar = num;
+					}
+					string str = Regex.Replace(stringBuilder.Replace("[LINKS]", "<!-- Links: begin -->" + stringBuilder2.ToString() + "<!-- Links: end -->").ToString(), "<title>[\\s\\S]*?</title>", "<title>Searchable Text Sitemap of " + HtmlEncode(_siteName) + "</title>");
+					string str2 = totalSitemapTextHtmlIterations == 1 ? string.Empty : (totalSitemapTextHtmlIterations - 1).ToString();
+					string str3 = _root + "\\sitemap-text" + str2 + ".html";
+					string str4 = File.Exists(str3) ? File.ReadAllText(str3) : string.Empty;
+					SaveSitemap(str, str4, str3, false, taskStatus1);
+				}
+				while (!runConditionTextHtml());
+				DeleteOldSitemapFiles("sitemap-text*.html*", "sitemap-text(\\d*)\\.html", totalSitemapTextHtmlIterations);
+				DeleteOldSitemapFiles("sitemap-text-index*.html*", "sitemap-text-index(\\d*)\\.html", totalSitemapTextIndexHtmlIterations);
+			}
+			// This folder's status is removed once its work and its subtree are done.
+			lock (_taskMap)
+				_taskMap.Remove(parent);
+			return new Tuple<IList<string>, IList<string>, IList<string>>((IList<string>)inFolders, (IList<string>)inFiles, (IList<string>)pdfPageFiles);
+		}
+	}
+}
