@@ -24,10 +24,10 @@ namespace Foldersweb
         {
             try
             {
-                // With no file, the ExpandoObject makes every member read below throw. Each
-                // setting has its own try, so a missing or mistyped key leaves only that field
+                // With no file, an empty object gives null for every key, so the defaults after ??
+                // apply. Each setting has its own try, so a mistyped value leaves only that field
                 // unchanged.
-                dynamic jsonStr = GetJson<dynamic>("Foldersweb.json") ?? new ExpandoObject();
+                dynamic jsonStr = GetJson<dynamic>("Foldersweb.json") ?? new JObject();
                 try { if (_sites == null) _sites = jsonStr.sites ?? new JObject(); } catch { }
                 // The snake_case key wins; the camelCase key is a fallback.
                 try { if (_libreOfficePortablePath == null) _libreOfficePortablePath = jsonStr.libreoffice_portable_path ?? jsonStr.libreOfficePortablePath ?? null; } catch { }
@@ -90,12 +90,12 @@ namespace Foldersweb
                 var htmlCompressorJarPath = Regex.Match(_htmlCompressorCommandLine ?? string.Empty, "^(.+?\\.jar)")?.Groups[1]?.Value?.Replace("\"", "");
                 // yuicompressor.jar is expected in the folder part of the compressor command line,
                 // which the status text tells the user.
-                var yuiJarPath = Path.Combine(Path.GetDirectoryName(_htmlCompressorCommandLine ?? string.Empty) ?? string.Empty, "yuicompressor.jar");
+                var yuiJarPath = Path.Combine(TryCodeBlock(() => Path.GetDirectoryName(_htmlCompressorCommandLine ?? string.Empty)) ?? string.Empty, "yuicompressor.jar");
                 _settingValid = new
                 {
                     AiToPng = TryCodeBlock(() => !string.IsNullOrWhiteSpace(_aiToPngPath) && File.Exists(Path.Combine(_aiToPngPath!, "AiToPng.exe")) && new Version(ExecuteCommandLine(Path.Combine(_aiToPngPath!, "AiToPng.exe"), "-v").Trim()).CompareTo(new Version("1.0.6.0")) >= 0),
                     PdfToHtml = TryCodeBlock(() => !string.IsNullOrWhiteSpace(_pdftohtmlPath) && File.Exists(Path.Combine(_pdftohtmlPath!, "PdfToHtml.exe")) && new Version(ExecuteCommandLine(Path.Combine(_pdftohtmlPath!, "PdfToHtml.exe"), "-v").Trim()).CompareTo(new Version("1.0.6.0")) >= 0),
-                    HtmlMinification = !string.IsNullOrWhiteSpace(_javaPath) && File.Exists(_javaPath) && !string.IsNullOrWhiteSpace(_htmlCompressorCommandLine) && File.Exists(htmlCompressorJarPath) && !string.IsNullOrWhiteSpace(htmlCompressorJarPath) && File.Exists(yuiJarPath),
+                    CanCompressHtml = !string.IsNullOrWhiteSpace(_javaPath) && File.Exists(_javaPath) && !string.IsNullOrWhiteSpace(_htmlCompressorCommandLine) && File.Exists(htmlCompressorJarPath) && !string.IsNullOrWhiteSpace(htmlCompressorJarPath) && File.Exists(yuiJarPath),
                     HtmlCompressor = !string.IsNullOrWhiteSpace(_htmlCompressorCommandLine) && File.Exists(htmlCompressorJarPath),
                     Java = !string.IsNullOrWhiteSpace(_javaPath) && File.Exists(_javaPath),
                     YuiCompressor = !string.IsNullOrWhiteSpace(htmlCompressorJarPath) && File.Exists(yuiJarPath),

@@ -102,7 +102,8 @@ namespace Foldersweb
                     PDFiumSharp.Enums.PDFRotation.Clockwise90,
                     PDFiumSharp.Enums.RenderingFlags.LimitImageCache);
                 var img = bitmap.AsImageSharpImage();
-                yield return (img, i,0,0);
+                img.Mutate(o => o.Resize(0, (int)newHeight));
+                yield return (img, i + 1, img.Width, img.Height);
                 i++;
             }
             yield break;

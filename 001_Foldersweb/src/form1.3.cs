@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Array = System.Array;
 
 namespace Foldersweb
 {
@@ -165,20 +166,9 @@ namespace Foldersweb
 								});
 								if (_debugMode)
 									DebugLog("Regular files:" + Environment.NewLine + string.Join(Environment.NewLine, array) + Environment.NewLine);
-								array.Aggregate(stringBuilder, (Func<StringBuilder, string, StringBuilder>)((current, item) =>
-								{
-									try
-									{
-										FileInfo fileInfo = new FileInfo(parent + "\\" + item);
-										current.Append(string.Concat("<li class=\"file is-file is-", GetExtension(fileInfo.FullName), "\"><a href=\"" + CanonicalURL(fileInfo.DirectoryName) + UriEncode(fileInfo.Name) + "\">" + CanonicalURL(fileInfo.DirectoryName) + HtmlEncode(fileInfo.Name) + "</a></li>", "\r\n"));
-										filesIndexed.Add(item);
-									}
-									catch (Exception ex)
-									{
-										Log((ex.GetType().Name + "." + CallStack.Name() + "(" + string.Join(",", CallStack.Params()) + ") - " + CallStack.StackTrace() + " - " + ExpandInnerException(ex)), taskStatus1);
-									}
-									return current;
-								}));
+								FolderScope folderScope = new FolderScope { folder = new IndexedFolder { form = this, taskStatus = taskStatus1, parent = parent, parentInfo = parentInfo }, filesIndexed = filesIndexed };
+								array.Aggregate(stringBuilder, new FileIndexer { folderScope = folderScope, DebugLog = DebugLog, header = replace1, footer = replace2, navigation = replace4 }.IndexFile);
+								reindex = folderScope.reindex;
 							}
 						}
 						finally
@@ -310,6 +300,7 @@ namespace Foldersweb
 					{
 						TryDelete(parent + "\\index.html.tmp", taskStatus1);
 					}
+					inFolders.Add(parent);
 					// The lock keeps parallel tasks from mixing their output. Each folder's
 					// entries go out in a single Write followed by a Flush. Only files actually
 					// added to the listing are logged. With _links.html in use, filesIndexed stays
@@ -358,7 +349,13 @@ namespace Foldersweb
 						{
 							try
 							{
-								this.GenerateIndex(str, isCustomFolder || descendantOfCustomFolder);
+								Tuple<IList<string>, IList<string>, IList<string>> lists = this.GenerateIndex(str, isCustomFolder || descendantOfCustomFolder);
+								lock (inFolders)
+									inFolders.AddRange(lists.Item1);
+								lock (inFiles)
+									inFiles.AddRange(lists.Item2);
+								lock (pdfPageFiles)
+									pdfPageFiles.AddRange(lists.Item3);
 							}
 							catch (Exception ex)
 							{

@@ -90,7 +90,7 @@ namespace Foldersweb
                 if (compress)
                 {
                     using (FileStream originalFile = new FileStream(filename + ".gz", FileMode.Create))
-                    using (GZipStream compressor = new GZipStream(originalFile, CompressionLevel.SmallestSize))
+                    using (GZipStream compressor = new GZipStream(originalFile, CompressionLevel.Optimal))
                     {
                         byte[] databytes = Encoding.UTF8.GetBytes(newData);
                         compressor.Write(databytes, 0, databytes.Length);
@@ -162,6 +162,7 @@ namespace Foldersweb
                 _childProcesses.Clear();
             }
 
+            if (_folderswebLogWriter is not null)
             lock (_folderswebLogWriter)
             {
                 _folderswebLogWriter.Close();

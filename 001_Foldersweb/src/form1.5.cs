@@ -56,31 +56,30 @@ namespace Foldersweb
 					new JProperty("ignore_files", _ignoreFiles));
             }
 
-            // The anonymous object takes its property names from the field names, underscores
-            // included, so renaming a field renames its setting.
+            // The names are the ones LoadJsonSettings reads.
             SaveJson("Foldersweb.json", new
 			{
-				_sites,
-				_fileTypePriority,
-				_libreOfficePortablePath,
-				_libreOfficeSingleInstance,
-				_ffmpegPath,
-                _pdftohtmlPath,
-                _aiToPngPath,
-                _javaPath,
-                _htmlCompressorCommandLine,
-				_pythonPath,
-				_maxSitemapSizeMb,
-				_maxUrlsPerSitemap,
-				_maxSitemapsPerSite,
-                _maxThreads,
-				_threadAutoKillTTLMinutes,
-				_threadNoReportTTLMinutes,
-				_autoRestart,
-				_fastIndexMode,
-				_twoPassMode,
-				_debugMode,
-				_logLength
+				sites = _sites,
+				filetype_priority = _fileTypePriority,
+				libreoffice_portable_path = _libreOfficePortablePath,
+				libreoffice_single_instance = _libreOfficeSingleInstance,
+				ffmpeg_path = _ffmpegPath,
+                pdftohtml_path = _pdftohtmlPath,
+                aitopng_path = _aiToPngPath,
+                java_path = _javaPath,
+                html_compressor = _htmlCompressorCommandLine,
+				python_path = _pythonPath,
+				max_sitemap_size_mb = _maxSitemapSizeMb,
+				max_urls_per_sitemap = _maxUrlsPerSitemap,
+				max_sitemaps_per_site = _maxSitemapsPerSite,
+                max_threads = _maxThreads,
+				thread_ttl = _threadAutoKillTTLMinutes,
+				thread_noreport_ttl = _threadNoReportTTLMinutes,
+				auto_restart = _autoRestart,
+				fast_index_mode = _fastIndexMode,
+				two_pass_mode = _twoPassMode,
+				debug_mode = _debugMode,
+				log_length = _logLength
 			}, taskStatus
 			);
 		}
@@ -488,7 +487,7 @@ namespace Foldersweb
 			// miss a process that was started.
 			lock (_jobLocker)
 			{
-				var process = Process.Start(new ProcessStartInfo { FileName = filename, Arguments = arguments, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true });
+				var process = Process.Start(new ProcessStartInfo { FileName = filename, Arguments = arguments, CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
 
 				_childJobs.AddProcess(process);
 
@@ -501,6 +500,17 @@ namespace Foldersweb
 
 				return process;
 			}
+		}
+
+		/// <summary>
+		/// Runs the program to its end and gives what it wrote to standard output.
+		/// </summary>
+		private string ExecuteCommandLine(string filename, string arguments)
+		{
+			using var process = StartProcess(null, filename, arguments);
+			var output = process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			return output;
 		}
 
 		#endregion
@@ -572,14 +582,5 @@ namespace Foldersweb
 		}
 		#endregion
 
-		protected override void Dispose(bool disposing)
-		{
-			if (disposing && components != null)
-			{
-				components.Dispose();
-			}
-
-			base.Dispose(disposing);
-		}
 	}
 }

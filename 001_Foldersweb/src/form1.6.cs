@@ -804,7 +804,7 @@ namespace Foldersweb
 											// replacing one data URI, which changes the string
 											// length, does not shift the Index of matches still to
 											// be handled.
-											foreach (Match embeddedMatch in Enumerable.Reverse<Match>(Regex.Matches(html, "(src:url\\(|xlink:href=)\"(data:([^;]+);base64,([\\s\\S]+?))\"(\\)?)")))
+											foreach (Match embeddedMatch in Enumerable.Reverse(Regex.Matches(html, "(src:url\\(|xlink:href=)\"(data:([^;]+);base64,([\\s\\S]+?))\"(\\)?)").Cast<Match>()))
 											{
 												// The extension is the last part of the MIME type
 												// split on '-' or '/'. Example: "font/woff2" gives

@@ -410,6 +410,7 @@ partial class form1
 		StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 		Text = "Folder's Web (Create Website From Folders)";
 		FormClosed += form1_FormClosed;
+		Load += form1_Load;
 		tabThreads.ResumeLayout(false);
 		((System.ComponentModel.ISupportInitialize)dgThreads).EndInit();
 		tabControl.ResumeLayout(false);

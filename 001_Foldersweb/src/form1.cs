@@ -15,6 +15,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using static Privoza.Helpers.Date;
 
 namespace Foldersweb;
 
@@ -23,7 +24,7 @@ public partial class form1 : Form
 {
 	private const string Version = "2.4.2";
 	private JObject _sites;
-	private string[] _ignoreFiles;
+	private string[] _ignoreFiles = Array.Empty<string>();
 	private string[] _fileTypePriority;
 	private string _libreOfficePortablePath;
 	private bool _libreOfficeSingleInstance;
@@ -44,7 +45,9 @@ public partial class form1 : Form
 	private bool _twoPassMode;
 	private bool _debugMode;
 	private int _logLength;
-	private object _settingValid;
+	// What may not appear in the site log: control characters other than tab, CR and LF, which are escaped after it.
+	private static readonly string _forbiddenRegex = "[\\x00-\\x08\\x0B\\x0C\\x0E-\\x1F\\x7F]";
+	private dynamic _settingValid;
 	private static bool closed;
 	private string[] _effectiveIgnoreFiles;
 	private string _siteName;
@@ -347,8 +350,8 @@ public partial class form1 : Form
 								headers = _db.MetadataHeaders.ToList();
 							}
 							_folderProcessCount = 0;
-							_fileTotalCount = CountFiles(_root);
-							_folderTotalCount = CountSubFolders(_root) + 1;
+							_fileTotalCount = CountFiles(_root, taskStatus);
+							_folderTotalCount = CountSubFolders(_root, taskStatus) + 1;
 							_progressProcessCount = 0;
                             // Progress counts folders, and the root folder is the +1.
                             _progressTotalCount = _folderTotalCount;
@@ -402,7 +405,7 @@ public partial class form1 : Form
 								Invoke(() => progressBar.ForeColor = progressBar.BackColor = _passCount == 1 ? System.Drawing.Color.Blue : System.Drawing.Color.Green);
 							}
 							// Generate index files recursively starting with root folder...
-							GenerateIndex(_root);
+							GenerateIndex(_root, false);
 							_passCount++;
 						}
 					}

@@ -198,8 +198,8 @@ namespace Privoza.Facilities
                 // 'it''s'.
                 sql = sql.Substring(0, index) +
                     (args[key] is string ? "'" + ((string)args[key]).Replace("\\", "\\\\").Replace("'", "''") + "'" :
-                    (args[key] is DBDate ? ((DBDate)args[key]).Date.ToString("yyyy-MM-dd") :
-                    (args[key] is DateTime ? ((DateTime)args[key]).ToString("yyyy-MM-dd HH:mm:ss") : args[key].ToString()))) +
+                    (args[key] is DBDate ? "'" + ((DBDate)args[key]).Date.ToString("yyyy-MM-dd") + "'" :
+                    (args[key] is DateTime ? "'" + ((DateTime)args[key]).ToString("yyyy-MM-dd HH:mm:ss") + "'" : args[key].ToString()))) +
                     sql.Substring(index + 1);
                 key++;
             }

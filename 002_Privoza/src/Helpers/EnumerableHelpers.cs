@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Privoza.Helpers
 {
@@ -16,6 +17,15 @@ namespace Privoza.Helpers
 					yield return element;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Drops repeated items and sorts the rest by their text in ordinal order.
+		/// </summary>
+		public static List<T> UniqueSort<T>(this IEnumerable<T> source) {
+			List<T> list = source.Distinct().ToList();
+			list.Sort((a, b) => string.CompareOrdinal(a?.ToString(), b?.ToString()));
+			return list;
 		}
 	}
 }

@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace Foldersweb.Database.Models;
+
+public class Log
+{
+	public int Id { get; set; }
+	[Column("Log")]
+	public string Log1 { get; set; }
+	public string Updated { get; set; }
+}

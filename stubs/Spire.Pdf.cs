@@ -1,0 +1,34 @@
+// Stand-in for Spire.Pdf (a paid library we do not use): counts a PDF's pages with Debian's poppler-utils (pdfinfo).
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using Stubs;
+
+namespace Spire.Pdf
+{
+    public class PdfDocument
+    {
+        public PdfDocument(string path)
+        {
+            string info = ExternalProgram.Run("pdfinfo", ExternalProgram.UnixPath(path));
+            Match match = Regex.Match(info, @"^Pages:\s*(\d+)", RegexOptions.Multiline);
+            if (!match.Success)
+            {
+                throw new InvalidDataException("pdfinfo gave no page count for " + path);
+            }
+            Pages = new PdfPageCollection(int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture));
+        }
+
+        public PdfPageCollection Pages { get; }
+    }
+
+    public class PdfPageCollection
+    {
+        internal PdfPageCollection(int count)
+        {
+            Count = count;
+        }
+
+        public int Count { get; }
+    }
+}
