@@ -35,25 +35,20 @@ namespace SixLabors.ImageSharp.Drawing.Processing
             Vector4 paint = color.ToPixel<RgbaVector>().ToVector4();
             float half = Math.Max(thickness, 1f) / 2f;
             PointF[] corners = (PointF[])points.Clone();
+            float top = corners.Min(p => p.Y) - half;
+            float bottom = corners.Max(p => p.Y) + half;
             return source.ProcessPixelRowsAsVector4((Span<Vector4> row, Point start) =>
             {
-                int y = start.Y;
-                for (int i = 0; i < corners.Length; i++)
+                if (start.Y < top || start.Y > bottom)
                 {
-                    PointF a = corners[i];
-                    PointF b = corners[(i + 1) % corners.Length];
-                    if (y < Math.Min(a.Y, b.Y) - half || y > Math.Max(a.Y, b.Y) + half)
+                    return;
+                }
+                for (int x = 0; x < row.Length; x++)
+                {
+                    // Each pixel is painted once, even where two sides meet.
+                    if (OnOutline(start.X + x, start.Y, corners, half))
                     {
-                        continue;
-                    }
-                    int from = Math.Max(start.X, (int)Math.Floor(Math.Min(a.X, b.X) - half));
-                    int to = Math.Min(start.X + row.Length - 1, (int)Math.Ceiling(Math.Max(a.X, b.X) + half));
-                    for (int x = from; x <= to; x++)
-                    {
-                        if (DistanceToSegment(x, y, a, b) <= half)
-                        {
-                            row[x - start.X] = Over(paint, row[x - start.X]);
-                        }
+                        row[x] = Over(paint, row[x]);
                     }
                 }
             }, PixelConversionModifiers.None);
@@ -76,6 +71,18 @@ namespace SixLabors.ImageSharp.Drawing.Processing
                 // ImageSharp applies each processor at once, so the clone may go when this returns.
                 return source.DrawImage(cropped, location, opacity);
             }
+        }
+
+        private static bool OnOutline(float x, float y, PointF[] corners, float half)
+        {
+            for (int i = 0; i < corners.Length; i++)
+            {
+                if (DistanceToSegment(x, y, corners[i], corners[(i + 1) % corners.Length]) <= half)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private static float DistanceToSegment(float x, float y, PointF a, PointF b)

@@ -1,4 +1,4 @@
-// Stand-in for Spire.Pdf (a paid library we do not use): counts a PDF's pages with Debian's poppler-utils (pdfinfo).
+// Stand-in for Spire.Pdf (a commercial library, not used here): counts a PDF's pages with Debian's poppler-utils (pdfinfo).
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;

@@ -14,16 +14,18 @@ public sealed class FormDriver : IDisposable
 	static FormDriver()
 	{
 		using ManualResetEventSlim ready = new ManualResetEventSlim();
+		Control control = null;
 		Thread thread = new Thread(() =>
 		{
-			host = new Control();
-			host.CreateControl();
+			control = new Control();
+			control.CreateControl();
 			ready.Set();
 			Application.Run();
 		}) { IsBackground = true };
 		thread.SetApartmentState(ApartmentState.STA);
 		thread.Start();
 		ready.Wait();
+		host = control;
 	}
 
 	public FormDriver(string workingFolder)
@@ -52,18 +54,23 @@ public sealed class FormDriver : IDisposable
 
 	public void Click(string button) => host.BeginInvoke(new Action(() => Get<Button>(Form, button).PerformClick()));
 
+	// Calls an event handler of form1, as its control would.
+	public void Invoke(string handler) => host.BeginInvoke(new Action(() => typeof(form1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, new object[] { null, EventArgs.Empty })));
+
 	public void Menu(string item) => host.BeginInvoke(new Action(() => Get<ToolStripMenuItem>(Form, item).PerformClick()));
 
 	// Waits for a run started with Click("btnGo") to end.
-	public void WaitForRun(int seconds = 120)
+	public void WaitForRun(int seconds = 60)
 	{
 		DateTime end = DateTime.Now.AddSeconds(seconds);
 		while (!UI(() => Get<Button>(Form, "btnGo").Enabled && !Get<bool>(Form, "_started")))
 		{
 			if (DateTime.Now > end)
-				throw new TimeoutException("Generate did not end");
+				throw new TimeoutException("Generate did not end: " + UI(() => Get<TextBox>(Form, "txtLog").Text + " / open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(form => form.Text))));
 			Thread.Sleep(200);
 		}
+		// The log box is refreshed once a second.
+		Thread.Sleep(1500);
 	}
 
 	// Finds the dialog with this title, lets fill change it, and presses the button; gives the

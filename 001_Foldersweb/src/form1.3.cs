@@ -190,7 +190,7 @@ namespace Foldersweb
 						// untouched.
 						str1 = this._template.Replace("[CONTENT]", replace3).Replace("[FOOTER]", replace2).Replace("[HEADER]", replace1).Replace("[LINKS]", replace5).Replace("[NAVIGATION]", replace4);
 					}
-					string[] strArray = parentInfo.FullName.Split('\\');
+					string[] strArray = parentInfo.FullName.Split('\\', '/');
 					if (!str1.Contains("<title>") || Regex.Match(str1, "<title>[\\s\\S]*?</title>").Captures.Count > 0)
 					{
 						// The title comes from the web path with hyphens turned into spaces.

@@ -312,7 +312,8 @@ public partial class form1 : Form
 			try
 			{
 				_db = new DBContext();
-				await _db.Database.EnsureCreatedAsync();
+				// EF Core 3.1's async transaction shim fails under Mono (two ValueTask types), so the synchronous call runs on the pool.
+				await Task.Run(() => _db.Database.EnsureCreated());
 			}
 			catch (Exception)
 			{

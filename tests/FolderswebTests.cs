@@ -1,0 +1,188 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Reflection;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using SixLabors.ImageSharp;
+using Xunit;
+
+namespace Tests;
+
+public class FolderswebTests
+{
+	public static readonly string Repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "..", "..", "..", ".."));
+
+	public static string NewFolder(string name)
+	{
+		string folder = Path.Combine(Path.GetTempPath(), "foldersweb-test-" + Guid.NewGuid().ToString("N"), name);
+		Directory.CreateDirectory(folder);
+		return folder;
+	}
+
+	// Foldersweb.json in a new working folder, with one site and every tool set.
+	public static string WorkingFolder(string root, Action<JObject> change = null)
+	{
+		string folder = NewFolder("work");
+		string tools = Path.Combine(Repo, "stubs", "tools");
+		JObject settings = new JObject
+		{
+			["sites"] = new JObject { ["site"] = new JObject { ["root_folder"] = root, ["base_url"] = "https://www.example.org", ["ignore_files"] = new JArray() } },
+			["python_path"] = "/usr/bin/python3",
+			["ffmpeg_path"] = Path.Combine(tools, "ffmpeg"),
+			["pdftohtml_path"] = Path.Combine(tools, "pdftohtml"),
+			["aitopng_path"] = Path.Combine(tools, "aitopng"),
+			["libreoffice_portable_path"] = Path.Combine(tools, "libreoffice"),
+			["java_path"] = "/usr/bin/java",
+			["max_threads"] = 4,
+		};
+		change?.Invoke(settings);
+		File.WriteAllText(Path.Combine(folder, "Foldersweb.json"), settings.ToString());
+		return folder;
+	}
+
+	// A site of two levels: a template with all five placeholders, the root's header, footer and
+	// navigation, a folder with its own _links.html, a .txt, an image and a .zip beside a folder.
+	public static string MakeSite()
+	{
+		string root = NewFolder("site");
+		File.WriteAllText(Path.Combine(root, "_template.html"), "<html>\r\n<head>\r\n<meta charset=\"utf-8\">\r\n<title>x</title>\r\n</head>\r\n<body>[HEADER]<ul>[NAVIGATION]</ul>[CONTENT]<ul>[LINKS]</ul>[FOOTER]</body>\r\n</html>");
+		File.WriteAllText(Path.Combine(root, "_header.html"), "<h1>Top</h1>");
+		File.WriteAllText(Path.Combine(root, "_footer.html"), "<p>Bottom</p>");
+		File.WriteAllText(Path.Combine(root, "_navigation.html"), "<li>Home</li>");
+		Directory.CreateDirectory(Path.Combine(root, "docs", "old-notes"));
+		File.WriteAllText(Path.Combine(root, "docs", "a.txt"), "alpha");
+		File.WriteAllText(Path.Combine(root, "docs", "old-notes", "b.txt"), "beta");
+		Directory.CreateDirectory(Path.Combine(root, "music"));
+		File.WriteAllText(Path.Combine(root, "music", "_links.html"), "<li>Own links</li>");
+		File.WriteAllText(Path.Combine(root, "music", "song.txt"), "la");
+		File.WriteAllText(Path.Combine(root, "music.zip"), "zip");
+		using (Image<SixLabors.ImageSharp.PixelFormats.Rgba32> image = new Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(1600, 1200, Color.CornflowerBlue))
+			image.SaveAsPng(Path.Combine(root, "photo.png"));
+		return root;
+	}
+
+	public static string Read(params string[] path) => File.ReadAllText(Path.Combine(path));
+
+	[Fact]
+	public void FirstStartWritesDefaultsAndShowsTheTools()
+	{
+		string folder = NewFolder("first");
+		using Process process = Process.Start(new ProcessStartInfo("mono", $"\"{new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath}\" first-start \"{folder}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+		string system = process.StandardOutput.ReadToEnd();
+		process.WaitForExit();
+		JObject settings = JObject.Parse(Read(folder, "Foldersweb.json"));
+		Assert.Equal(10, (int)settings["max_threads"]);
+		Assert.Equal(5, (int)settings["thread_ttl"]);
+		Assert.Equal(10000, (int)settings["log_length"]);
+		Assert.Contains("Python: Invalid", system);
+		Assert.Contains("Ffmpeg: Invalid", system);
+
+		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));
+		string text = driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtSystem").Text);
+		Assert.Contains("Python: Valid", text);
+		Assert.Contains("Python dependencies: Valid", text);
+		Assert.Contains("Ffmpeg: Valid", text);
+		Assert.Equal("Folder's Web 2.4.2 (Create Website from Folders)", driver.UI(() => driver.Form.Text));
+		for (int i = 0; i < 100 && !driver.UI(() => FormDriver.Get<Label>(driver.Form, "lblVersion").Text).StartsWith("Unable to find latest version"); i++)
+			Thread.Sleep(200);
+		Assert.StartsWith("Unable to find latest version", driver.UI(() => FormDriver.Get<Label>(driver.Form, "lblVersion").Text));
+	}
+
+	[Fact]
+	public void AboutTabShowsItsTextAndTheLinksAnswer()
+	{
+		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));
+		Assert.StartsWith("Folder's Web turns a folder tree into a static web site.", driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtAbout").Text));
+		// Without a browser here, the link tells where to go.
+		driver.Invoke("lblFoldersWeb_Click");
+		Assert.Contains("Please visit our website at https://www.product-home.example", driver.Answer("Message", "OK"));
+	}
+
+	[Fact]
+	public async Task WoffServerResetsTheTimestamps()
+	{
+		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));
+		string folder = NewFolder("woff");
+		using HttpClient client = new HttpClient();
+		string monitor = null;
+		for (int i = 0; i < 50 && monitor == null; i++)
+		{
+			try { monitor = await client.GetStringAsync("http://127.0.0.1:53254/monitor"); }
+			catch (HttpRequestException) { Thread.Sleep(200); }
+		}
+		Assert.Equal("foldersweb_reset_woff_server.py", monitor);
+		// Two WOFF copies of one font that differ only in their timestamps.
+		using Process make = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-c \"from fontTools.ttLib import TTFont\nfor n, t in ((1, 1000), (2, 2000)):\n  f = TTFont('/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf', recalcTimestamp=False)\n  f['head'].modified = t\n  f.flavor = 'woff'\n  f.save('{folder}/in' + str(n) + '.woff')\"") { UseShellExecute = false });
+		make.WaitForExit();
+		Assert.NotEqual(File.ReadAllBytes(Path.Combine(folder, "in1.woff")), File.ReadAllBytes(Path.Combine(folder, "in2.woff")));
+		foreach (int n in new[] { 1, 2 })
+		{
+			HttpResponseMessage response = await client.PostAsync("http://127.0.0.1:53254/reset", new StringContent(new JObject { ["original"] = $"{folder}/in{n}.woff", ["modified"] = $"{folder}/out{n}.woff" }.ToString(), System.Text.Encoding.UTF8, "application/json"));
+			Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+		}
+		Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "out1.woff")), File.ReadAllBytes(Path.Combine(folder, "out2.woff")));
+		Assert.Equal("wOFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "out1.woff")), 0, 4));
+		HttpResponseMessage failed = await client.PostAsync("http://127.0.0.1:53254/reset", new StringContent("{\"original\": \"/no/such.woff\", \"modified\": \"/tmp/x.woff\"}", System.Text.Encoding.UTF8, "application/json"));
+		Assert.False(failed.IsSuccessStatusCode);
+	}
+
+	[Fact]
+	public void GenerateBuildsTheSiteAndSitemapsThenRewritesNothing()
+	{
+		string root = MakeSite();
+		string work = WorkingFolder(root);
+		using FormDriver driver = new FormDriver(work);
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		string log = driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtLog").Text);
+
+		string index = Read(root, "index.html");
+		Assert.Contains("<!-- Header: begin --><h1>Top</h1><!-- Header: end -->", index);
+		Assert.Contains("<!-- Footer: begin --><p>Bottom</p><!-- Footer: end -->", index);
+		Assert.Contains("<!-- Navigation: file begin --><li>Home</li><!-- Navigation: file end -->", index);
+		Assert.Contains("<!-- Content: blank -->", index);
+		Assert.Contains("<link rel=\"canonical\" href=\"https://www.example.org/\" />", index);
+		Assert.Contains("<meta name=\"generator\" content=\"Folder's Web 2.4.2", index);
+		Assert.Contains("<li class=\"folder\">\r\n<a href=\"https://www.example.org/docs/\">docs</a>", index);
+		Assert.Contains("<a href=\"photo.png\">photo.png<br><img src=\"photo.png%20-%20foldersweb.jpg\"", index);
+		Assert.DoesNotContain("music.zip", index);
+		using (Image preview = Image.Load(Path.Combine(root, "photo.png - foldersweb.jpg")))
+			Assert.Equal((800, 200), (preview.Width, preview.Height));
+
+		string docs = Read(root, "docs", "index.html");
+		Assert.Contains("<title>docs / WWW.EXAMPLE.ORG</title>", docs);
+		Assert.Contains("<a href=\"a.txt\">a.txt</a>", docs);
+		Assert.Contains("<title>old notes / docs</title>", Read(root, "docs", "old-notes", "index.html"));
+		string music = Read(root, "music", "index.html");
+		Assert.Contains("<!-- Links: file begin --><li>Own links</li><!-- Links: file end -->", music);
+		Assert.Contains("<meta name=\"download\" content=\"https://www.example.org/music.zip\" />", music);
+
+		string sitemap = Read(root, "sitemap.xml");
+		foreach (string url in new[] { "https://www.example.org/", "https://www.example.org/docs/", "https://www.example.org/docs/old-notes/", "https://www.example.org/music/" })
+			Assert.Contains($"<loc>{url}</loc>", sitemap);
+		Assert.True(File.Exists(Path.Combine(root, "sitemap.xml.gz")));
+		Assert.Contains("https://www.example.org/docs/old-notes/b.txt", Read(root, "sitemap-docs.xml"));
+		Assert.Contains("https://www.example.org/photo.png", Read(root, "sitemap-pics.xml"));
+		Assert.Contains("<a href=\"https://www.example.org/docs/old-notes/\">", Read(root, "sitemap.html"));
+		Assert.Contains("<title>Index Page Sitemap of site</title>", Read(root, "sitemap.html"));
+		Assert.Contains("old-notes/b.txt", Read(root, "sitemap-text.html"));
+		Assert.Contains("a.txt=", Read(work, "Foldersweb-1.log"));
+		Assert.Contains("Begin generate", log);
+		Assert.Contains("End generate", log);
+		Assert.Contains("Failed to submit usage statistics", log);
+		Assert.True(File.Exists(Path.Combine(work, "Foldersweb.db")));
+
+		// The second run lists the new sitemaps in the root's page; after it, a run with nothing
+		// changed writes nothing but sitemap-docs.xml, which lists itself with its own time.
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		Assert.Contains("sitemap.xml", Read(root, "index.html"));
+		Func<Dictionary<string, DateTime>> times = () => Directory.GetFiles(root, "*", SearchOption.AllDirectories).Where(file => !file.Contains("sitemap-docs")).ToDictionary(file => file, File.GetLastWriteTimeUtc);
+		Dictionary<string, DateTime> written = times();
+		Thread.Sleep(1100);
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		Assert.DoesNotContain("index.html", driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtUpdated").Text));
+		Assert.Equal(written, times());
+	}
+}
