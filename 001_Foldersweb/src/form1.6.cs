@@ -264,7 +264,7 @@ namespace Foldersweb
 								System.Drawing.Bitmap bitmap = Svg.SvgDocument.Open(entry.path).Draw();
 								if (bitmap != null)
 								{
-									bitmap.Save(entry.path + ".png", System.Drawing.Imaging.ImageFormat.Png);
+									bitmap.Save((entry.path + ".png").Replace('\\', Path.DirectorySeparatorChar), System.Drawing.Imaging.ImageFormat.Png);
 									form.LogFile(entry.path + ".png", taskStatus);
 									entry.IsStale("svg", 1L, entry.path + ".png", true);
 									convertedToPng = true;
@@ -775,9 +775,9 @@ namespace Foldersweb
 												// it is swapped for the PNG's file name and the rest
 												// of the tag stays.
 												html = html.Remove(imageMatch.Groups[2].Index, imageMatch.Groups[2].Length).Insert(imageMatch.Groups[2].Index, form.UriEncode(form.ToRelativeWebPath(Path.GetFileName(innerImagePath))));
-												form.TrySaveTextFile(pagePath, html, taskStatus);
+												form.TrySaveTextFile(pagePath + ".cache", html, taskStatus);
 												taskStatus.lastUpdateTime = Date.UnixTimestamp;
-												taskStatus.lastFileWrite = pagePath;
+												taskStatus.lastFileWrite = pagePath + ".cache";
 												if (File.Exists(innerImagePath) && IsValidImageFile(innerImagePath))
 												{
 													entry.IsStale($"pdftohtml-cache-inner-image-{pageNumber}", 1009L, pdf.pdfPath, true);
