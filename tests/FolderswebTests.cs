@@ -49,12 +49,14 @@ public class FolderswebTests
 		File.WriteAllText(Path.Combine(root, "_header.html"), "<h1>Top</h1>");
 		File.WriteAllText(Path.Combine(root, "_footer.html"), "<p>Bottom</p>");
 		File.WriteAllText(Path.Combine(root, "_navigation.html"), "<li>Home</li>");
-		Directory.CreateDirectory(Path.Combine(root, "docs", "old-notes"));
+		Directory.CreateDirectory(Path.Combine(root, "docs", "old-notes", "2024"));
+		File.WriteAllText(Path.Combine(root, "docs", "old-notes", "2024", "c.txt"), "gamma");
 		File.WriteAllText(Path.Combine(root, "docs", "a.txt"), "alpha");
 		File.WriteAllText(Path.Combine(root, "docs", "old-notes", "b.txt"), "beta");
 		Directory.CreateDirectory(Path.Combine(root, "music"));
 		File.WriteAllText(Path.Combine(root, "music", "_links.html"), "<li>Own links</li>");
 		File.WriteAllText(Path.Combine(root, "music", "song.txt"), "la");
+		File.WriteAllText(Path.Combine(root, "music", "_navigation.html"), " ");
 		File.WriteAllText(Path.Combine(root, "music.zip"), "zip");
 		using (Image<SixLabors.ImageSharp.PixelFormats.Rgba32> image = new Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(1600, 1200, Color.CornflowerBlue))
 			image.SaveAsPng(Path.Combine(root, "photo.png"));
@@ -152,10 +154,13 @@ public class FolderswebTests
 		string docs = Read(root, "docs", "index.html");
 		Assert.Contains("<title>docs / WWW.EXAMPLE.ORG</title>", docs);
 		Assert.Contains("<a href=\"a.txt\">a.txt</a>", docs);
+		Assert.Contains("<!-- Navigation: list begin --><li class=\"folder\">\r\n<a href=\"docs/\">docs</a>\r\n</li>\r\n<!-- Navigation: list end -->", docs);
 		Assert.Contains("<title>old notes / docs</title>", Read(root, "docs", "old-notes", "index.html"));
+		Assert.Contains("<title>2024 / old notes / docs</title>", Read(root, "docs", "old-notes", "2024", "index.html"));
 		string music = Read(root, "music", "index.html");
 		Assert.Contains("<!-- Links: file begin --><li>Own links</li><!-- Links: file end -->", music);
 		Assert.Contains("<meta name=\"download\" content=\"https://www.example.org/music.zip\" />", music);
+		Assert.Contains("<!-- Navigation: file blank -->", music);
 
 		string sitemap = Read(root, "sitemap.xml");
 		foreach (string url in new[] { "https://www.example.org/", "https://www.example.org/docs/", "https://www.example.org/docs/old-notes/", "https://www.example.org/music/" })
@@ -184,5 +189,131 @@ public class FolderswebTests
 		driver.WaitForRun();
 		Assert.DoesNotContain("index.html", driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtUpdated").Text));
 		Assert.Equal(written, times());
+	}
+
+	[Fact]
+	public void StartAsksForMissingSettings()
+	{
+		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));
+		driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text = string.Empty);
+		driver.Click("btnGo");
+		Assert.Contains("Please fill in Starting Path (Root) folder and Base URL settings.", driver.Answer("Missing settings", "OK"));
+		Assert.True(driver.WaitFor(() => FormDriver.Get<Button>(driver.Form, "btnGo").Enabled));
+		driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text = "/no/such/folder");
+		driver.Click("btnGo");
+		Assert.Contains("The specified Starting Path (Root) folder does not exist.", driver.Answer("Missing settings", "OK"));
+		Assert.Null(driver.Get<string>("_template"));
+	}
+
+	[Fact]
+	public void NewSiteAndSettingsSurviveARestart()
+	{
+		string root = MakeSite();
+		string other = NewFolder("blog");
+		string work = WorkingFolder(root);
+		using (FormDriver driver = new FormDriver(work))
+		{
+			driver.Post(() => FormDriver.Get<ComboBox>(driver.Form, "cbSite").SelectedItem = "Add new site...");
+			driver.Answer("Add new site", "OK", dialog => FormDriver.Controls(dialog).OfType<TextBox>().First().Text = "blog");
+			Assert.True(driver.WaitFor(() => "blog".Equals(FormDriver.Get<ComboBox>(driver.Form, "cbSite").SelectedItem)));
+			driver.UI(() => { FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text = other; FormDriver.Get<TextBox>(driver.Form, "txtBaseURL").Text = "https://blog.example.org"; });
+			driver.Invoke("txtBaseURL_Leave");
+			// A root that another site uses is refused.
+			driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text = root);
+			driver.Invoke("txtRoot_Leave");
+			Assert.Contains("Duplicate Starting Path (Root) folder detected.", driver.Answer("Starting Path (Root) folder", "OK"));
+		}
+		using (FormDriver driver = new FormDriver(work))
+		{
+			Assert.Equal(new object[] { "blog", "site", "Add new site..." }, driver.UI(() => FormDriver.Get<ComboBox>(driver.Form, "cbSite").Items.Cast<object>().ToArray()));
+			driver.UI(() => FormDriver.Get<ComboBox>(driver.Form, "cbSite").SelectedItem = "blog");
+			Assert.Equal(other, driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text));
+			Assert.Equal("https://blog.example.org", driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtBaseURL").Text));
+			driver.UI(() => FormDriver.Get<ComboBox>(driver.Form, "cbSite").SelectedItem = "site");
+			Assert.Equal(root, driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text));
+		}
+	}
+
+	[Fact]
+	public void StopEndsARun()
+	{
+		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));
+		driver.Click("btnGo");
+		while (!driver.Get<bool>("_started"))
+			Thread.Sleep(10);
+		driver.Click("btnStop");
+		driver.WaitForRun();
+		Assert.Contains("User stopped", driver.Get<string>("_newLogText"));
+		Assert.Null(driver.Get<CancellationTokenSource>("_tokenSource"));
+	}
+
+	[Fact]
+	public void CustomFoldersLimitThePages()
+	{
+		string root = MakeSite();
+		using FormDriver driver = new FormDriver(WorkingFolder(root));
+		driver.Menu("mnuCustomFoldersSet");
+		driver.Answer("Custom Folders", "OK", dialog =>
+		{
+			FormDriver.Controls(dialog).OfType<CheckBox>().First().Checked = true;
+			FormDriver.Controls(dialog).OfType<TextBox>().First().Text = root + "\\docs";
+		});
+		Assert.True(driver.WaitFor(() => FormDriver.Get<bool>(driver.Form, "_customFoldersEnabled")));
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		Assert.True(File.Exists(Path.Combine(root, "docs", "index.html")));
+		Assert.False(File.Exists(Path.Combine(root, "index.html")));
+		Assert.False(File.Exists(Path.Combine(root, "music", "index.html")));
+		Assert.False(File.Exists(Path.Combine(root, "docs", "old-notes", "index.html")));
+	}
+
+	[Fact]
+	public void ResetDatabaseMakesTheNextRunRedoEverything()
+	{
+		string root = MakeSite();
+		using FormDriver driver = new FormDriver(WorkingFolder(root));
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		string preview = Path.Combine(root, "photo.png - foldersweb.jpg");
+		DateTime first = File.GetLastWriteTimeUtc(preview);
+		driver.Menu("mnuOptionsClearDatabase");
+		driver.Answer("Clear database", "OK");
+		Assert.True(driver.WaitFor(() => !File.Exists(Path.Combine(Environment.CurrentDirectory, "Foldersweb.db"))));
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		Assert.True(File.GetLastWriteTimeUtc(preview) > first);
+	}
+
+	[Fact]
+	public void KillThreadsWhenNotRunningSaysSo()
+	{
+		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));
+		driver.Menu("mnuOptionsClearThreads");
+		Assert.Contains("not running", driver.Answer("Info", "OK"));
+	}
+
+	[Fact]
+	public void RegularFilesPutPriorityTypesFirstAndSkipArchivesBesideFolders()
+	{
+		string root = NewFolder("files");
+		foreach (string name in new[] { "x.jpg", "y.pdf", "z.txt", "photos.zip" })
+			File.WriteAllText(Path.Combine(root, name), name);
+		Directory.CreateDirectory(Path.Combine(root, "photos"));
+		using FormDriver driver = new FormDriver(WorkingFolder(root, settings => settings["filetype_priority"] = new JArray("pdf", "jpg")));
+		string[] files = driver.UI(() => (string[])typeof(Foldersweb.form1).GetMethod("GetRegularFiles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver.Form, new object[] { new DirectoryInfo(root), false }));
+		Assert.DoesNotContain("photos.zip", files);
+		Assert.True(Array.IndexOf(files, "y.pdf") < Array.IndexOf(files, "x.jpg"));
+		Assert.Equal(3, files.Length);
+	}
+
+	[Fact]
+	public void OldSitemapsFromTheNumberOnAreDeleted()
+	{
+		string root = NewFolder("sitemaps");
+		foreach (string name in new[] { "sitemap.xml", "sitemap-1.xml", "sitemap-2.xml", "sitemap-3.xml.gz" })
+			File.WriteAllText(Path.Combine(root, name), name);
+		using FormDriver driver = new FormDriver(WorkingFolder(root));
+		driver.UI(() => typeof(Foldersweb.form1).GetMethod("DeleteOldSitemapFiles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver.Form, new object[] { "sitemap*.xml*", "sitemap-(\\d*)\\.xml", 2 }));
+		Assert.Equal(new[] { "sitemap-1.xml", "sitemap.xml" }, Directory.GetFiles(root).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray());
 	}
 }

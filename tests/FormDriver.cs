@@ -57,6 +57,9 @@ public sealed class FormDriver : IDisposable
 	// Calls an event handler of form1, as its control would.
 	public void Invoke(string handler) => host.BeginInvoke(new Action(() => typeof(form1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, new object[] { null, EventArgs.Empty })));
 
+	// Runs work on the UI thread without waiting, for work that opens a dialog.
+	public void Post(Action work) => host.BeginInvoke(work);
+
 	public void Menu(string item) => host.BeginInvoke(new Action(() => Get<ToolStripMenuItem>(Form, item).PerformClick()));
 
 	// Waits for a run started with Click("btnGo") to end.
@@ -71,6 +74,14 @@ public sealed class FormDriver : IDisposable
 		}
 		// The log box is refreshed once a second.
 		Thread.Sleep(1500);
+	}
+
+	// Polls the condition on the UI thread: a handler goes on only after its dialog has closed.
+	public bool WaitFor(Func<bool> condition)
+	{
+		for (int i = 0; i < 100 && !UI(condition); i++)
+			Thread.Sleep(200);
+		return UI(condition);
 	}
 
 	// Finds the dialog with this title, lets fill change it, and presses the button; gives the
