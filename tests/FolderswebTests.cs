@@ -316,4 +316,16 @@ public class FolderswebTests
 		driver.UI(() => typeof(Foldersweb.form1).GetMethod("DeleteOldSitemapFiles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver.Form, new object[] { "sitemap*.xml*", "sitemap-(\\d*)\\.xml", 2 }));
 		Assert.Equal(new[] { "sitemap-1.xml", "sitemap.xml" }, Directory.GetFiles(root).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray());
 	}
+
+	[Fact]
+	public void DebugModeWritesIndexLogAndTwoPassModeRunsTwice()
+	{
+		string root = MakeSite();
+		string work = WorkingFolder(root, settings => { settings["debug_mode"] = true; settings["fast_index_mode"] = true; settings["two_pass_mode"] = true; });
+		using FormDriver driver = new FormDriver(work);
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		Assert.Contains("Index success - a.txt", Read(root, "docs", "index.log"));
+		Assert.Contains("a.txt=", Read(work, "Foldersweb-2.log"));
+	}
 }
