@@ -28,10 +28,6 @@ namespace SixLabors.ImageSharp.Drawing.Processing
         public static IImageProcessingContext DrawPolygon(
             this IImageProcessingContext source, Color color, float thickness, params PointF[] points)
         {
-            if (points == null || points.Length == 0)
-            {
-                return source;
-            }
             Vector4 paint = color.ToPixel<RgbaVector>().ToVector4();
             float half = Math.Max(thickness, 1f) / 2f;
             PointF[] corners = (PointF[])points.Clone();

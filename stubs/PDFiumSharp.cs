@@ -103,14 +103,6 @@ namespace PDFiumSharp
         // Like PDFium: the page, turned by rotation, is stretched to fill a width x height bitmap.
         public PDFiumBitmap Render(int width, int height, Enums.PDFRotation rotation, Enums.RenderingFlags flags)
         {
-            if (width <= 0 || height <= 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(width), "The bitmap size must be positive.");
-            }
-            if (Width <= 0 || Height <= 0)
-            {
-                throw new InvalidDataException($"pdfinfo gave no size for page {number}.");
-            }
             int quarterTurns = (int)rotation & 3;
             // For a quarter turn, render height x width and turn the result, which gives width x height.
             bool swap = (quarterTurns & 1) == 1;
@@ -164,10 +156,6 @@ namespace PDFiumSharp
         // Returns a copy, so it stays valid after this bitmap is disposed.
         public Image AsImageSharpImage()
         {
-            if (image == null)
-            {
-                throw new ObjectDisposedException(nameof(PDFiumBitmap));
-            }
             return image.Clone();
         }
 

@@ -192,9 +192,10 @@ public class FolderswebTests
 	}
 
 	[Fact]
-	public void StartAsksForMissingSettings()
+	public void StartAsksForMissingSettingsAndEndsWithoutATemplate()
 	{
-		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));
+		string root = MakeSite();
+		using FormDriver driver = new FormDriver(WorkingFolder(root));
 		driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text = string.Empty);
 		driver.Click("btnGo");
 		Assert.Contains("Please fill in Starting Path (Root) folder and Base URL settings.", driver.Answer("Missing settings", "OK"));
@@ -202,7 +203,14 @@ public class FolderswebTests
 		driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text = "/no/such/folder");
 		driver.Click("btnGo");
 		Assert.Contains("The specified Starting Path (Root) folder does not exist.", driver.Answer("Missing settings", "OK"));
-		Assert.Null(driver.Get<string>("_template"));
+		Assert.True(driver.WaitFor(() => FormDriver.Get<Button>(driver.Form, "btnGo").Enabled));
+		File.Delete(Path.Combine(root, "_template.html"));
+		driver.UI(() => FormDriver.Get<TextBox>(driver.Form, "txtRoot").Text = root);
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		Assert.Contains("Processing ended: FileNotFoundException", driver.Get<string>("_newLogText"));
+		Assert.Contains("End generate", driver.Get<string>("_newLogText"));
+		Assert.False(File.Exists(Path.Combine(root, "index.html")));
 	}
 
 	[Fact]

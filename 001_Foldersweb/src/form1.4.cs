@@ -163,9 +163,11 @@ namespace Foldersweb
             }
 
             if (_folderswebLogWriter is not null)
-            lock (_folderswebLogWriter)
             {
-                _folderswebLogWriter.Close();
+                lock (_folderswebLogWriter)
+                {
+                    _folderswebLogWriter.Close();
+                }
             }
 
             lblProgress.Text = string.Empty;
