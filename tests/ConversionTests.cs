@@ -20,6 +20,8 @@ public sealed class ConversionSite : IDisposable
 		File.WriteAllText(Path.Combine(media, "shape.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"400\" height=\"200\"><rect width=\"400\" height=\"200\" fill=\"#3060c0\"/><circle cx=\"200\" cy=\"100\" r=\"80\" fill=\"#f0c000\"/></svg>");
 		File.WriteAllText(Path.Combine(media, "notes.md"), "# Notes\n\nSome *notes*.\n");
 		MakePdf(Path.Combine(media, "drawing.ai"), "Drawing");
+		// A CorelDRAW file with a blue rectangle and a red circle, written by hand.
+		File.Copy(Path.Combine(FolderswebTests.Repo, "tests", "data", "shapes.cdr"), Path.Combine(media, "shapes.cdr"));
 		MakePdf(Path.Combine(media, "book.pdf"), "Chapter one", "Chapter two");
 		Run("/usr/bin/ffmpeg", $"-v error -f lavfi -i testsrc=duration=4:size=320x240:rate=10 -pix_fmt yuv420p \"{media}/clip.mp4\"");
 		if (HasLibreOffice)
@@ -94,6 +96,13 @@ public class ConversionTests : IClassFixture<ConversionSite>
 	{
 		Assert.Equal((400, 200), Size(site.Media("shape.svg.png")));
 		Assert.Equal((800, 200), Size(site.Media("shape.svg - foldersweb.jpg")));
+	}
+
+	[Fact]
+	public void CdrBecomesPngWithAPreview()
+	{
+		Assert.True(File.Exists(site.Media("shapes.cdr.png")));
+		Assert.Equal((800, 200), Size(site.Media("shapes.cdr - foldersweb.jpg")));
 	}
 
 	[Fact]
