@@ -14,16 +14,10 @@ namespace Aspose.Imaging
 {
     public abstract class Image : IDisposable
     {
-        // Only CorelDRAW files are supported; anything cdr2xhtml cannot read throws.
+        // Only CorelDRAW files: anything cdr2xhtml cannot read throws.
         public static Image Load(string filePath)
         {
-            // Mono's MONO_IOMAP does not map backslashes for File.Exists, so check the converted path.
-            string path = ExternalProgram.UnixPath(filePath);
-            if (!File.Exists(path))
-            {
-                throw new FileNotFoundException("File not found.", filePath);
-            }
-            string xhtml = ExternalProgram.Run("cdr2xhtml", path);
+            string xhtml = ExternalProgram.Run("cdr2xhtml", ExternalProgram.UnixPath(filePath));
             return new CdrImage(FirstSvg(xhtml));
         }
 
@@ -41,12 +35,7 @@ namespace Aspose.Imaging
             {
                 page = XDocument.Load(reader);
             }
-            XElement found = page.Descendants(svg + "svg").FirstOrDefault();
-            if (found == null)
-            {
-                throw new InvalidDataException("cdr2xhtml produced no SVG page.");
-            }
-            var root = new XElement(found);
+            var root = new XElement(page.Descendants(svg + "svg").First());
             foreach (XElement element in root.DescendantsAndSelf())
             {
                 element.Attributes().Where(a => a.IsNamespaceDeclaration).Remove();
@@ -138,11 +127,11 @@ namespace Aspose.Imaging.FileFormats.Cdr
         public ImageOptionsBase GetDefaultOptions(object[] args)
         {
             var options = new VectorRasterizationOptions { PageWidth = Width, PageHeight = Height };
-            if (args != null && args.Length > 0 && args[0] is Color color)
+            if (args.Length > 0 && args[0] is Color color)
             {
                 options.BackgroundColor = color;
             }
-            if (args != null && args.Length > 2)
+            if (args.Length > 2)
             {
                 options.PageWidth = Convert.ToSingle(args[1]);
                 options.PageHeight = Convert.ToSingle(args[2]);
@@ -152,9 +141,9 @@ namespace Aspose.Imaging.FileFormats.Cdr
 
         public void Save(string filePath, ImageOptionsBase options)
         {
-            VectorRasterizationOptions raster = options?.VectorRasterizationOptions ?? new VectorRasterizationOptions();
-            int width = Math.Max(1, (int)Math.Round(raster.PageWidth > 0 ? raster.PageWidth : Width));
-            int height = Math.Max(1, (int)Math.Round(raster.PageHeight > 0 ? raster.PageHeight : Height));
+            VectorRasterizationOptions raster = options.VectorRasterizationOptions;
+            int width = (int)Math.Round(raster.PageWidth);
+            int height = (int)Math.Round(raster.PageHeight);
             SvgDocument document = SvgDocument.FromSvg<SvgDocument>(svgText);
             if (raster.SmoothingMode == SmoothingMode.None)
             {
