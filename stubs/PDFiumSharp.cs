@@ -171,7 +171,7 @@ namespace PDFiumSharp.Enums
 {
     public enum PDFRotation
     {
-        Clockwise90 = 1,
+        Normal = 0,
     }
 
     [Flags]

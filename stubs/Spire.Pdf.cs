@@ -6,7 +6,7 @@ using Stubs;
 
 namespace Spire.Pdf
 {
-    public class PdfDocument
+    public class PdfDocument : IDisposable
     {
         public PdfDocument(string path)
         {
@@ -20,6 +20,11 @@ namespace Spire.Pdf
         }
 
         public PdfPageCollection Pages { get; }
+
+        // The page count is all this keeps, so there is nothing to release.
+        public void Dispose()
+        {
+        }
     }
 
     public class PdfPageCollection

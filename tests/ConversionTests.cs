@@ -25,7 +25,12 @@ public sealed class ConversionSite : IDisposable
 		MakePdf(Path.Combine(media, "book.pdf"), "Chapter one", "Chapter two");
 		Run("/usr/bin/ffmpeg", $"-v error -f lavfi -i testsrc=duration=4:size=320x240:rate=10 -pix_fmt yuv420p \"{media}/clip.mp4\"");
 		if (HasLibreOffice)
+		{
 			MakeDocx(Path.Combine(media, "letter.docx"), "Dear reader, this letter became a PDF.");
+			// A document whose PDF is already there keeps that PDF.
+			MakeDocx(Path.Combine(media, "memo.docx"), "A memo");
+			MakePdf(Path.Combine(media, "memo.pdf"), "Memo as sent");
+		}
 		string work = FolderswebTests.WorkingFolder(Root, settings => settings["html_compressor"] = Path.Combine(FolderswebTests.Repo, "stubs", "tools", "htmlcompressor", "htmlcompressor.jar"));
 		using FormDriver driver = new FormDriver(work);
 		driver.Click("btnGo");
@@ -127,7 +132,13 @@ public class ConversionTests : IClassFixture<ConversionSite>
 		Assert.Contains("src=\"book.pdf-2.html%20-%20foldersweb.png\"", page);
 		Assert.DoesNotContain("data:image/png", page);
 		Assert.True(File.Exists(site.Media("book.pdf-2.html - foldersweb.png")));
-		Assert.True(File.Exists(site.Media("book.pdf-1.html - foldersweb.jpg")));
+		// The page thumbnail stands upright: its heading is across the top left.
+		using (Image<SixLabors.ImageSharp.PixelFormats.L8> thumbnail = Image.Load<SixLabors.ImageSharp.PixelFormats.L8>(site.Media("book.pdf-1.html - foldersweb.jpg")))
+		{
+			Func<int, int, int, int, int> dark = (left, top, right, bottom) => Enumerable.Range(top, bottom - top).Sum(y => Enumerable.Range(left, right - left).Count(x => thumbnail[x, y].PackedValue < 100));
+			Assert.True(dark(0, 0, 100, 40) > 0);
+			Assert.Equal(0, dark(110, 0, thumbnail.Width, thumbnail.Height));
+		}
 		Assert.Contains("book.pdf-2.html", File.ReadAllText(site.Media("index.html")));
 		Assert.Contains("media/book.pdf-2.html", File.ReadAllText(Path.Combine(site.Root, "sitemap-page.xml")));
 	}
@@ -150,6 +161,7 @@ public class ConversionTests : IClassFixture<ConversionSite>
 			return;
 		Assert.True(File.Exists(site.Media("letter.pdf")));
 		Assert.Contains("Dear reader", File.ReadAllText(site.Media("letter.pdf-1.html")));
+		Assert.Contains("Memo as sent", File.ReadAllText(site.Media("memo.pdf")));
 		Assert.NotEmpty(Directory.GetFiles(Path.Combine(site.Root, "f"), "*.woff", SearchOption.AllDirectories));
 	}
 }

@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -126,13 +128,56 @@ public class FolderswebTests
 		Assert.Equal("wOFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "out1.woff")), 0, 4));
 		HttpResponseMessage failed = await client.PostAsync("http://127.0.0.1:53254/reset", new StringContent("{\"original\": \"/no/such.woff\", \"modified\": \"/tmp/x.woff\"}", System.Text.Encoding.UTF8, "application/json"));
 		Assert.False(failed.IsSuccessStatusCode);
+
+		// Once the server has run, it ends while another program that does not answer as it
+		// holds the port: the restart fails and is reported.
+		Thread.Sleep(4000);
+		TcpListener other = new TcpListener(IPAddress.Loopback, 53254);
+		other.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+		for (int i = 0; ; i++)
+		{
+			Process.Start(new ProcessStartInfo("pkill", "-f \"^/usr/bin/python3 .*foldersweb_reset_woff_server\"") { UseShellExecute = false }).WaitForExit();
+			try
+			{
+				other.Start();
+				break;
+			}
+			catch (SocketException) when (i < 50)
+			{
+				Thread.Sleep(100);
+			}
+		}
+		string shown;
+		try
+		{
+			_ = Task.Run(() =>
+			{
+				while (true)
+					other.AcceptTcpClient().Close();
+			});
+			shown = driver.Answer("Error", "OK", seconds: 30);
+		}
+		finally
+		{
+			other.Stop();
+		}
+		Assert.Contains("Failed to run sub-process", shown);
+		// The windows of earlier tests report it too; answered, they start a server again.
+		for (DateTime end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(200))
+		{
+			if (driver.UI(() => Application.OpenForms.Cast<Form>().Any(form => form.Text == "Error")))
+				driver.Answer("Error", "OK");
+		}
 	}
 
 	[Fact]
 	public void GenerateBuildsTheSiteAndSitemapsThenRewritesNothing()
 	{
 		string root = MakeSite();
-		string work = WorkingFolder(root);
+		// Text between the template's title and a second title element stays.
+		File.WriteAllText(Path.Combine(root, "music", "_content.html"), "<p>Tracks</p><svg><title>Logo</title></svg>");
+		// Two workers for a tree three folders deep.
+		string work = WorkingFolder(root, settings => settings["max_threads"] = 2);
 		using FormDriver driver = new FormDriver(work);
 		driver.Click("btnGo");
 		driver.WaitForRun();
@@ -156,11 +201,13 @@ public class FolderswebTests
 		Assert.Contains("<a href=\"a.txt\">a.txt</a>", docs);
 		Assert.Contains("<!-- Navigation: list begin --><li class=\"folder\">\r\n<a href=\"docs/\">docs</a>\r\n</li>\r\n<!-- Navigation: list end -->", docs);
 		Assert.Contains("<title>old notes / docs</title>", Read(root, "docs", "old-notes", "index.html"));
+		Assert.Contains("<!-- Navigation: list begin --><li class=\"folder\">\r\n<a href=\"docs/old-notes/\">old-notes</a>\r\n<li class=\"folder\">\r\n<a href=\"docs/\">docs</a>\r\n</li>\r\n</li>\r\n<!-- Navigation: list end -->", Read(root, "docs", "old-notes", "index.html"));
 		Assert.Contains("<title>2024 / old notes / docs</title>", Read(root, "docs", "old-notes", "2024", "index.html"));
 		string music = Read(root, "music", "index.html");
 		Assert.Contains("<!-- Links: file begin --><li>Own links</li><!-- Links: file end -->", music);
 		Assert.Contains("<meta name=\"download\" content=\"https://www.example.org/music.zip\" />", music);
 		Assert.Contains("<!-- Navigation: file blank -->", music);
+		Assert.Contains("<!-- Content: begin --><p>Tracks</p>", music);
 
 		string sitemap = Read(root, "sitemap.xml");
 		foreach (string url in new[] { "https://www.example.org/", "https://www.example.org/docs/", "https://www.example.org/docs/old-notes/", "https://www.example.org/music/" })
@@ -312,6 +359,17 @@ public class FolderswebTests
 		Assert.DoesNotContain("photos.zip", files);
 		Assert.True(Array.IndexOf(files, "y.pdf") < Array.IndexOf(files, "x.jpg"));
 		Assert.Equal(3, files.Length);
+	}
+
+	[Fact]
+	public void PdfPageFilesAreThoseOfTheirPdf()
+	{
+		string root = NewFolder("pages");
+		foreach (string name in new[] { "a.pdf", "a.pdf-1.html", "a.pdf-2.html", "ba.pdf-1.html", "a.pdf-1.html - foldersweb.jpg" })
+			File.WriteAllText(Path.Combine(root, name), name);
+		using FormDriver driver = new FormDriver(WorkingFolder(root));
+		string[] files = driver.UI(() => (string[])typeof(Foldersweb.form1).GetMethod("GetPdfPageFiles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver.Form, new object[] { new DirectoryInfo(root), false, "a.pdf" }));
+		Assert.Equal(new[] { "a.pdf-1.html", "a.pdf-2.html" }, files.OrderBy(name => name, StringComparer.Ordinal).ToArray());
 	}
 
 	[Fact]

@@ -99,7 +99,7 @@ namespace Foldersweb
                 using var bitmap = pdfPage.Render(
                     (int)(pdfPage.Width * 300 / 72),
                     (int)(pdfPage.Height * 300 / 72),
-                    PDFiumSharp.Enums.PDFRotation.Clockwise90,
+                    PDFiumSharp.Enums.PDFRotation.Normal,
                     PDFiumSharp.Enums.RenderingFlags.LimitImageCache);
                 var img = bitmap.AsImageSharpImage();
                 img.Mutate(o => o.Resize(0, (int)newHeight));

@@ -115,7 +115,7 @@ namespace Foldersweb
 						}, (Func<string[], string, string[]>)((current, segment) =>
 						{
 							current[0] += segment + "/";
-							current[1] += "<li class=\"folder\">\r\n<a href=\"" + HtmlEncode(current[0]) + "\">" + HtmlEncode(segment) + "</a>\r\n" + current[1] + "</li>\r\n";
+							current[1] = "<li class=\"folder\">\r\n<a href=\"" + HtmlEncode(current[0]) + "\">" + HtmlEncode(segment) + "</a>\r\n" + current[1] + "</li>\r\n";
 							return current;
 						}))[1];
 						bool isNullOrWhiteSpace1 = string.IsNullOrWhiteSpace(replace4);
@@ -217,7 +217,7 @@ namespace Foldersweb
 								--leCollection;
 							}
 						}
-						str1 = Regex.Replace(str1, "<title>[\\s\\S]*</title>", string.Empty);
+						str1 = Regex.Replace(str1, "<title>[\\s\\S]*?</title>", string.Empty);
 						// Inserts go at the later of the first "<meta " and "</head>". For
 						// example, with a meta at 120 and </head> at 400, the title lands just
 						// before </head>. If neither is found, the index is -1, so the text goes
@@ -364,8 +364,8 @@ namespace Foldersweb
 						});
 						// _tasks is shared by every level of the walk. Finished tasks are pruned
 						// first, and a new one starts only while fewer than _maxThreads are
-						// listed. Otherwise this retries every 500 ms, checking for a stop each
-						// time.
+						// listed. Otherwise the root retries every 500 ms, checking for a stop each
+						// time, and a folder below it runs the child in its own thread.
 						if (_maxThreads > 1)
 						{
 							bool started = false;
@@ -390,6 +390,17 @@ namespace Foldersweb
 											taskStatus1.childTasks.Add(taskStatus2);
 										started = true;
 									}
+								}
+								// Below the root this already runs in a task that holds a slot,
+								// as every ancestor up to the root does: waiting would keep the
+								// slots from the children once the tree is deeper than
+								// _maxThreads, and nothing would end.
+								if (!started && parent != _root)
+								{
+									lock (_taskMap)
+										_taskMap[str] = new FolderswebTaskStatus(str);
+									action();
+									started = true;
 								}
 								if (!started)
 								{

@@ -222,9 +222,9 @@ namespace Foldersweb
 				return;
 			}
 
-			// A path that already exists under _root is counted as updated, and any other path as
-			// created.
-			if (System.IO.File.Exists(Path.Combine(_root, file.Replace("/", "\\"))))
+			// A path that already exists under _root, or a deletion, is counted as updated, and any
+			// other path as created.
+			if (file.EndsWith(" - Deleted") || System.IO.File.Exists(Path.Combine(_root, file.Replace("/", "\\"))))
 			{
 				Interlocked.Increment(ref _fileUpdatedCount);
 			}
@@ -259,7 +259,7 @@ namespace Foldersweb
 
 						// The remaining time is the projected total minus the time used. For
 						// example, 25 of 100 done after 60 s gives 100/25*60 - 60 = 180 s.
-						var estimateSecondsLeft = _folderProcessCount > 0 ? (int)((double)_progressTotalCount / _progressProcessCount * (DateTime.Now - _startTime).TotalSeconds) - (int)(DateTime.Now - _startTime).TotalSeconds : 0;
+						var estimateSecondsLeft = _progressProcessCount > 0 ? (int)((double)_progressTotalCount / _progressProcessCount * (DateTime.Now - _startTime).TotalSeconds) - (int)(DateTime.Now - _startTime).TotalSeconds : 0;
 
 						var timeUsed = (DateTime.Now - _startTime);
 
@@ -436,7 +436,8 @@ namespace Foldersweb
 		{
 			if (Interaction.MsgBox("Clear database for current site?\n\nThis will remove all the processing history for the current site, and cause all files to be re-processed.", MsgBoxStyle.OkCancel | MsgBoxStyle.Critical | MsgBoxStyle.Question, "Clear database") == MsgBoxResult.Ok)
 			{
-				new DBContext().Database.EnsureDeleted();
+				using DBContext context = new DBContext();
+				context.Database.EnsureDeleted();
 			}
 		}
 

@@ -400,7 +400,7 @@ namespace Foldersweb
 							DebugLog.Invoke($"Error - cannot convert \"{cur}\" to PDF - configure \"libreoffice_portable_path\" setting in Foldersweb.json");
 							DebugLog.Invoke("");
 						}
-						else if (File.Exists(pdf.pdfFileNameOnly))
+						else if (File.Exists(parent + "\\" + pdf.pdfFileNameOnly))
 						{
 							DebugLog.Invoke("");
 							DebugLog.Invoke($"Not converting \"{cur}\" to PDF because \"{pdf.pdfFileNameOnly}\" already exists");
@@ -624,7 +624,9 @@ namespace Foldersweb
 									if (!string.IsNullOrWhiteSpace(pdfDirectory))
 									{
 										DebugLog.Invoke("Deleting previous HTML files");
-										int pdfPageCount = new Spire.Pdf.PdfDocument(pdf.pdfPath).Pages.Count;
+										int pdfPageCount;
+										using (Spire.Pdf.PdfDocument pdfDocument = new Spire.Pdf.PdfDocument(pdf.pdfPath))
+											pdfPageCount = pdfDocument.Pages.Count;
 										foreach (string file in Directory.EnumerateFiles(pdfDirectory))
 										{
 											Match pageMatch = Regex.Match(file, Parse.EscapeRegex(Path.GetFileName(pdf.pdfPath)) + "-(\\d+).html$");
@@ -959,7 +961,7 @@ namespace Foldersweb
 							}
 
 							DebugLog.Invoke($"PDF to HTML - conversion done for \"{pdf.pdfFileNameOnly}\"");
-							entry.IsStale("pdftohtml-all", 11L, pdf.pdfFileNameOnly, true);
+							entry.IsStale("pdftohtml-all", 11L, pdf.pdfPath, true);
 							folder.IsDependencyStale(entry.path, form._root + "\\_template.html", "pdftohtml-template", 11L, true);
 							// Reindexing lists the newly generated page files.
 							if (File.Exists(pdf.pdfPath + "-1.html"))
@@ -1075,6 +1077,10 @@ namespace Foldersweb
 														// equals seconds into the video.
 														using (Process extractProcess = form.StartProcess(taskStatus, Path.Combine(form._ffmpegPath, "ffmpeg.exe"), $"-i \"{entry.path}\" -r 1/1 -qscale:v 4 \"{Path.Combine(framesFolder.FullName, "%04d.jpg")}\""))
 														{
+															// The output is drained as it comes, or ffmpeg's progress
+															// fills the pipe and ffmpeg waits on it.
+															extractProcess.BeginOutputReadLine();
+															extractProcess.BeginErrorReadLine();
 															while (!extractProcess.HasExited)
 															{
 																form.CheckStop(taskStatus, true);
@@ -1103,7 +1109,7 @@ namespace Foldersweb
 																{
 																	string framePath = frames[frame].FullName;
 																	DebugLog.Invoke($"Processing video thumbnail {pickedFrames.Count + 1} - \"{Path.GetFileName(framePath)}\"");
-																	Image frameImage = Image.Load(framePath);
+																	using Image frameImage = Image.Load(framePath);
 																	frameImage.Mutate(o => o.Resize(new Size((int)newWidth, newHeight)));
 																	if (!form.IsImageEmpty(frameImage))
 																	{
@@ -1137,7 +1143,7 @@ namespace Foldersweb
 																	{
 																		string framePath = frames[candidate].FullName;
 																		DebugLog.Invoke($"Processing video thumbnail {pickedFrames.Count + 1} - \"{Path.GetFileName(framePath)}\"");
-																		Image frameImage = Image.Load(framePath);
+																		using Image frameImage = Image.Load(framePath);
 																		triedFrames.Add(candidate);
 																		frameImage.Mutate(o => o.Resize(new Size((int)newWidth, newHeight)));
 																		if (!form.IsImageEmpty(frameImage))
@@ -1149,14 +1155,14 @@ namespace Foldersweb
 															}
 
 															form.CheckStop(taskStatus, true);
-															Image<Rgba32> preview = new Image<Rgba32>(800, 200);
+															using Image<Rgba32> preview = new Image<Rgba32>(800, 200);
 															preview.Mutate(o => o.Fill(Color.White));
 															int widthUsed = 0;
 															int heightUsed = 0;
 															for (int index = 0; index < pickedFrames.Count; index++)
 															{
 																form.CheckStop(taskStatus, true);
-																Image thumbnailImage = Image.Load(frames[pickedFrames[index]].FullName);
+																using Image thumbnailImage = Image.Load(frames[pickedFrames[index]].FullName);
 																thumbnailImage.Mutate(o => o.Resize(new Size((int)newWidth, newHeight)));
 																// Thumbnails are 99 px high with a 2 px gap, so at
 																// most two rows fit in the 200 px canvas.

@@ -183,6 +183,7 @@ public partial class form1 : Form
 					// the monitor call with the script's file name.
 					if (process?.HasExited ?? true)
 					{
+						success = false;
 						try
 						{
 							using HttpClient client = new HttpClient();
@@ -294,10 +295,11 @@ public partial class form1 : Form
 			FolderswebTaskStatus taskStatus = _taskMap[_root] = new FolderswebTaskStatus(_root);
 			_started = true;
 			// Exceptions are swallowed so that one failed UpdateThreads does not end the 10-second
-			// polling.
+			// polling, which ends with this run, when _tokenSource is cleared or replaced.
+			CancellationTokenSource runTokenSource = _tokenSource;
 			new Thread(() =>
 			{
-				while (!closed)
+				while (!closed && _tokenSource == runTokenSource)
 				{
 					try
 					{
@@ -328,8 +330,8 @@ public partial class form1 : Form
 					try
 					{
 						// Removing the trailing slash if applicable...
-						_root = txtRoot.Text.TrimEnd('\\').Trim();
-						_baseUrl = txtBaseURL.Text.TrimEnd('\\').Trim();
+						_root = ((string)Invoke(() => txtRoot.Text)).TrimEnd('\\').Trim();
+						_baseUrl = ((string)Invoke(() => txtBaseURL.Text)).TrimEnd('\\').Trim();
 						Log("Ignore files: " + (_effectiveIgnoreFiles.Length > 0 ? string.Join(" ", _effectiveIgnoreFiles) : "<None>"), taskStatus);
 						// _template.html must exist in the root. If it is missing, the exception
 						// ends processing and is logged below.
@@ -582,7 +584,7 @@ public partial class form1 : Form
 		foreach (FileInfo file in dirInfo.GetFiles())
 		{
 			// Page files are named like "report.pdf-3.html".
-			if (Regex.IsMatch(file.Name, @"\.pdf-\d+.html$"))
+			if (Regex.IsMatch(file.Name, "^" + Regex.Escape(pdfFileNameOnly) + @"-\d+.html$"))
 			{
 				files.Add((fullPaths ? file.FullName : file.Name));
 			}
@@ -705,10 +707,13 @@ public partial class form1 : Form
 		if (_tokenSource is not null)
 		{
 			Log("User stopped");
-			btnGo.Enabled = true;
-			btnStop.Enabled = true;
+			btnGo.Enabled = false;
+			btnStop.Enabled = false;
 			_userStopped = true;
 			await Stop(_userStopped);
+			// Stop turned Start back on, but the run is still unwinding: btnGo_Click's finally
+			// turns it on when the run has ended.
+			btnGo.Enabled = false;
 		}
 	}
 #pragma warning restore CA1001
