@@ -33,8 +33,8 @@ public class PrivozaTests
 		{
 			db.ExecuteRaw($"CREATE TABLE {table} (id INT, name VARCHAR(50), day DATE, note VARCHAR(50))", errors.Add);
 			db.Execute($"INSERT INTO {table} VALUES (?, ?, ?, ?)", errors.Add, 1, "why? it's", new DBDate(new DateTime(2024, 2, 29, 13, 5, 0)), null);
-			// Buffered values are written into the text: quotes and backslashes must survive.
-			db.Buffer($"INSERT INTO {table} VALUES (?, ?, ?, ?)", errors.Add, 2, "it's a \\ path", new DBDate(new DateTime(2024, 3, 1)), "b");
+			// Buffered values are written into the text: quotes, backslashes, a '?' and a null must survive.
+			db.Buffer($"INSERT INTO {table} VALUES (?, ?, ?, ?)", errors.Add, 2, "it's a \\ path?", new DBDate(new DateTime(2024, 3, 1)), null);
 			DBResult rows = db.Select($"SELECT * FROM {table} WHERE id >= ? ORDER BY id", errors.Add, 1);
 			List<DBResult> grids = db.SelectMultiple($"SELECT name FROM {table} WHERE id = ?; SELECT COUNT(*) AS n FROM {table}", errors.Add, 2);
 			db.ExecuteRaw($"DROP TABLE {table}", errors.Add);
@@ -46,9 +46,11 @@ public class PrivozaTests
 			Assert.Equal(new DateTime(2024, 2, 29), first.day);
 			Assert.Equal(DBNull.Value, first.note);
 			Assert.Equal(string.Empty, first.nosuchcolumn);
-			Assert.Equal("it's a \\ path", ((dynamic)rows[1]).name);
+			Assert.Equal("it's a \\ path?", ((dynamic)rows[1]).name);
+			Assert.Equal(new DateTime(2024, 3, 1), ((dynamic)rows[1]).day);
+			Assert.Equal(DBNull.Value, ((dynamic)rows[1]).note);
 			Assert.Equal(2, grids.Count);
-			Assert.Equal("it's a \\ path", ((dynamic)grids[0][0]).name);
+			Assert.Equal("it's a \\ path?", ((dynamic)grids[0][0]).name);
 			Assert.Equal(2L, ((dynamic)grids[1][0]).n);
 		}
 	}
@@ -61,6 +63,29 @@ public class PrivozaTests
 		DBResult rows = db.Select("SELECT * FROM no_such_table_here", errors.Add);
 		Assert.Empty(rows);
 		Assert.Contains("no_such_table_here", Assert.Single(errors));
+		// A value that cannot be read ends each read, and the connection serves the next command.
+		db.Select("SELECT DATE('0000-00-00') AS d", errors.Add);
+		db.SelectMultiple("SELECT 1 AS n; SELECT DATE('0000-00-00') AS d", errors.Add);
+		Assert.Equal(1, Convert.ToInt32(((dynamic)db.Select("SELECT 1 AS n", errors.Add).Single()).n));
+		Assert.Equal(3, errors.Count);
+
+		// A connection string passed in wins over the one in Settings.ini.
+		FieldInfo singleton = typeof(SystemSettings).GetField("_singleton", BindingFlags.NonPublic | BindingFlags.Static);
+		object saved = singleton.GetValue(null);
+		string previous = Environment.CurrentDirectory;
+		Environment.CurrentDirectory = NewFolder();
+		try
+		{
+			File.WriteAllText("Settings.ini", "{\"connection_string\": \"Server=127.0.0.1;Port=1;Database=none;Uid=none;Pwd=none\"}");
+			singleton.SetValue(null, Activator.CreateInstance(typeof(SystemSettings), nonPublic: true));
+			using Database other = new Database(ConnectionString);
+			Assert.Single(other.Select("SELECT 1 AS n", errors.Add));
+		}
+		finally
+		{
+			singleton.SetValue(null, saved);
+			Environment.CurrentDirectory = previous;
+		}
 	}
 
 	private static IConfiguration Config(Dictionary<string, string> values) => new ConfigurationBuilder().AddInMemoryCollection(values).Build();
@@ -75,10 +100,11 @@ public class PrivozaTests
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
-		using Process sink = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m aiosmtpd -n -l 127.0.0.1:{port} -c aiosmtpd.handlers.Mailbox {maildir}") { UseShellExecute = false });
+		// The sink takes mail only from a client that logs in as app/secret.
+		using Process sink = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-c \"import sys, time\nfrom aiosmtpd.controller import Controller\nfrom aiosmtpd.handlers import Mailbox\nfrom aiosmtpd.smtp import AuthResult\nController(Mailbox(sys.argv[1]), hostname='127.0.0.1', port=int(sys.argv[2]), auth_required=True, auth_require_tls=False, authenticator=lambda server, session, envelope, mechanism, data: AuthResult(success=(data.login, data.password) == (b'app', b'secret'))).start()\ntime.sleep(600)\" {maildir} {port}") { UseShellExecute = false });
 		try
 		{
-			Email email = new Email(Config(new Dictionary<string, string> { ["Email:Smtp:Host"] = "127.0.0.1", ["Email:Smtp:Port"] = port.ToString(), ["Email:FromEmail"] = "app@example.org" }));
+			Email email = new Email(Config(new Dictionary<string, string> { ["Email:Smtp:Host"] = "127.0.0.1", ["Email:Smtp:Port"] = port.ToString(), ["Email:Smtp:Username"] = "app", ["Email:Smtp:Password"] = "secret", ["Email:FromEmail"] = "app@example.org" }));
 			for (int i = 0; ; i++)
 			{
 				try
@@ -174,11 +200,14 @@ public class PrivozaTests
 	public void ArgvReadsSwitchesUnderEachSpelling()
 	{
 		string tests = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-		using Process process = Process.Start(new ProcessStartInfo("mono", $"\"{tests}\" argv --log-file=a.txt --level 3 -verbose") { UseShellExecute = false, RedirectStandardOutput = true });
+		using Process process = Process.Start(new ProcessStartInfo("mono", $"\"{tests}\" argv --log-file=a.txt --level 3 -verbose --query=a=b") { UseShellExecute = false, RedirectStandardOutput = true });
 		string output = process.StandardOutput.ReadToEnd().Trim();
 		process.WaitForExit();
-		Assert.Equal("a.txt|a.txt|True|3|False", output);
+		Assert.Equal("a.txt|a.txt|True|3|False|a=b", output);
 	}
+
+	[Fact]
+	public void EmbeddedResourceUriNamesTheAssemblyAndThePath() => Assert.Equal("pack://application:,,,/Privoza;component/Images/logo.png", AssemblyHelper.GetEmbeddedResourceURI("Privoza", "Images/logo.png"));
 
 	[Fact]
 	public void DynamicGivesEmptyForMissingKeys()
@@ -191,7 +220,7 @@ public class PrivozaTests
 	}
 
 	[Fact]
-	public void DateCountsWorkingDaysAndTimeSince()
+	public void DateCountsWorkingDaysTimeSinceAndOverlaps()
 	{
 		DateTime friday = new DateTime(2024, 3, 1);
 		Assert.Equal(new DateTime(2024, 3, 4), friday.AddWorkingDays(1));
@@ -199,6 +228,8 @@ public class PrivozaTests
 		Assert.Equal(friday, new DateTime(2024, 3, 3).AddWorkingDays(0));
 		Assert.Equal("1 day, 2 hours and 5 secs ago", Date.TimeSince(DateTime.Now.AddDays(-1).AddHours(-2).AddSeconds(-5.5)));
 		Assert.Equal("just now", Date.TimeSince(DateTime.Now.AddMinutes(1)));
+		Assert.True(Date.DateTimeOverlaps(friday, friday.AddDays(2), friday, friday.AddDays(2), false));
+		Assert.False(Date.DateTimeOverlaps(friday, friday.AddDays(1), friday.AddDays(1), friday.AddDays(2), false));
 	}
 
 	[Fact]

@@ -11,7 +11,7 @@ public static class Program
 	{
 		if (args[0] == "argv")
 		{
-			Console.WriteLine($"{Argv.argv.logFile}|{Argv.argv.log_file}|{Argv.argv.verbose}|{Argv.argv.level}|{Argv.argv.missing}");
+			Console.WriteLine($"{Argv.argv.logFile}|{Argv.argv.log_file}|{Argv.argv.verbose}|{Argv.argv.level}|{Argv.argv.missing}|{Argv.argv.query}");
 		}
 		if (args[0] == "first-start")
 		{

@@ -46,8 +46,8 @@ namespace Privoza.Email
             })
             {
                 // Credentials are set only when both values are present.
-                if (!string.IsNullOrWhiteSpace(_config["Smtp:Username"]) && !string.IsNullOrWhiteSpace(_config["Smtp:Password"]))
-                    smtp.Credentials = new NetworkCredential(_config["Smtp:Username"], _config["Smtp:Password"]);
+                if (!string.IsNullOrWhiteSpace(_config["Email:Smtp:Username"]) && !string.IsNullOrWhiteSpace(_config["Email:Smtp:Password"]))
+                    smtp.Credentials = new NetworkCredential(_config["Email:Smtp:Username"], _config["Email:Smtp:Password"]);
                 await smtp.SendMailAsync(new MailMessage(_config["Email:FromEmail"], toEmail, subject, html) { IsBodyHtml = true });
             }
         }

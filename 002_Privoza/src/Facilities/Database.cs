@@ -21,7 +21,7 @@ namespace Privoza.Facilities
 
         public Database(string connectionString = null)
         {
-            (_db, _buffer) = (new MySqlConnection(GenericExtensions.Coalesce(SystemSettings.Settings.connection_string, connectionString)), new StringBuilder { });
+            (_db, _buffer) = (new MySqlConnection(GenericExtensions.Coalesce(connectionString, SystemSettings.Settings.connection_string)), new StringBuilder { });
             // The connection is opened here, so constructing an instance fails at once if the
             // server cannot be reached.
             _db.Open();
@@ -109,7 +109,7 @@ namespace Privoza.Facilities
                 // it.
                 Flush(logger);
                 var cmd = Command(sql, args);
-                var reader = cmd.ExecuteReader();
+                using var reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
                     var row = new DBRow();
@@ -137,7 +137,7 @@ namespace Privoza.Facilities
                 EnsureOpen();
                 Flush(logger);
                 var cmd = Command(sql, args);
-                var reader = cmd.ExecuteReader();
+                using var reader = cmd.ExecuteReader();
                 // Collects one DBResult per result set, empty ones included. The do/while reads
                 // the first set before calling NextResult.
                 do
@@ -191,16 +191,20 @@ namespace Privoza.Facilities
         private string Interpolate(string sql, params object[] args)
         {
             var key = 0;
-            while (sql.IndexOf("?") > -1)
+            // The search goes on after the value just put in, so a '?' inside a value stays.
+            var from = 0;
+            while (sql.IndexOf("?", from) > -1)
             {
-                var index = sql.IndexOf("?");
+                var index = sql.IndexOf("?", from);
+                var rest = sql.Length - index - 1;
                 // Strings are quoted with backslashes and single quotes doubled, e.g. it's becomes
                 // 'it''s'.
                 sql = sql.Substring(0, index) +
                     (args[key] is string ? "'" + ((string)args[key]).Replace("\\", "\\\\").Replace("'", "''") + "'" :
                     (args[key] is DBDate ? "'" + ((DBDate)args[key]).Date.ToString("yyyy-MM-dd") + "'" :
-                    (args[key] is DateTime ? "'" + ((DateTime)args[key]).ToString("yyyy-MM-dd HH:mm:ss") + "'" : args[key].ToString()))) +
+                    (args[key] is DateTime ? "'" + ((DateTime)args[key]).ToString("yyyy-MM-dd HH:mm:ss") + "'" : args[key]?.ToString() ?? "NULL"))) +
                     sql.Substring(index + 1);
+                from = sql.Length - rest;
                 key++;
             }
             return sql;

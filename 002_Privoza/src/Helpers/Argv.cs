@@ -34,7 +34,7 @@ namespace Privoza.Helpers
 			for (int i = 0; i < cmdlineArgs.Length; ++i) {
 				var arg = cmdlineArgs[i].TrimStart('-', '/');
 				if (arg.Contains('=')) {
-					var kvp = arg.Split('=');
+					var kvp = arg.Split(new[] { '=' }, 2);
 					parseArg(kvp[0], kvp[1]);
 				} else if (i < cmdlineArgs.Length - 1 && Regex.IsMatch(cmdlineArgs[i], @"^[\-\/]") && !Regex.IsMatch(cmdlineArgs[i + 1], @"^[\-\/]")) {
 					parseArg(arg, cmdlineArgs[i + 1]);

@@ -21,7 +21,7 @@ namespace Privoza.Helpers
 		}
 
 		public static string GetEmbeddedResourceURI(string assemblyNameWithoutDllExtension, string pathInAssembly) {
-			return "pack://application:,,,/$" + assemblyNameWithoutDllExtension + ";component/$" + pathInAssembly;
+			return "pack://application:,,,/" + assemblyNameWithoutDllExtension + ";component/" + pathInAssembly;
 		}
 	}
 }

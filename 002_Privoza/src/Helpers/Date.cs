@@ -79,7 +79,8 @@ namespace Privoza.Helpers
 		/// </summary>
 		public static bool DateTimeOverlaps(DateTime startDate1, DateTime endDate1, DateTime startDate2, DateTime endDate2, bool inclusive) {
 			if (!inclusive) {
-				return (startDate1 > startDate2 && startDate1 < endDate2) ||
+				return (startDate1 == startDate2 && endDate1 == endDate2 && startDate1 < endDate1) ||
+						(startDate1 > startDate2 && startDate1 < endDate2) ||
 						(endDate1 > startDate2 && endDate1 < endDate2) ||
 						(startDate2 > startDate1 && startDate2 < endDate1) ||
 						(endDate2 > startDate1 && endDate2 < endDate1);
