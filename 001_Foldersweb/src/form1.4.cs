@@ -181,7 +181,9 @@ namespace Foldersweb
             UpdateProgress();
             
 
-            btnGo.Enabled = true;
+            // A user's stop leaves Start off while the run unwinds; btnGo_Click's finally turns
+            // it on when the run has ended.
+            btnGo.Enabled = !userStopped;
             btnStop.Enabled = false;
 
             // Must be set before ReportUsage, which sends it.

@@ -711,9 +711,6 @@ public partial class form1 : Form
 			btnStop.Enabled = false;
 			_userStopped = true;
 			await Stop(_userStopped);
-			// Stop turned Start back on, but the run is still unwinding: btnGo_Click's finally
-			// turns it on when the run has ended.
-			btnGo.Enabled = false;
 		}
 	}
 #pragma warning restore CA1001

@@ -193,9 +193,9 @@ namespace Privoza.Facilities
             var key = 0;
             // The search goes on after the value just put in, so a '?' inside a value stays.
             var from = 0;
-            while (sql.IndexOf("?", from) > -1)
+            int index;
+            while ((index = sql.IndexOf("?", from)) > -1)
             {
-                var index = sql.IndexOf("?", from);
                 var rest = sql.Length - index - 1;
                 // Strings are quoted with backslashes and single quotes doubled, e.g. it's becomes
                 // 'it''s'.
