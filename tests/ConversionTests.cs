@@ -23,6 +23,7 @@ public sealed class ConversionSite : IDisposable
 		// A CorelDRAW file with a blue rectangle and a red circle, written by hand.
 		File.Copy(Path.Combine(FolderswebTests.Repo, "tests", "data", "shapes.cdr"), Path.Combine(media, "shapes.cdr"));
 		MakePdf(Path.Combine(media, "book.pdf"), "Chapter one", "Chapter two");
+		MakePdf(Path.Combine(media, "Scan.PDF"), "Scanned");
 		Run("/usr/bin/ffmpeg", $"-v error -f lavfi -i testsrc=duration=4:size=320x240:rate=10 -pix_fmt yuv420p \"{media}/clip.mp4\"");
 		if (HasLibreOffice)
 		{
@@ -47,7 +48,7 @@ public sealed class ConversionSite : IDisposable
 	}
 
 	// A PDF with one page of Helvetica text for each text.
-	private static void MakePdf(string path, params string[] pages)
+	internal static void MakePdf(string path, params string[] pages)
 	{
 		List<string> objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{4 + 2 * i} 0 R"))}] /Count {pages.Length} >>", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
 		foreach (string text in pages)
@@ -141,6 +142,25 @@ public class ConversionTests : IClassFixture<ConversionSite>
 		}
 		Assert.Contains("book.pdf-2.html", File.ReadAllText(site.Media("index.html")));
 		Assert.Contains("media/book.pdf-2.html", File.ReadAllText(Path.Combine(site.Root, "sitemap-page.xml")));
+		// A PDF named in capitals gets its pages too, listed under it and not as files of their own.
+		Assert.DoesNotContain(">Scan.PDF-1.html<", File.ReadAllText(site.Media("index.html")));
+		Assert.Contains("media/Scan.PDF-1.html", File.ReadAllText(Path.Combine(site.Root, "sitemap-page.xml")));
+	}
+
+	[Fact]
+	public void ALeftoverPageGoesAndThePagesOfAPdfNamedLikeItStay()
+	{
+		string root = FolderswebTests.MakeSite();
+		ConversionSite.MakePdf(Path.Combine(root, "floorplan.pdf"), "Ground floor");
+		using FormDriver driver = new FormDriver(FolderswebTests.WorkingFolder(root));
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		// plan.pdf was removed and left a page behind.
+		File.WriteAllText(Path.Combine(root, "plan.pdf-1.html"), "<p>Old plan</p>");
+		driver.Click("btnGo");
+		driver.WaitForRun();
+		Assert.False(File.Exists(Path.Combine(root, "plan.pdf-1.html")));
+		Assert.True(File.Exists(Path.Combine(root, "floorplan.pdf-1.html")));
 	}
 
 	[Fact]

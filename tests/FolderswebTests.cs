@@ -340,6 +340,22 @@ public class FolderswebTests
 	}
 
 	[Fact]
+	public void AnAutoRestartDoublesTheTimeATaskMayBeSilent()
+	{
+		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite(), settings => settings["thread_ttl"] = 1));
+		Func<bool> silentFor90SecondsIsKilled = () =>
+		{
+			Foldersweb.FolderswebTaskStatus status = new Foldersweb.FolderswebTaskStatus("x") { lastUpdateTime = Privoza.Helpers.Date.UnixTimestamp - 90 };
+			driver.UI(() => typeof(Foldersweb.form1).GetMethod("CheckStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver.Form, new object[] { status, false }));
+			return status.killswitch;
+		};
+		Assert.True(silentFor90SecondsIsKilled());
+		// As btnGo_Click's restart after a timeout leaves it.
+		driver.Set("_currentThreadAutoKillTTLMinutes", 2);
+		Assert.False(silentFor90SecondsIsKilled());
+	}
+
+	[Fact]
 	public void KillThreadsWhenNotRunningSaysSo()
 	{
 		using FormDriver driver = new FormDriver(WorkingFolder(MakeSite()));

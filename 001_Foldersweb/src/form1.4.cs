@@ -212,8 +212,8 @@ namespace Foldersweb
             {
                 // Gives a task whose last update is older than the TTL a killswitch; with a TTL of
                 // 5 minutes and timestamps in seconds, anything silent for over 300 seconds is
-                // stopped.
-                if (taskStatus.lastUpdateTime < Date.UnixTimestamp - _threadAutoKillTTLMinutes * 60)
+                // stopped. An auto-restart's doubled TTL counts while it is the larger.
+                if (taskStatus.lastUpdateTime < Date.UnixTimestamp - Math.Max(_threadAutoKillTTLMinutes, _currentThreadAutoKillTTLMinutes) * 60)
                 {
                     _threadHadTimeout = true;
                     taskStatus.killswitch = true;

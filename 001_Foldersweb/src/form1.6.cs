@@ -57,7 +57,7 @@ namespace Foldersweb
 					// "a.pdf". They never get their own list entry. If the source is gone, every
 					// such sibling is deleted; otherwise the file is recorded as a sitemap
 					// document.
-					if (Regex.IsMatch(cur, "\\.pdf-(\\d+.html(\\.cache| - foldersweb\\.(jpg|png))?)$"))
+					if (Regex.IsMatch(cur, "\\.pdf-(\\d+.html(\\.cache| - foldersweb\\.(jpg|png))?)$", RegexOptions.IgnoreCase))
 					{
 						string sourceFileName = Regex.Replace(cur, "-(\\d+.html(\\.cache| - foldersweb\\.(jpg|png))?)$", string.Empty);
 						// The comparison is an exact, case-sensitive file name match.
@@ -67,7 +67,7 @@ namespace Foldersweb
 							foreach (string file in Directory.GetFiles(parent))
 							{
 								form.CheckStop(taskStatus, true);
-								if (Regex.IsMatch(file, Regex.Escape(sourceFileName) + "-(\\d+\\.html(\\.cache| - foldersweb\\.(jpg|png))?)$"))
+								if (Regex.IsMatch(Path.GetFileName(file), "^" + Regex.Escape(sourceFileName) + "-(\\d+\\.html(\\.cache| - foldersweb\\.(jpg|png))?)$"))
 								{
 									DebugLog.Invoke($"Delete \"{file}\"");
 									form.TryDelete(file, taskStatus);
@@ -386,7 +386,7 @@ namespace Foldersweb
 					bool isOfficeDocument = new[] { "doc", "docx", "xls", "xlsx", "ppt", "pptx" }.Contains(extension);
 					// For example "report.docx" gives "report.pdf"; for a .pdf file this equals
 					// cur.
-					pdf.pdfFileNameOnly = Path.GetFileNameWithoutExtension(cur) + ".pdf";
+					pdf.pdfFileNameOnly = extension == "pdf" ? cur : Path.GetFileNameWithoutExtension(cur) + ".pdf";
 					bool convertedToPdf = false;
 					if (isOfficeDocument)
 					{
