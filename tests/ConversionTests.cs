@@ -11,6 +11,7 @@ public sealed class ConversionSite : IDisposable
 {
 	public readonly string Root = FolderswebTests.MakeSite();
 	public readonly string Log;
+	public readonly string SiteLog;
 	public static readonly bool HasLibreOffice = File.Exists("/usr/bin/soffice");
 
 	public ConversionSite()
@@ -37,6 +38,7 @@ public sealed class ConversionSite : IDisposable
 		driver.Click("btnGo");
 		driver.WaitForRun(600);
 		Log = driver.UI(() => FormDriver.Get<System.Windows.Forms.TextBox>(driver.Form, "txtLog").Text);
+		SiteLog = File.ReadAllText(Path.Combine(work, "Foldersweb-1.log"));
 	}
 
 	public string Media(string name) => Path.Combine(Root, "media", name);
@@ -145,18 +147,22 @@ public class ConversionTests : IClassFixture<ConversionSite>
 		// A PDF named in capitals gets its pages too, listed under it and not as files of their own.
 		Assert.DoesNotContain(">Scan.PDF-1.html<", File.ReadAllText(site.Media("index.html")));
 		Assert.Contains("media/Scan.PDF-1.html", File.ReadAllText(Path.Combine(site.Root, "sitemap-page.xml")));
+		// The folder is listed again once its PDFs have pages; the site log names each file once.
+		Assert.Single(site.SiteLog.Split('\n'), line => line.StartsWith("book.pdf="));
 	}
 
 	[Fact]
 	public void ALeftoverPageGoesAndThePagesOfAPdfNamedLikeItStay()
 	{
 		string root = FolderswebTests.MakeSite();
-		ConversionSite.MakePdf(Path.Combine(root, "floorplan.pdf"), "Ground floor");
+		ConversionSite.MakePdf(Path.Combine(root, "floorplan.pdf"), "Ground floor", "First floor");
+		ConversionSite.MakePdf(Path.Combine(root, "plan.pdf"), "Plan");
 		using FormDriver driver = new FormDriver(FolderswebTests.WorkingFolder(root));
 		driver.Click("btnGo");
 		driver.WaitForRun();
+		Assert.True(File.Exists(Path.Combine(root, "floorplan.pdf-2.html")));
 		// plan.pdf was removed and left a page behind.
-		File.WriteAllText(Path.Combine(root, "plan.pdf-1.html"), "<p>Old plan</p>");
+		File.Delete(Path.Combine(root, "plan.pdf"));
 		driver.Click("btnGo");
 		driver.WaitForRun();
 		Assert.False(File.Exists(Path.Combine(root, "plan.pdf-1.html")));

@@ -199,9 +199,9 @@ public class FolderswebTests
 		string docs = Read(root, "docs", "index.html");
 		Assert.Contains("<title>docs / WWW.EXAMPLE.ORG</title>", docs);
 		Assert.Contains("<a href=\"a.txt\">a.txt</a>", docs);
-		Assert.Contains("<!-- Navigation: list begin --><li class=\"folder\">\r\n<a href=\"docs/\">docs</a>\r\n</li>\r\n<!-- Navigation: list end -->", docs);
+		Assert.Contains("<!-- Navigation: list begin --><li class=\"folder\">\r\n<a href=\"https://www.example.org/docs/\">docs</a>\r\n</li>\r\n<!-- Navigation: list end -->", docs);
 		Assert.Contains("<title>old notes / docs</title>", Read(root, "docs", "old-notes", "index.html"));
-		Assert.Contains("<!-- Navigation: list begin --><li class=\"folder\">\r\n<a href=\"docs/old-notes/\">old-notes</a>\r\n<li class=\"folder\">\r\n<a href=\"docs/\">docs</a>\r\n</li>\r\n</li>\r\n<!-- Navigation: list end -->", Read(root, "docs", "old-notes", "index.html"));
+		Assert.Contains("<!-- Navigation: list begin --><li class=\"folder\">\r\n<a href=\"https://www.example.org/docs/old-notes/\">old-notes</a>\r\n<li class=\"folder\">\r\n<a href=\"https://www.example.org/docs/\">docs</a>\r\n</li>\r\n</li>\r\n<!-- Navigation: list end -->", Read(root, "docs", "old-notes", "index.html"));
 		Assert.Contains("<title>2024 / old notes / docs</title>", Read(root, "docs", "old-notes", "2024", "index.html"));
 		string music = Read(root, "music", "index.html");
 		Assert.Contains("<!-- Links: file begin --><li>Own links</li><!-- Links: file end -->", music);

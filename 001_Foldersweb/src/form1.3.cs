@@ -77,6 +77,8 @@ namespace Foldersweb
 					{
 						CheckStop(taskStatus1, true);
 						reindex = false;
+						// Each pass lists the folder anew, so the site log gets the last pass's files once.
+						filesIndexed.Clear();
 						++taskStatus1.reindexCount;
 						List<string[]> source = new List<string[]>();
 						Array.Sort<string>(folders);
@@ -105,7 +107,8 @@ namespace Foldersweb
 						bool fileExists = File.Exists(parent + "\\_navigation.html");
 						// Without _navigation.html, a nested breadcrumb is built from the web
 						// path. Each step wraps the list so far inside the next segment's <li>.
-						// For ["a","b"], the outer <li> links "a/b/" and holds the <li> for "a/".
+						// For ["a","b"], the outer <li> links the canonical URL of "a/b/" and holds
+						// the <li> for "a/".
 						// At the root there are no segments, so the result is empty and the "list
 						// empty" marker is used.
 						string replace4 = fileExists ? File.ReadAllText(parent + "\\_navigation.html") : webPathSegments.Aggregate(new string[2]
@@ -115,7 +118,7 @@ namespace Foldersweb
 						}, (Func<string[], string, string[]>)((current, segment) =>
 						{
 							current[0] += segment + "/";
-							current[1] = "<li class=\"folder\">\r\n<a href=\"" + HtmlEncode(current[0]) + "\">" + HtmlEncode(segment) + "</a>\r\n" + current[1] + "</li>\r\n";
+							current[1] = "<li class=\"folder\">\r\n<a href=\"" + CanonicalURL(current[0]) + "\">" + HtmlEncode(segment) + "</a>\r\n" + current[1] + "</li>\r\n";
 							return current;
 						}))[1];
 						bool isNullOrWhiteSpace1 = string.IsNullOrWhiteSpace(replace4);

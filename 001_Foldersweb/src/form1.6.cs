@@ -629,7 +629,7 @@ namespace Foldersweb
 											pdfPageCount = pdfDocument.Pages.Count;
 										foreach (string file in Directory.EnumerateFiles(pdfDirectory))
 										{
-											Match pageMatch = Regex.Match(file, Parse.EscapeRegex(Path.GetFileName(pdf.pdfPath)) + "-(\\d+).html$");
+											Match pageMatch = Regex.Match(Path.GetFileName(file), "^" + Parse.EscapeRegex(Path.GetFileName(pdf.pdfPath)) + "-(\\d+).html$");
 											if (pageMatch.Success && int.TryParse(pageMatch.Groups[1].Value, out int filePage) && filePage > pdfPageCount)
 											{
 												form.TryDelete(file, taskStatus);
