@@ -219,6 +219,7 @@ public class FolderswebTests
 		Assert.Contains("<title>Index Page Sitemap of site</title>", Read(root, "sitemap.html"));
 		Assert.Contains("old-notes/b.txt", Read(root, "sitemap-text.html"));
 		Assert.Contains("a.txt=", Read(work, "Foldersweb-1.log"));
+		Assert.Contains("'/'/https://www.example.org/docs/a.txt',", Read(work, "Foldersweb-1.log"));
 		Assert.Contains("Begin generate", log);
 		Assert.Contains("End generate", log);
 		Assert.Contains("Failed to submit usage statistics", log);

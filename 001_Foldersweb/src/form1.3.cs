@@ -315,7 +315,7 @@ namespace Foldersweb
 							try
 							{
 								FileInfo fileInfo = new FileInfo(parentInfo.FullName + "\\" + item);
-								current.Append(string.Concat((fileInfo.Name + "=" + fileInfo.DirectoryName).Replace('\\', '/').IfMatch(_forbiddenRegex, "[REDACTED]").JSEscape("'", string.Empty, string.Empty, string.Empty, string.Empty).Replace("'", "\\'").Replace(Environment.NewLine, "'+$$.CHAR10+'").Replace("\n", "'+$$.CHAR10+'"), IsEmpty(fileInfo.FullName) ? "'/'/" : "=>'/'/", CanonicalURL(fileInfo.DirectoryName) + "/" + UriEncode(fileInfo.Name), "',")).Append(Environment.NewLine);
+								current.Append(string.Concat((fileInfo.Name + "=" + fileInfo.DirectoryName).Replace('\\', '/').IfMatch(_forbiddenRegex, "[REDACTED]").JSEscape("'", string.Empty, string.Empty, string.Empty, string.Empty).Replace("'", "\\'").Replace(Environment.NewLine, "'+$$.CHAR10+'").Replace("\n", "'+$$.CHAR10+'"), IsEmpty(fileInfo.FullName) ? "'/'/" : "=>'/'/", CanonicalURL(fileInfo.DirectoryName) + UriEncode(fileInfo.Name), "',")).Append(Environment.NewLine);
 							}
 							catch (Exception ex)
 							{
