@@ -14,7 +14,7 @@ case "${1:-}" in
     python3 -c "import xml.etree.ElementTree as t; a = t.parse('tests/bin/results.xml').getroot().find('assembly'); print(int(a.get('passed')), 'passed,', int(a.get('failed')) + int(a.get('errors')), 'failed')" ;;
   start)
     [ -f run/Foldersweb.json ] || { mkdir -p run; cp -r sample/. run/; sed -i "s#\"root_folder\": \".*\"#\"root_folder\": \"$PWD/run/site\"#" run/Foldersweb.json; }
-    cd run && exec mono ../001_Foldersweb/bin/Debug/net48/Foldersweb.exe ;;
+    cd run && exec mono ../Foldersweb/bin/Debug/net48/Foldersweb.exe ;;
   example)
     cd examples/PrivozaExample/bin/Debug/net48 && exec mono PrivozaExample.exe ;;
 esac
