@@ -41,7 +41,7 @@ namespace Foldersweb
 			DirectoryInfo parentInfo = new DirectoryInfo(parent);
 			// Subfolders are listed even when this folder is ignored, so they are still walked
 			// below. Only the "f" paths return no subfolders, which cuts off their whole subtree.
-			string[] folders = isFPath ? new string[0] : this.GetFolders(parentInfo);
+			string[] folders = isFPath ? new string[0] : GetFolders(parentInfo);
 			if (ignoreFolder)
 			{
 				Log("Ignoring folder: " + parent, taskStatus1);
@@ -57,7 +57,7 @@ namespace Foldersweb
 					// The watchdog wakes every 5 s. It logs "Still busy" whenever 60 s or more
 					// have passed since lastUpdateTime. It ends only when indexingTaskDone is set,
 					// and the finally below always sets it.
-					taskStatus1.watchdog = new Thread((ThreadStart)(() =>
+					taskStatus1.watchdog = new Thread(() =>
 					{
 						while (!taskStatus1.indexingTaskDone)
 						{
@@ -65,12 +65,12 @@ namespace Foldersweb
 							if (Date.UnixTimestamp - taskStatus1.lastUpdateTime >= 60)
 								Log("Still busy with \"" + taskStatus1.name + "\": " + taskStatus1.currentActivity, null);
 						}
-					}));
+					});
 					taskStatus1.watchdog.Start();
 					string webPath = Regex.Replace(ToRelativeWebPath(parentInfo.FullName), "(^/+)|(/+$)", string.Empty);
-					string[] webPathSegments = webPath.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-					string lastWebPathSegment = webPathSegments.Length != 0 ? webPathSegments.Last<string>() : string.Empty;
-					string str1 = string.Empty;
+					string[] webPathSegments = webPath.Split('/', StringSplitOptions.RemoveEmptyEntries);
+					string lastWebPathSegment = webPathSegments.Length != 0 ? webPathSegments.Last() : string.Empty;
+					string html = string.Empty;
 					bool reindex = true;
 					List<string> filesIndexed = new List<string>();
 					while (reindex)
@@ -80,48 +80,47 @@ namespace Foldersweb
 						// Each pass lists the folder anew, so the site log gets the last pass's files once.
 						filesIndexed.Clear();
 						++taskStatus1.reindexCount;
-						List<string[]> source = new List<string[]>();
 						Array.Sort<string>(folders);
 						Log("\n", null);
 						Log("Indexing folder: " + parent, taskStatus1);
 						CheckStop(taskStatus1, true);
-						string[] compressedFiles = this.GetCompressedFiles(parentInfo);
-						string[] array = this.GetRegularFiles(parentInfo, false);
-						foreach (string textFile in this.GetTextFiles(parentInfo))
+						string[] compressedFiles = GetCompressedFiles(parentInfo);
+						string[] regularFiles = GetRegularFiles(parentInfo, false);
+						foreach (string textFile in GetTextFiles(parentInfo))
 						{
 							if (!inFiles.Contains(textFile))
-								inFiles.SafeAdd<string>(textFile);
+								inFiles.SafeAdd(textFile);
 						}
 						Array.Sort<string>(compressedFiles);
-						Array.Sort<string>(array);
+						Array.Sort<string>(regularFiles);
 						Log("Compressed listable files found: " + (compressedFiles.Length != 0 ? "\"" + string.Join("\" \"", compressedFiles) + "\"" : "<None>"), taskStatus1);
-						Log("Regular listable files found: " + (array.Length != 0 ? "\"" + string.Join("\" \"", array) + "\"" : "<None>"), taskStatus1);
+						Log("Regular listable files found: " + (regularFiles.Length != 0 ? "\"" + string.Join("\" \"", regularFiles) + "\"" : "<None>"), taskStatus1);
 						Log("Subfolders found in \"" + parent + "\": " + (folders.Length != 0 ? "\"" + string.Join("\" \"", folders) + "\"" : "<None>"), taskStatus1);
 						// The trailing backslash is trimmed so file names join without "\\\\".
 						// Later uses of parent, including the root comparison and the _taskMap
 						// removal, see the trimmed form.
 						parent = parent.TrimEnd('\\');
-						string replace1 = File.Exists(parent + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(parent + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->";
-						string replace2 = File.Exists(parent + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(parent + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->";
-						string replace3 = File.Exists(parent + "\\_content.html") ? "<!-- Content: begin -->" + File.ReadAllText(parent + "\\_content.html") + "<!-- Content: end -->" : "<!-- Content: blank -->";
-						bool fileExists = File.Exists(parent + "\\_navigation.html");
+						string header = File.Exists(parent + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(parent + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->";
+						string footer = File.Exists(parent + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(parent + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->";
+						string content = File.Exists(parent + "\\_content.html") ? "<!-- Content: begin -->" + File.ReadAllText(parent + "\\_content.html") + "<!-- Content: end -->" : "<!-- Content: blank -->";
+						bool navigationFileExists = File.Exists(parent + "\\_navigation.html");
 						// Without _navigation.html, a nested breadcrumb is built from the web
 						// path. Each step wraps the list so far inside the next segment's <li>.
 						// For ["a","b"], the outer <li> links the canonical URL of "a/b/" and holds
 						// the <li> for "a/".
 						// At the root there are no segments, so the result is empty and the "list
 						// empty" marker is used.
-						string replace4 = fileExists ? File.ReadAllText(parent + "\\_navigation.html") : webPathSegments.Aggregate(new string[2]
+						string navigation = navigationFileExists ? File.ReadAllText(parent + "\\_navigation.html") : webPathSegments.Aggregate(new string[2]
 						{
 	  string.Empty,
 	  string.Empty
-						}, (Func<string[], string, string[]>)((current, segment) =>
+						}, (current, segment) =>
 						{
 							current[0] += segment + "/";
 							current[1] = "<li class=\"folder\">\r\n<a href=\"" + CanonicalURL(current[0]) + "\">" + HtmlEncode(segment) + "</a>\r\n" + current[1] + "</li>\r\n";
 							return current;
-						}))[1];
-						bool isNullOrWhiteSpace1 = string.IsNullOrWhiteSpace(replace4);
+						})[1];
+						bool navigationBlank = string.IsNullOrWhiteSpace(navigation);
 						StreamWriter debug = null;
 						// A leftover index.log is removed when not in debug mode. In debug mode it
 						// is appended to across runs.
@@ -168,9 +167,9 @@ namespace Foldersweb
 									return current;
 								});
 								if (_debugMode)
-									DebugLog("Regular files:" + Environment.NewLine + string.Join(Environment.NewLine, array) + Environment.NewLine);
+									DebugLog("Regular files:" + Environment.NewLine + string.Join(Environment.NewLine, regularFiles) + Environment.NewLine);
 								FolderScope folderScope = new FolderScope { folder = new IndexedFolder { form = this, taskStatus = taskStatus1, parent = parent, parentInfo = parentInfo }, filesIndexed = filesIndexed };
-								array.Aggregate(stringBuilder, new FileIndexer { folderScope = folderScope, DebugLog = DebugLog, header = replace1, footer = replace2, navigation = replace4 }.IndexFile);
+								regularFiles.Aggregate(stringBuilder, new FileIndexer { folderScope = folderScope, DebugLog = DebugLog, header = header, footer = footer, navigation = navigation }.IndexFile);
 								reindex = folderScope.reindex;
 							}
 						}
@@ -180,21 +179,21 @@ namespace Foldersweb
 							debug?.Close();
 							debug = null;
 						}
-						string str = stringBuilder.ToString();
-						bool isNullOrWhiteSpace2 = string.IsNullOrWhiteSpace(str);
+						string listing = stringBuilder.ToString();
+						bool listingBlank = string.IsNullOrWhiteSpace(listing);
 						// Four markers tell apart a filled file, a blank file, a generated list
 						// and an empty list. Whitespace-only text counts as blank.
-						replace4 = fileExists ? (!isNullOrWhiteSpace1 ? "<!-- Navigation: file begin -->" + replace4 + "<!-- Navigation: file end -->" : "<!-- Navigation: file blank -->") : (!isNullOrWhiteSpace1 ? "<!-- Navigation: list begin -->" + replace4 + "<!-- Navigation: list end -->" : "<!-- Navigation: list empty -->");
-						string replace5 = linksFileExists ? (!isNullOrWhiteSpace2 ? "<!-- Links: file begin -->" + str + "<!-- Links: file end -->" : "<!-- Links: file blank -->") : (!isNullOrWhiteSpace2 ? "<!-- Links: list begin -->" + str + "<!-- Links: list end -->" : "<!-- Links: list empty -->");
+						navigation = navigationFileExists ? (!navigationBlank ? "<!-- Navigation: file begin -->" + navigation + "<!-- Navigation: file end -->" : "<!-- Navigation: file blank -->") : (!navigationBlank ? "<!-- Navigation: list begin -->" + navigation + "<!-- Navigation: list end -->" : "<!-- Navigation: list empty -->");
+						string links = linksFileExists ? (!listingBlank ? "<!-- Links: file begin -->" + listing + "<!-- Links: file end -->" : "<!-- Links: file blank -->") : (!listingBlank ? "<!-- Links: list begin -->" + listing + "<!-- Links: list end -->" : "<!-- Links: list empty -->");
 						// Placeholders are replaced in this order: CONTENT, FOOTER, HEADER, LINKS,
 						// NAVIGATION. Text pulled in from an earlier file is scanned by the later
 						// replacements. So a "[LINKS]" inside _content.html or _header.html is
 						// also substituted. Navigation goes in last, so its own text is left
 						// untouched.
-						str1 = this._template.Replace("[CONTENT]", replace3).Replace("[FOOTER]", replace2).Replace("[HEADER]", replace1).Replace("[LINKS]", replace5).Replace("[NAVIGATION]", replace4);
+						html = _template.Replace("[CONTENT]", content).Replace("[FOOTER]", footer).Replace("[HEADER]", header).Replace("[LINKS]", links).Replace("[NAVIGATION]", navigation);
 					}
-					string[] strArray = parentInfo.FullName.Split('\\', '/');
-					if (!str1.Contains("<title>") || Regex.Match(str1, "<title>[\\s\\S]*?</title>").Captures.Count > 0)
+					string[] pathSegments = parentInfo.FullName.Split('\\', '/');
+					if (!html.Contains("<title>") || Regex.Match(html, "<title>[\\s\\S]*?</title>").Captures.Count > 0)
 					{
 						// The title comes from the web path with hyphens turned into spaces.
 						// "music/jazz-club/live" gives "live / jazz club", then "music" is added
@@ -203,63 +202,63 @@ namespace Foldersweb
 						// push the title past 80. A single segment gives "music / HOST", where
 						// HOST is _baseUrl without its scheme, uppercased. The root gives an empty
 						// title.
-						string[] target = ToRelativeWebPath(parent).Replace("-", " ").Split('/').Where<string>((Func<string, bool>)(s => !string.IsNullOrWhiteSpace(s))).ToArray<string>();
-						string str2 = string.Empty;
-						if (((IEnumerable<string>)target).Count<string>() == 1)
+						string[] titleSegments = ToRelativeWebPath(parent).Replace("-", " ").Split('/').Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
+						string title = string.Empty;
+						if (titleSegments.Length == 1)
 						{
 							string host = Regex.Replace(_baseUrl, "https?://", string.Empty).Trim('/').ToUpper();
-							str2 = target[0] + " / " + host;
+							title = titleSegments[0] + " / " + host;
 						}
-						else if (target.Length > 1)
+						else if (titleSegments.Length > 1)
 						{
-							str2 = target[target.Length - 1] + " / " + target[target.Length - 2];
-							int leCollection = target.Length - 3;
-							while (str2.Length < 80 && leCollection >= 0)
+							title = titleSegments[titleSegments.Length - 1] + " / " + titleSegments[titleSegments.Length - 2];
+							int segmentIndex = titleSegments.Length - 3;
+							while (title.Length < 80 && segmentIndex >= 0)
 							{
-								str2 = str2 + " / " + target[leCollection];
-								--leCollection;
+								title = title + " / " + titleSegments[segmentIndex];
+								--segmentIndex;
 							}
 						}
-						str1 = Regex.Replace(str1, "<title>[\\s\\S]*?</title>", string.Empty);
+						html = Regex.Replace(html, "<title>[\\s\\S]*?</title>", string.Empty);
 						// Inserts go at the later of the first "<meta " and "</head>". For
 						// example, with a meta at 120 and </head> at 400, the title lands just
 						// before </head>. If neither is found, the index is -1, so the text goes
 						// at position 0 inside its own <head>…</head>.
-						int index = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
-						str1 = str1.Insert(Math.Max(0, index), (index < 0 ? "<head>\r\n" : string.Empty) + "<title>" + HtmlEncode(str2) + "</title>\r\n" + (index < 0 ? "</head>\r\n" : string.Empty));
+						int index = Math.Max(html.IndexOf("<meta "), html.IndexOf("</head>"));
+						html = html.Insert(Math.Max(0, index), (index < 0 ? "<head>\r\n" : string.Empty) + "<title>" + HtmlEncode(title) + "</title>\r\n" + (index < 0 ? "</head>\r\n" : string.Empty));
 					}
-					string str3 = "<link rel=\"canonical\" href=\"" + CanonicalURL(parent) + "\" />\r\n" + ("<meta name=\"generator\" content=\"Folder's Web " + Version + " (https://product-site.example)\" />\r\n");
-					int index1 = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
-					str1 = str1.Insert(Math.Max(0, index1), (index1 < 0 ? "<head>\r\n" : string.Empty) + str3 + (index1 < 0 ? "</head>\r\n" : string.Empty));
+					string canonicalAndGenerator = "<link rel=\"canonical\" href=\"" + CanonicalURL(parent) + "\" />\r\n" + ("<meta name=\"generator\" content=\"Folder's Web " + Version + " (https://product-site.example)\" />\r\n");
+					int canonicalIndex = Math.Max(html.IndexOf("<meta "), html.IndexOf("</head>"));
+					html = html.Insert(Math.Max(0, canonicalIndex), (canonicalIndex < 0 ? "<head>\r\n" : string.Empty) + canonicalAndGenerator + (canonicalIndex < 0 ? "</head>\r\n" : string.Empty));
 					// A download meta is added for a .zip lying beside this folder in its parent
 					// directory, named after the last path segment. For example, the folder
 					// …\music\jazz looks for …\music\jazz.zip. The .rar check below works the same
 					// way, so a page can get two download metas.
-					if (File.Exists(string.Join("\\", ((IEnumerable<string>)strArray).Take<string>(strArray.Length - 1)) + "\\" + lastWebPathSegment + ".zip"))
+					if (File.Exists(string.Join("\\", pathSegments.Take(pathSegments.Length - 1)) + "\\" + lastWebPathSegment + ".zip"))
 					{
-						string str4 = "<meta name=\"download\" content=\"" + FullUrlEncode(Regex.Replace(_baseUrl, "(^/+)|(/+$)", string.Empty) + "/" + webPath + ".zip") + "\" />\r\n";
-						int index2 = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
-						str1 = str1.Insert(Math.Max(0, index2), (index2 < 0 ? "<head>\r\n" : string.Empty) + str4 + (index2 < 0 ? "</head>\r\n" : string.Empty));
+						string downloadMeta = "<meta name=\"download\" content=\"" + FullUrlEncode(Regex.Replace(_baseUrl, "(^/+)|(/+$)", string.Empty) + "/" + webPath + ".zip") + "\" />\r\n";
+						int downloadIndex = Math.Max(html.IndexOf("<meta "), html.IndexOf("</head>"));
+						html = html.Insert(Math.Max(0, downloadIndex), (downloadIndex < 0 ? "<head>\r\n" : string.Empty) + downloadMeta + (downloadIndex < 0 ? "</head>\r\n" : string.Empty));
 					}
-					if (File.Exists(string.Join("\\", ((IEnumerable<string>)strArray).Take<string>(strArray.Length - 1)) + "\\" + lastWebPathSegment + ".rar"))
+					if (File.Exists(string.Join("\\", pathSegments.Take(pathSegments.Length - 1)) + "\\" + lastWebPathSegment + ".rar"))
 					{
-						string str5 = "<meta name=\"download\" content=\"" + FullUrlEncode(Regex.Replace(_baseUrl, "(^/+)|(/+$)", string.Empty) + "/" + webPath + ".rar") + "\" />\r\n";
-						int index3 = Math.Max(str1.IndexOf("<meta "), str1.IndexOf("</head>"));
-						str1 = str1.Insert(Math.Max(0, index3), (index3 < 0 ? "<head>\r\n" : string.Empty) + str5 + (index3 < 0 ? "</head>\r\n" : string.Empty));
+						string downloadMeta = "<meta name=\"download\" content=\"" + FullUrlEncode(Regex.Replace(_baseUrl, "(^/+)|(/+$)", string.Empty) + "/" + webPath + ".rar") + "\" />\r\n";
+						int downloadIndex = Math.Max(html.IndexOf("<meta "), html.IndexOf("</head>"));
+						html = html.Insert(Math.Max(0, downloadIndex), (downloadIndex < 0 ? "<head>\r\n" : string.Empty) + downloadMeta + (downloadIndex < 0 ? "</head>\r\n" : string.Empty));
 					}
 					try
 					{
 						// The page is written to a .tmp file first so the compressor can work on
 						// it in place. The finally always deletes the .tmp, whether compression or
 						// the write failed.
-						TrySaveTextFile(parent + "\\index.html.tmp", str1, taskStatus1);
+						TrySaveTextFile(parent + "\\index.html.tmp", html, taskStatus1);
 						taskStatus1.lastUpdateTime = Date.UnixTimestamp;
 						taskStatus1.lastFileWrite = parent + "\\index.html.tmp";
 						if (_settingValid.CanCompressHtml)
 						{
 							Log("Running HtmlCompressor and waiting for it to compress HTML in \"" + parent + "\\index.html.tmp\"", null);
-							string str2 = $"\"{_javaPath}\" -jar {_htmlCompressorCommandLine} --type html -o \"{parent}\\index.html.tmp\" \"{parent}\\index.html.tmp\"";
-							Log("Command line: " + str2, null);
+							string commandLine = $"\"{_javaPath}\" -jar {_htmlCompressorCommandLine} --type html -o \"{parent}\\index.html.tmp\" \"{parent}\\index.html.tmp\"";
+							Log("Command line: " + commandLine, null);
 							// The wait is polled in 500 ms steps so a stop is checked while the
 							// compressor runs. Errors from WaitForExit are ignored, and the loop
 							// ends on HasExited.
@@ -277,19 +276,19 @@ namespace Foldersweb
 									}
 								}
 								taskStatus1.childProcesses.Remove(process);
-								// On a nonzero exit code, str1 keeps the uncompressed text, and
+								// On a nonzero exit code, html keeps the uncompressed text, and
 								// that is what gets written.
 								if (process.ExitCode != 0)
 									Log("Failed to compress HTML for \"index.html.tmp\"", null);
 								else
-									str1 = File.ReadAllText(parent + "\\index.html.tmp");
+									html = File.ReadAllText(parent + "\\index.html.tmp");
 							}
 						}
 						// index.html is rewritten only when the text differs. An unchanged page
 						// keeps its old write time, and the sitemap <lastmod> reads that time.
-						if (!File.Exists(parent + "\\index.html") || str1 != File.ReadAllText(parent + "\\index.html"))
+						if (!File.Exists(parent + "\\index.html") || html != File.ReadAllText(parent + "\\index.html"))
 						{
-							TrySaveTextFile(parent + "\\index.html", str1, taskStatus1);
+							TrySaveTextFile(parent + "\\index.html", html, taskStatus1);
 							LogFile(parent + "\\index.html", taskStatus1);
 						}
 						else
@@ -338,21 +337,21 @@ namespace Foldersweb
 				taskStatus1.currentActivity = "Indexing subfolders";
 				Log("\n", null);
 				Log("Indexing folders for: " + parent, taskStatus1);
-				Func<List<FolderswebTaskStatus>, int> removeAll = (Func<List<FolderswebTaskStatus>, int>)(list => list.RemoveAll((Predicate<FolderswebTaskStatus>)(taskStatus => taskStatus.task.IsCompleted)));
+				Func<List<FolderswebTaskStatus>, int> removeAll = list => list.RemoveAll(taskStatus => taskStatus.task.IsCompleted);
 				foreach (string folder in folders)
 				{
 					CheckStop(taskStatus1, true);
-					string str = parent + "\\" + folder;
+					string folderPath = parent + "\\" + folder;
 					// Folders for which IsEmpty is true are neither indexed nor walked.
-					if (!IsEmpty(str))
+					if (!IsEmpty(folderPath))
 					{
 						// A failing subtree is logged here, so its siblings still get indexed. The
 						// custom-folder ancestry is passed down to the child.
-						Action action = (Action)(() =>
+						Action action = () =>
 						{
 							try
 							{
-								Tuple<IList<string>, IList<string>, IList<string>> lists = this.GenerateIndex(str, isCustomFolder || descendantOfCustomFolder);
+								Tuple<IList<string>, IList<string>, IList<string>> lists = GenerateIndex(folderPath, isCustomFolder || descendantOfCustomFolder);
 								lock (inFolders)
 									inFolders.AddRange(lists.Item1);
 								lock (inFiles)
@@ -364,7 +363,7 @@ namespace Foldersweb
 							{
 								Log((ex.GetType().Name + "." + CallStack.Name() + "(" + string.Join(",", CallStack.Params()) + ") - " + CallStack.StackTrace() + " - " + ExpandInnerException(ex)), null);
 							}
-						});
+						};
 						// _tasks is shared by every level of the walk. Finished tasks are pruned
 						// first, and a new one starts only while fewer than _maxThreads are
 						// listed. Otherwise the root retries every 500 ms, checking for a stop each
@@ -384,13 +383,13 @@ namespace Foldersweb
 										// the child's own lookup finds it instead of creating
 										// another. The sequential branch registers its status the
 										// same way.
-										FolderswebTaskStatus taskStatus2 = new FolderswebTaskStatus(str);
+										FolderswebTaskStatus childTaskStatus = new FolderswebTaskStatus(folderPath);
 										lock (_taskMap)
-											_taskMap[str] = taskStatus2;
-										_tasks.Add(taskStatus2);
-										taskStatus2.task = Task.Run(action);
+											_taskMap[folderPath] = childTaskStatus;
+										_tasks.Add(childTaskStatus);
+										childTaskStatus.task = Task.Run(action);
 										lock (taskStatus1.childTasks)
-											taskStatus1.childTasks.Add(taskStatus2);
+											taskStatus1.childTasks.Add(childTaskStatus);
 										started = true;
 									}
 								}
@@ -401,7 +400,7 @@ namespace Foldersweb
 								if (!started && parent != _root)
 								{
 									lock (_taskMap)
-										_taskMap[str] = new FolderswebTaskStatus(str);
+										_taskMap[folderPath] = new FolderswebTaskStatus(folderPath);
 									action();
 									started = true;
 								}
@@ -416,7 +415,7 @@ namespace Foldersweb
 						{
 							CheckStop(taskStatus1, true);
 							lock (_taskMap)
-								_taskMap[str] = new FolderswebTaskStatus(str);
+								_taskMap[folderPath] = new FolderswebTaskStatus(folderPath);
 							action();
 						}
 					}
@@ -432,9 +431,9 @@ namespace Foldersweb
 						lock (taskStatus1.childTasks)
 						{
 							removeAll(taskStatus1.childTasks);
-							taskArray = taskStatus1.childTasks.Select<FolderswebTaskStatus, Task>((Func<FolderswebTaskStatus, Task>)(taskStatus => taskStatus.task));
+							taskArray = taskStatus1.childTasks.Select(taskStatus => taskStatus.task);
 						}
-						if (Task.WaitAll(taskArray.ToArray<Task>(), 1000))
+						if (Task.WaitAll(taskArray.ToArray(), 1000))
 							break;
 					}
 				}
@@ -443,13 +442,13 @@ namespace Foldersweb
 			if (parent == _root)
 			{
 				taskStatus1.currentActivity = "Generating sitemap";
-				inFolders = inFolders.UniqueSort<string>();
-				inFiles = inFiles.UniqueSort<string>();
-				pdfPageFiles = pdfPageFiles.UniqueSort<string>();
-				_sitemapDocs = _sitemapDocs.UniqueSort<string>();
-				_sitemapPdfPages = _sitemapPdfPages.UniqueSort<string>();
-				_sitemapPics = _sitemapPics.UniqueSort<string>();
-				_sitemapVids = _sitemapVids.UniqueSort<string>();
+				inFolders = inFolders.UniqueSort();
+				inFiles = inFiles.UniqueSort();
+				pdfPageFiles = pdfPageFiles.UniqueSort();
+				_sitemapDocs = _sitemapDocs.UniqueSort();
+				_sitemapPdfPages = _sitemapPdfPages.UniqueSort();
+				_sitemapPics = _sitemapPics.UniqueSort();
+				_sitemapVids = _sitemapVids.UniqueSort();
 				Log("\n", null);
 				long totalSitemapUrls = _maxUrlsPerSitemap;
 				// The size limit is in megabytes. For example, 50 gives 52,428,800.
@@ -461,26 +460,26 @@ namespace Foldersweb
 				int totalSitemapIterations = 0;
 				// These predicates mean "done": each turns true once its running index has reached
 				// the list's count.
-				Func<bool> runCondition = (Func<bool>)(() => totalSitemapUrlCountSoFar >= inFolders.Count);
+				Func<bool> runCondition = () => totalSitemapUrlCountSoFar >= inFolders.Count;
 				int totalSitemapDocsUrlCountSoFar = 0;
 				int totalSitemapDocsIterations = 0;
-				Func<bool> runConditionDocs = (Func<bool>)(() => totalSitemapDocsUrlCountSoFar >= _sitemapDocs.Count);
+				Func<bool> runConditionDocs = () => totalSitemapDocsUrlCountSoFar >= _sitemapDocs.Count;
 				int totalSitemapPdfPageUrlCountSoFar = 0;
 				int totalSitemapPdfPageIterations = 0;
-				Func<bool> runConditionPdfPage = (Func<bool>)(() => totalSitemapPdfPageUrlCountSoFar >= _sitemapPdfPages.Count);
+				Func<bool> runConditionPdfPage = () => totalSitemapPdfPageUrlCountSoFar >= _sitemapPdfPages.Count;
 				int totalSitemapPicsUrlCountSoFar = 0;
 				int totalSitemapPicsIterations = 0;
-				Func<bool> runConditionPics = (Func<bool>)(() => totalSitemapPicsUrlCountSoFar >= _sitemapPics.Count);
+				Func<bool> runConditionPics = () => totalSitemapPicsUrlCountSoFar >= _sitemapPics.Count;
 				int totalSitemapVidsUrlCountSoFar = 0;
 				int totalSitemapVidsIterations = 0;
-				Func<bool> runConditionVids = (Func<bool>)(() => totalSitemapVidsUrlCountSoFar >= _sitemapVids.Count);
+				Func<bool> runConditionVids = () => totalSitemapVidsUrlCountSoFar >= _sitemapVids.Count;
 				int totalSitemapIndexIterations = 0;
 				int totalUrlHtmlCountSoFar = 0;
 				int totalSitemapHtmlIterations = 0;
-				Func<bool> runConditionText = (Func<bool>)(() => totalUrlHtmlCountSoFar >= inFolders.Count);
+				Func<bool> runConditionText = () => totalUrlHtmlCountSoFar >= inFolders.Count;
 				int totalTextUrlHtmlCountSoFar = 0;
 				int totalSitemapTextHtmlIterations = 0;
-				Func<bool> runConditionTextHtml = (Func<bool>)(() => totalTextUrlHtmlCountSoFar >= inFiles.Count);
+				Func<bool> runConditionTextHtml = () => totalTextUrlHtmlCountSoFar >= inFiles.Count;
 				int totalSitemapIndexHtmlIterations = 0;
 				int totalSitemapTextIndexHtmlIterations = 0;
 				Log("Generating sitemap.xml files", taskStatus1);
@@ -491,26 +490,25 @@ namespace Foldersweb
 				do
 				{
 					CheckStop(taskStatus1, true);
-					int num = totalSitemapIterations = totalSitemapIterations + 1;
-					int num1 = 0;
+					totalSitemapIterations++;
+					int urlCount = 0;
 					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
-					while (num1 < totalSitemapUrls && !runCondition())
+					while (urlCount < totalSitemapUrls && !runCondition())
 					{
 						CheckStop(taskStatus1, true);
 						string inFolder = inFolders[totalSitemapUrlCountSoFar];
 						// <lastmod> is the UTC write time of that folder's index.html.
-						string str = $"<url>\r\n<loc>{CanonicalURL(inFolder)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(inFolder + "/index.html"):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
-						if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+						string url = $"<url>\r\n<loc>{CanonicalURL(inFolder)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(inFolder + "/index.html"):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+						if (stringBuilder.Length + url.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
 							break;
-						stringBuilder.Append(str);
-						++num1;
-						num = totalSitemapUrlCountSoFar + 1;
-						totalSitemapUrlCountSoFar = num;
+						stringBuilder.Append(url);
+						++urlCount;
+						++totalSitemapUrlCountSoFar;
 					}
 					string data = stringBuilder.Append("</urlset>").ToString();
-					string str1 = _root + "\\sitemap" + (totalSitemapIterations == 1 ? string.Empty : "-" + (totalSitemapIterations - 1).ToString()) + ".xml";
-					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
-					SaveSitemap(data, exist, str1, true, taskStatus1);
+					string sitemapFile = _root + "\\sitemap" + (totalSitemapIterations == 1 ? string.Empty : "-" + (totalSitemapIterations - 1).ToString()) + ".xml";
+					string existing = File.Exists(sitemapFile) ? File.ReadAllText(sitemapFile) : string.Empty;
+					SaveSitemap(data, existing, sitemapFile, true, taskStatus1);
 				}
 				while (!runCondition());
 				DeleteOldSitemapFiles("sitemap*.xml*", "sitemap-(\\d*)\\.xml", totalSitemapIterations);
@@ -518,10 +516,10 @@ namespace Foldersweb
 				do
 				{
 					CheckStop(taskStatus1, true);
-					int num = totalSitemapDocsIterations = totalSitemapDocsIterations + 1;
-					int num1 = 0;
+					totalSitemapDocsIterations++;
+					int urlCount = 0;
 					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
-					while (num1 < totalSitemapUrls && !runConditionDocs())
+					while (urlCount < totalSitemapUrls && !runConditionDocs())
 					{
 						CheckStop(taskStatus1, true);
 						string sitemapDoc = _sitemapDocs[totalSitemapDocsUrlCountSoFar];
@@ -533,19 +531,18 @@ namespace Foldersweb
 						}
 						else
 						{
-							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapDoc)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapDoc):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
-							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+							string url = $"<url>\r\n<loc>{CanonicalURL(sitemapDoc)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapDoc):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + url.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
 								break;
-							stringBuilder.Append(str);
+							stringBuilder.Append(url);
 						}
-						++num1;
-						num = totalSitemapDocsUrlCountSoFar + 1;
-						totalSitemapDocsUrlCountSoFar = num;
+						++urlCount;
+						++totalSitemapDocsUrlCountSoFar;
 					}
 					string data = stringBuilder.Append("</urlset>").ToString();
-					string str1 = _root + "\\sitemap-docs" + (totalSitemapDocsIterations == 1 ? string.Empty : "-" + (totalSitemapDocsIterations - 1).ToString()) + ".xml";
-					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
-					SaveSitemap(data, exist, str1, true, taskStatus1);
+					string sitemapFile = _root + "\\sitemap-docs" + (totalSitemapDocsIterations == 1 ? string.Empty : "-" + (totalSitemapDocsIterations - 1).ToString()) + ".xml";
+					string existing = File.Exists(sitemapFile) ? File.ReadAllText(sitemapFile) : string.Empty;
+					SaveSitemap(data, existing, sitemapFile, true, taskStatus1);
 				}
 				while (!runConditionDocs());
 				DeleteOldSitemapFiles("sitemap-docs*.xml*", "sitemap-docs-(\\d*)\\.xml", totalSitemapDocsIterations);
@@ -553,10 +550,10 @@ namespace Foldersweb
 				do
 				{
 					CheckStop(taskStatus1, true);
-					int num = totalSitemapPdfPageIterations = totalSitemapPdfPageIterations + 1;
-					int num1 = 0;
+					totalSitemapPdfPageIterations++;
+					int urlCount = 0;
 					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
-					while (num1 < totalSitemapUrls && !runConditionPdfPage())
+					while (urlCount < totalSitemapUrls && !runConditionPdfPage())
 					{
 						CheckStop(taskStatus1, true);
 						string sitemapPdfPage = _sitemapPdfPages[totalSitemapPdfPageUrlCountSoFar];
@@ -566,19 +563,18 @@ namespace Foldersweb
 						}
 						else
 						{
-							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapPdfPage)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapPdfPage):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
-							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+							string url = $"<url>\r\n<loc>{CanonicalURL(sitemapPdfPage)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapPdfPage):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + url.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
 								break;
-							stringBuilder.Append(str);
+							stringBuilder.Append(url);
 						}
-						++num1;
-						num = totalSitemapPdfPageUrlCountSoFar + 1;
-						totalSitemapPdfPageUrlCountSoFar = num;
+						++urlCount;
+						++totalSitemapPdfPageUrlCountSoFar;
 					}
 					string data = stringBuilder.Append("</urlset>").ToString();
-					string str1 = _root + "\\sitemap-page" + (totalSitemapPdfPageIterations == 1 ? string.Empty : "-" + (totalSitemapPdfPageIterations - 1).ToString()) + ".xml";
-					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
-					SaveSitemap(data, exist, str1, true, taskStatus1);
+					string sitemapFile = _root + "\\sitemap-page" + (totalSitemapPdfPageIterations == 1 ? string.Empty : "-" + (totalSitemapPdfPageIterations - 1).ToString()) + ".xml";
+					string existing = File.Exists(sitemapFile) ? File.ReadAllText(sitemapFile) : string.Empty;
+					SaveSitemap(data, existing, sitemapFile, true, taskStatus1);
 				}
 				while (!runConditionPdfPage());
 				DeleteOldSitemapFiles("sitemap-page*.xml*", "sitemap-page-(\\d*)\\.xml", totalSitemapPdfPageIterations);
@@ -586,10 +582,10 @@ namespace Foldersweb
 				do
 				{
 					CheckStop(taskStatus1, true);
-					int num = totalSitemapPicsIterations = totalSitemapPicsIterations + 1;
-					int num1 = 0;
+					totalSitemapPicsIterations++;
+					int urlCount = 0;
 					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
-					while (num1 < totalSitemapUrls && !runConditionPics())
+					while (urlCount < totalSitemapUrls && !runConditionPics())
 					{
 						CheckStop(taskStatus1, true);
 						string sitemapPic = _sitemapPics[totalSitemapPicsUrlCountSoFar];
@@ -599,19 +595,18 @@ namespace Foldersweb
 						}
 						else
 						{
-							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapPic)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapPic):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
-							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+							string url = $"<url>\r\n<loc>{CanonicalURL(sitemapPic)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapPic):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + url.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
 								break;
-							stringBuilder.Append(str);
+							stringBuilder.Append(url);
 						}
-						++num1;
-						num = totalSitemapPicsUrlCountSoFar + 1;
-						totalSitemapPicsUrlCountSoFar = num;
+						++urlCount;
+						++totalSitemapPicsUrlCountSoFar;
 					}
 					string data = stringBuilder.Append("</urlset>").ToString();
-					string str1 = _root + "\\sitemap-pics" + (totalSitemapPicsIterations == 1 ? string.Empty : "-" + (totalSitemapPicsIterations - 1).ToString()) + ".xml";
-					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
-					SaveSitemap(data, exist, str1, true, taskStatus1);
+					string sitemapFile = _root + "\\sitemap-pics" + (totalSitemapPicsIterations == 1 ? string.Empty : "-" + (totalSitemapPicsIterations - 1).ToString()) + ".xml";
+					string existing = File.Exists(sitemapFile) ? File.ReadAllText(sitemapFile) : string.Empty;
+					SaveSitemap(data, existing, sitemapFile, true, taskStatus1);
 				}
 				while (!runConditionPics());
 				DeleteOldSitemapFiles("sitemap-pics*.xml*", "sitemap-pics-(\\d*)\\.xml", totalSitemapPicsIterations);
@@ -619,10 +614,10 @@ namespace Foldersweb
 				do
 				{
 					CheckStop(taskStatus1, true);
-					int num = totalSitemapVidsIterations = totalSitemapVidsIterations + 1;
-					int num1 = 0;
+					totalSitemapVidsIterations++;
+					int urlCount = 0;
 					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">\r\n");
-					while (num1 < totalSitemapUrls && !runConditionVids())
+					while (urlCount < totalSitemapUrls && !runConditionVids())
 					{
 						CheckStop(taskStatus1, true);
 						string sitemapVid = _sitemapVids[totalSitemapVidsUrlCountSoFar];
@@ -632,19 +627,18 @@ namespace Foldersweb
 						}
 						else
 						{
-							string str = $"<url>\r\n<loc>{CanonicalURL(sitemapVid)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapVid):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
-							if (stringBuilder.Length + str.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
+							string url = $"<url>\r\n<loc>{CanonicalURL(sitemapVid)}</loc>\r\n<lastmod>{File.GetLastWriteTimeUtc(sitemapVid):yyyy-MM-ddTHH:mm:ss+00:00}</lastmod>\r\n</url>\r\n";
+							if (stringBuilder.Length + url.Length + "</urlset>".Length > MAX_SITEMAP_SIZE)
 								break;
-							stringBuilder.Append(str);
+							stringBuilder.Append(url);
 						}
-						++num1;
-						num = totalSitemapVidsUrlCountSoFar + 1;
-						totalSitemapVidsUrlCountSoFar = num;
+						++urlCount;
+						++totalSitemapVidsUrlCountSoFar;
 					}
 					string data = stringBuilder.Append("</urlset>").ToString();
-					string str1 = _root + "\\sitemap-vids" + (totalSitemapVidsIterations == 1 ? string.Empty : "-" + (totalSitemapVidsIterations - 1).ToString()) + ".xml";
-					string exist = File.Exists(str1) ? File.ReadAllText(str1) : string.Empty;
-					SaveSitemap(data, exist, str1, true, taskStatus1);
+					string sitemapFile = _root + "\\sitemap-vids" + (totalSitemapVidsIterations == 1 ? string.Empty : "-" + (totalSitemapVidsIterations - 1).ToString()) + ".xml";
+					string existing = File.Exists(sitemapFile) ? File.ReadAllText(sitemapFile) : string.Empty;
+					SaveSitemap(data, existing, sitemapFile, true, taskStatus1);
 				}
 				while (!runConditionVids());
 				DeleteOldSitemapFiles("sitemap-vids*.xml*", "sitemap-vids-(\\d*)\\.xml", totalSitemapVidsIterations);
@@ -653,45 +647,41 @@ namespace Foldersweb
 				do
 				{
 					CheckStop(taskStatus1, true);
-					int num = totalSitemapHtmlIterations = totalSitemapHtmlIterations + 1;
-					int num1 = 0;
+					totalSitemapHtmlIterations++;
 					// The page is built from the template with empty content and the root's
 					// header, footer and navigation files.
-					StringBuilder stringBuilder = new StringBuilder(this._template).Replace("[CONTENT]", string.Empty).Replace("[FOOTER]", File.Exists(_root + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(_root + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->").Replace("[HEADER]", File.Exists(_root + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(_root + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->").Replace("[NAVIGATION]", File.Exists(_root + "\\_navigation.html") ? "<!-- Navigation: begin -->" + File.ReadAllText(_root + "\\_navigation.html") + "<!-- Navigation: end -->" : "<!-- Navigation: blank -->");
-					StringBuilder stringBuilder2 = new StringBuilder();
+					StringBuilder stringBuilder = new StringBuilder(_template).Replace("[CONTENT]", string.Empty).Replace("[FOOTER]", File.Exists(_root + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(_root + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->").Replace("[HEADER]", File.Exists(_root + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(_root + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->").Replace("[NAVIGATION]", File.Exists(_root + "\\_navigation.html") ? "<!-- Navigation: begin -->" + File.ReadAllText(_root + "\\_navigation.html") + "<!-- Navigation: end -->" : "<!-- Navigation: blank -->");
+					StringBuilder links = new StringBuilder();
 					// There is no per-page limit here, so this inner loop consumes every folder
 					// into a single page.
 					while (!runConditionText())
 					{
 						CheckStop(taskStatus1, true);
 						string folder = inFolders[totalUrlHtmlCountSoFar];
-						string Str = "<li class=\"folder is-folder" + (IsEmpty(inFolders[totalUrlHtmlCountSoFar]) ? "empty" : string.Empty) + "\"><a href=\"" + CanonicalURL(folder) + "\">" + CanonicalURL(folder) + "</a></li>" + "\r\n";
-						stringBuilder2.Append(Str);
-						++num1;
-						num = totalUrlHtmlCountSoFar + 1;
-						totalUrlHtmlCountSoFar = num;
+						string listItem = "<li class=\"folder is-folder" + (IsEmpty(inFolders[totalUrlHtmlCountSoFar]) ? "empty" : string.Empty) + "\"><a href=\"" + CanonicalURL(folder) + "\">" + CanonicalURL(folder) + "</a></li>" + "\r\n";
+						links.Append(listItem);
+						++totalUrlHtmlCountSoFar;
 					}
 					// Every <title> in the page is replaced with the sitemap title.
-					string str1 = Regex.Replace(stringBuilder.Replace("[LINKS]", "<!-- Links: begin -->" + stringBuilder2.ToString() + "<!-- Links: end -->").ToString(), "<title>[\\s\\S]*?</title>", "<title>Index Page Sitemap of " + HtmlEncode(_siteName) + "</title>");
-					string str2 = totalSitemapHtmlIterations == 1 ? string.Empty : (totalSitemapHtmlIterations - 1).ToString();
+					string page = Regex.Replace(stringBuilder.Replace("[LINKS]", "<!-- Links: begin -->" + links.ToString() + "<!-- Links: end -->").ToString(), "<title>[\\s\\S]*?</title>", "<title>Index Page Sitemap of " + HtmlEncode(_siteName) + "</title>");
+					string number = totalSitemapHtmlIterations == 1 ? string.Empty : (totalSitemapHtmlIterations - 1).ToString();
 					// HTML sitemap pages are numbered without a hyphen: sitemap.html, then
 					// sitemap1.html, sitemap2.html and so on.
-					string str3 = _root + "\\sitemap" + str2 + ".html";
-					string str4 = File.Exists(str3) ? File.ReadAllText(str3) : string.Empty;
-					SaveSitemap(str1, str4, str3, false, taskStatus1);
+					string sitemapFile = _root + "\\sitemap" + number + ".html";
+					string existing = File.Exists(sitemapFile) ? File.ReadAllText(sitemapFile) : string.Empty;
+					SaveSitemap(page, existing, sitemapFile, false, taskStatus1);
 				}
 				while (!runConditionText());
 				DeleteOldSitemapFiles("sitemap*.html*", "sitemap(\\d*)\\.html", totalSitemapHtmlIterations);
 				DeleteOldSitemapFiles("sitemap-index*.html*", "sitemap-index(\\d*)\\.html", totalSitemapIndexHtmlIterations);
 				Log("Generating sitemap-text.html files", taskStatus1);
-				List<string> source1 = new List<string>();
+				List<string> listedHashes = new List<string>();
 				do
 				{
 					CheckStop(taskStatus1, true);
-					int num = totalSitemapTextHtmlIterations = totalSitemapTextHtmlIterations + 1;
-					int num1 = 0;
-					StringBuilder stringBuilder = new StringBuilder(this._template).Replace("[CONTENT]", string.Empty).Replace("[FOOTER]", File.Exists(_root + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(_root + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->").Replace("[HEADER]", File.Exists(_root + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(_root + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->").Replace("[NAVIGATION]", File.Exists(_root + "\\_navigation.html") ? "<!-- Navigation: begin -->" + File.ReadAllText(_root + "\\_navigation.html") + "<!-- Navigation: end -->" : "<!-- Navigation: blank -->");
-					StringBuilder stringBuilder2 = new StringBuilder();
+					totalSitemapTextHtmlIterations++;
+					StringBuilder stringBuilder = new StringBuilder(_template).Replace("[CONTENT]", string.Empty).Replace("[FOOTER]", File.Exists(_root + "\\_footer.html") ? "<!-- Footer: begin -->" + File.ReadAllText(_root + "\\_footer.html") + "<!-- Footer: end -->" : "<!-- Footer: blank -->").Replace("[HEADER]", File.Exists(_root + "\\_header.html") ? "<!-- Header: begin -->" + File.ReadAllText(_root + "\\_header.html") + "<!-- Header: end -->" : "<!-- Header: blank -->").Replace("[NAVIGATION]", File.Exists(_root + "\\_navigation.html") ? "<!-- Navigation: begin -->" + File.ReadAllText(_root + "\\_navigation.html") + "<!-- Navigation: end -->" : "<!-- Navigation: blank -->");
+					StringBuilder links = new StringBuilder();
 					while (!runConditionTextHtml())
 					{
 						CheckStop(taskStatus1, true);
@@ -703,26 +693,24 @@ namespace Foldersweb
 						else
 						{
 							// Files are deduplicated by the MD5 of their content. Of two identical
-							// files, only the first in sorted order is listed. source1 lives
+							// files, only the first in sorted order is listed. listedHashes lives
 							// outside the page loop, so the dedupe holds across pages.
-							string str1 = Md5File(inFile);
-							if (!source1.Contains(str1))
+							string md5 = Md5File(inFile);
+							if (!listedHashes.Contains(md5))
 							{
-								source1.Add(str1);
+								listedHashes.Add(md5);
 								string extension = GetExtension(inFile);
-								string Str2 = "<li class=\"file is-file is-" + extension + " is-file-" + extension + "\"><a href=\"" + CanonicalURL(Path.GetDirectoryName(inFile)) + UriEncode(Path.GetFileName(inFile)) + "\">" + CanonicalURL(Path.GetDirectoryName(inFile)) + HtmlEncode(Path.GetFileName(inFile)) + "</a></li>" + "\r\n";
-								stringBuilder2.Append(Str2);
+								string listItem = "<li class=\"file is-file is-" + extension + " is-file-" + extension + "\"><a href=\"" + CanonicalURL(Path.GetDirectoryName(inFile)) + UriEncode(Path.GetFileName(inFile)) + "\">" + CanonicalURL(Path.GetDirectoryName(inFile)) + HtmlEncode(Path.GetFileName(inFile)) + "</a></li>" + "\r\n";
+								links.Append(listItem);
 							}
 						}
-						++num1;
-						num = totalTextUrlHtmlCountSoFar + 1;
-						totalTextUrlHtmlCountSoFar = num;
+						++totalTextUrlHtmlCountSoFar;
 					}
-					string str = Regex.Replace(stringBuilder.Replace("[LINKS]", "<!-- Links: begin -->" + stringBuilder2.ToString() + "<!-- Links: end -->").ToString(), "<title>[\\s\\S]*?</title>", "<title>Searchable Text Sitemap of " + HtmlEncode(_siteName) + "</title>");
-					string str2 = totalSitemapTextHtmlIterations == 1 ? string.Empty : (totalSitemapTextHtmlIterations - 1).ToString();
-					string str3 = _root + "\\sitemap-text" + str2 + ".html";
-					string str4 = File.Exists(str3) ? File.ReadAllText(str3) : string.Empty;
-					SaveSitemap(str, str4, str3, false, taskStatus1);
+					string page = Regex.Replace(stringBuilder.Replace("[LINKS]", "<!-- Links: begin -->" + links.ToString() + "<!-- Links: end -->").ToString(), "<title>[\\s\\S]*?</title>", "<title>Searchable Text Sitemap of " + HtmlEncode(_siteName) + "</title>");
+					string number = totalSitemapTextHtmlIterations == 1 ? string.Empty : (totalSitemapTextHtmlIterations - 1).ToString();
+					string sitemapFile = _root + "\\sitemap-text" + number + ".html";
+					string existing = File.Exists(sitemapFile) ? File.ReadAllText(sitemapFile) : string.Empty;
+					SaveSitemap(page, existing, sitemapFile, false, taskStatus1);
 				}
 				while (!runConditionTextHtml());
 				DeleteOldSitemapFiles("sitemap-text*.html*", "sitemap-text(\\d*)\\.html", totalSitemapTextHtmlIterations);
