@@ -27,30 +27,30 @@ namespace Foldersweb
                 // With no file, an empty object gives null for every key, so the defaults after ??
                 // apply. Each setting has its own try, so a mistyped value leaves only that field
                 // unchanged.
-                dynamic jsonStr = GetJson<dynamic>("Foldersweb.json") ?? new JObject();
-                try { if (_sites == null) _sites = jsonStr.sites ?? new JObject(); } catch { }
+                dynamic settings = GetJson<dynamic>("Foldersweb.json") ?? new JObject();
+                try { if (_sites == null) _sites = settings.sites ?? new JObject(); } catch { }
                 // The snake_case key wins; the camelCase key is a fallback.
-                try { if (_libreOfficePortablePath == null) _libreOfficePortablePath = jsonStr.libreoffice_portable_path ?? jsonStr.libreOfficePortablePath ?? null; } catch { }
-                try { _libreOfficeSingleInstance = jsonStr.libreoffice_single_instance ?? jsonStr.libreOfficeSingleInstance ?? true; } catch { }
-                try { if (_ffmpegPath == null) _ffmpegPath = jsonStr.ffmpeg_path ?? null; } catch { }
-                try { if (_pdftohtmlPath == null) _pdftohtmlPath = jsonStr.pdftohtml_path ?? null; } catch { }
-                try { if (_aiToPngPath == null) _aiToPngPath = jsonStr.aitopng_path ?? null; } catch { }
-                try { if (_javaPath == null) _javaPath = jsonStr.java_path ?? null; } catch { }
-                try { if (_htmlCompressorCommandLine == null) _htmlCompressorCommandLine = jsonStr.html_compressor ?? null; } catch { }
-                try { if (_pythonPath == null) _pythonPath = jsonStr.python_path ?? null; } catch { }
-                try { _maxSitemapSizeMb = jsonStr.max_sitemap_size_mb ?? 10; } catch { }
-                try { _maxUrlsPerSitemap = jsonStr.max_urls_per_sitemap ?? 50000; } catch { }
-                try { _maxSitemapsPerSite = jsonStr.max_sitemaps_per_site ?? 50000; } catch { }
-                try { _maxThreads = jsonStr.max_threads ?? 10; } catch { }
-                try { _threadAutoKillTTLMinutes = jsonStr.thread_ttl ?? 5; } catch { }
-                try { _threadNoReportTTLMinutes = jsonStr.thread_noreport_ttl ?? 60; } catch { }
-                try { _autoRestart = jsonStr.auto_restart ?? true; } catch { }
+                try { if (_libreOfficePortablePath == null) _libreOfficePortablePath = settings.libreoffice_portable_path ?? settings.libreOfficePortablePath ?? null; } catch { }
+                try { _libreOfficeSingleInstance = settings.libreoffice_single_instance ?? settings.libreOfficeSingleInstance ?? true; } catch { }
+                try { if (_ffmpegPath == null) _ffmpegPath = settings.ffmpeg_path ?? null; } catch { }
+                try { if (_pdftohtmlPath == null) _pdftohtmlPath = settings.pdftohtml_path ?? null; } catch { }
+                try { if (_aiToPngPath == null) _aiToPngPath = settings.aitopng_path ?? null; } catch { }
+                try { if (_javaPath == null) _javaPath = settings.java_path ?? null; } catch { }
+                try { if (_htmlCompressorCommandLine == null) _htmlCompressorCommandLine = settings.html_compressor ?? null; } catch { }
+                try { if (_pythonPath == null) _pythonPath = settings.python_path ?? null; } catch { }
+                try { _maxSitemapSizeMb = settings.max_sitemap_size_mb ?? 10; } catch { }
+                try { _maxUrlsPerSitemap = settings.max_urls_per_sitemap ?? 50000; } catch { }
+                try { _maxSitemapsPerSite = settings.max_sitemaps_per_site ?? 50000; } catch { }
+                try { _maxThreads = settings.max_threads ?? 10; } catch { }
+                try { _threadAutoKillTTLMinutes = settings.thread_ttl ?? 5; } catch { }
+                try { _threadNoReportTTLMinutes = settings.thread_noreport_ttl ?? 60; } catch { }
+                try { _autoRestart = settings.auto_restart ?? true; } catch { }
                 // A value that is not a JSON array gives an empty priority list.
-                try { _fileTypePriority = (jsonStr.filetype_priority as JArray)?.Select(token => (string)token).ToArray() ?? Array.Empty<string>(); } catch { }
-                try { _fastIndexMode = jsonStr.fast_index_mode ?? false; } catch { }
-                try { _twoPassMode = jsonStr.two_pass_mode ?? false; } catch { }
-                try { _debugMode = jsonStr.debug_mode ?? false; } catch { }
-                try { _logLength = jsonStr.log_length ?? 10000; } catch { }
+                try { _fileTypePriority = (settings.filetype_priority as JArray)?.Select(token => (string)token).ToArray() ?? Array.Empty<string>(); } catch { }
+                try { _fastIndexMode = settings.fast_index_mode ?? false; } catch { }
+                try { _twoPassMode = settings.two_pass_mode ?? false; } catch { }
+                try { _debugMode = settings.debug_mode ?? false; } catch { }
+                try { _logLength = settings.log_length ?? 10000; } catch { }
                 // Without a site name, or with a name absent from sites, the site fields are not
                 // read and root, address and ignore list keep their previous values.
                 if (!string.IsNullOrWhiteSpace(_siteName) && _sites[_siteName] != null)
