@@ -501,8 +501,6 @@ namespace Foldersweb
 					pdf.pdfPath = isOfficeDocument ? parent + "\\" + pdf.pdfFileNameOnly : entry.path;
 					pdf.previousTitlePrefixes = new List<string>();
 					pdf.titles = new Dictionary<int, string>();
-					pdf.GeneratePDFPageTitle = pdf.GeneratePageTitle;
-					var generateLinks = pdf.GenerateLinks;
 
 					#region PDF preview and PDF to HTML
 					if (pdf.isPdf && File.Exists(pdf.pdfPath))
@@ -887,7 +885,7 @@ namespace Foldersweb
 										html = File.ReadAllText(pagePath + ".cache");
 										form.CheckStop(taskStatus, true);
 										DebugLog.Invoke($"PDF to HTML - generate page title for \"{pdf.pdfPath}-{pageNumber}.html\"");
-										string title = form.IsFastIndexMode ? null : pdf.GeneratePDFPageTitle(html, pageNumber, pageCount);
+										string title = form.IsFastIndexMode ? null : pdf.GeneratePageTitle(html, pageNumber, pageCount);
 										if (entry.IsStale($"pdftohtml-apply-template-{pageNumber}", 11L, pdf.pdfPath, false) | templateStale)
 										{
 											DebugLog.Invoke($"PDF to HTML - apply template to \"{pdf.pdfPath}-{pageNumber}.html\"");
@@ -912,7 +910,7 @@ namespace Foldersweb
 												.Replace("[CONTENT]", "<!-- Content: begin -->" + Regex.Replace(html, "(<!DOCTYPE[\\s\\S]+<meta charset=\"utf-8\">|</head>|<body>|</body>|</html>)\\s*", string.Empty) + "<!-- Content: end -->")
 												.Replace("[FOOTER]", footer)
 												.Replace("[HEADER]", headerHtml)
-												.Replace("[LINKS]", "<!-- Links: begin -->" + generateLinks(page + 1) + "<!-- Links: end-->")
+												.Replace("[LINKS]", "<!-- Links: begin -->" + pdf.GenerateLinks(page + 1) + "<!-- Links: end-->")
 												.Replace("[NAVIGATION]", $"<!-- Navigation: begin -->{navigation}<li><a href=\"{form.UriEncode(pdf.pdfFileNameOnly)}\">{form.HtmlEncode(pdf.pdfFileNameOnly)}</a></li><li>Page {page + 1} of {pageCount}</li><!-- Navigation: end -->");
 											DebugLog.Invoke($"PDF to HTML - apply template to \"{pdf.pdfPath}-{pageNumber}.html\"");
 											form.TrySaveTextFile(pagePath, html, taskStatus);
@@ -1353,7 +1351,7 @@ namespace Foldersweb
 					string previewImage = (isVideo | isImage | isOfficeDocument | pdf.isPdf) && File.Exists(previewPath) && IsValidImageFile(previewPath)
 						? $"<br><img src=\"{form.UriEncode(cur + " - foldersweb.jpg")}\" alt=\"{form.HtmlEncode(Path.GetFileName(cur))}\">"
 						: "";
-					total.Append($"<li class=\"file is-file{classes}{(isSame ? " is-same is-file-same" : "")}\"><a href=\"{form.UriEncode(cur)}\">{form.HtmlEncode(cur)}{previewImage}</a></li>" + generateLinks(0));
+					total.Append($"<li class=\"file is-file{classes}{(isSame ? " is-same is-file-same" : "")}\"><a href=\"{form.UriEncode(cur)}\">{form.HtmlEncode(cur)}{previewImage}</a></li>" + pdf.GenerateLinks(0));
 					DebugLog.Invoke($"Index success - {cur}");
 					return total;
 				}

@@ -113,7 +113,6 @@ public partial class form1
 		internal Dictionary<int, string> titles;
 		internal List<string> previousTitlePrefixes;
 		internal string[] newFilenameComponents;
-		internal Func<string, int, int, string> GeneratePDFPageTitle;
 
 		/// <summary>
 		/// The page's first line of text that no earlier page began with (a running header is
