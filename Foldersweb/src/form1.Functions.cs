@@ -417,7 +417,7 @@ namespace Foldersweb
 			{
 				using (var ctx = new DBContext())
 				{
-					txtLog.Text = ctx.Logs.FirstOrDefault()?.Log1 ?? string.Empty;
+					txtLog.Text = ctx.Logs.FirstOrDefault()?.Text ?? string.Empty;
 					_newLogText = txtLog.Text;
 
 					txtUpdated.Text = ctx.Logs.FirstOrDefault()?.Updated ?? string.Empty;

@@ -21,10 +21,10 @@ namespace Foldersweb
 
                 var folders = GetFolders(info);
                 var cnt = GetFiles(info).Length;
-                foreach (var folders1 in folders)
+                foreach (var subfolder in folders)
                 {
                     CheckStop(taskStatus,true);
-                    cnt += CountFiles(folder + "\\" + folders1,taskStatus);
+                    cnt += CountFiles(folder + "\\" + subfolder,taskStatus);
                 }
 
                 return cnt;
@@ -48,10 +48,10 @@ namespace Foldersweb
 
                 var folders=GetFolders(new DirectoryInfo(folder));
                 int cnt = folders.Length;
-                foreach (var folder1 in folders)
+                foreach (var subfolder in folders)
                 {
                     CheckStop(taskStatus, true);
-                    cnt += CountSubFolders(folder + "\\" + folder1, taskStatus);
+                    cnt += CountSubFolders(folder + "\\" + subfolder, taskStatus);
                 }
 
                 return cnt;

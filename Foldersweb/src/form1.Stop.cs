@@ -89,8 +89,8 @@ namespace Foldersweb
                 LogFile(filename, null);
                 if (compress)
                 {
-                    using (FileStream originalFile = new FileStream(filename + ".gz", FileMode.Create))
-                    using (GZipStream compressor = new GZipStream(originalFile, CompressionLevel.Optimal))
+                    using (FileStream gzipFile = new FileStream(filename + ".gz", FileMode.Create))
+                    using (GZipStream compressor = new GZipStream(gzipFile, CompressionLevel.Optimal))
                     {
                         byte[] databytes = Encoding.UTF8.GetBytes(newData);
                         compressor.Write(databytes, 0, databytes.Length);

@@ -441,7 +441,7 @@ public partial class form1 : Form
 					_db.Logs.RemoveRange(_db.Logs.ToList());
 					_db.Logs.Add(new Log
 					{
-						Log1 = txtLog.Text,
+						Text = txtLog.Text,
 						Updated = txtUpdated.Text
 					});
 					_db.SaveChanges();

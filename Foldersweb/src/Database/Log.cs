@@ -6,6 +6,6 @@ public class Log
 {
 	public int Id { get; set; }
 	[Column("Log")]
-	public string Log1 { get; set; }
+	public string Text { get; set; }
 	public string Updated { get; set; }
 }
