@@ -23,16 +23,16 @@ namespace Privoza.Helpers
 		/// {1,4} and {2,3} give {4,3,2,1}.
 		/// </summary>
 		public static int[] MergeAndReorder(int[] a, int[] b) {
-			int[] out_le = new int[a.Length + b.Length];
+			int[] merged = new int[a.Length + b.Length];
 			int ai = a.Length - 1;
 			int bi = b.Length - 1;
-			for (int oi = 0; oi < out_le.Length; ++oi) {
-				out_le[oi] = ai == -1 ? b[bi--]
+			for (int oi = 0; oi < merged.Length; ++oi) {
+				merged[oi] = ai == -1 ? b[bi--]
 							: bi == -1 ? a[ai--]
 							: a[ai] > b[bi] ? a[ai--]
 							: b[bi--];
 			}
-			return out_le;
+			return merged;
 		}
 	}
 }
