@@ -50,18 +50,18 @@ namespace Privoza.Logging
 		}
 
 		private void Log(string filename, object message) {
-			object timestamp = DateTime.UtcNow.AddMinutes(_timezoneMinutesOffset).ToString("yyyy-MM-dd HH:mm:ss");
-			object loggedMessage = LogHelper.Loggify(timestamp + Environment.NewLine + message);
+			string timestamp = DateTime.UtcNow.AddMinutes(_timezoneMinutesOffset).ToString("yyyy-MM-dd HH:mm:ss");
+			string loggedMessage = LogHelper.Loggify(timestamp + Environment.NewLine + message);
 
 			try {
-				File.AppendAllText(Path.Combine(GetDynamicLogFilePath(), filename), (string) loggedMessage);
+				File.AppendAllText(Path.Combine(GetDynamicLogFilePath(), filename), loggedMessage);
 
 				if (_logToConsole) {
 					Console.WriteLine(loggedMessage);
 				}
 			} catch (Exception ex) {
 				loggedMessage += LogHelper.Loggify(timestamp + Environment.NewLine + ExceptionHelper.ExceptionToString(ex));
-				_email.Send(_developerEmail, _appName + " FileLogger - " + filename, (string) loggedMessage).Wait();
+				_email.Send(_developerEmail, _appName + " FileLogger - " + filename, loggedMessage).Wait();
 
 				if (_logToConsole) {
 					Console.WriteLine(loggedMessage);
