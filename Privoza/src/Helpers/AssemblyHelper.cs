@@ -16,7 +16,7 @@ namespace Privoza.Helpers
 			Version version = Assembly.GetEntryAssembly().GetName().Version;
 			// Build counts days and Revision counts two-second steps from the base date in the
 			// code; for example, Revision 100 adds 200 seconds.
-			DateTime buildDate = new DateTime(2000, 1, 1).Add(new TimeSpan(864000000000 * version.Build + 20000000 * version.Revision));
+			DateTime buildDate = new DateTime(2000, 1, 1).Add(new TimeSpan(TimeSpan.TicksPerDay * version.Build + 2 * TimeSpan.TicksPerSecond * version.Revision));
 			return buildDate.ToShortDateString() + " " + buildDate.ToShortTimeString();
 		}
 
